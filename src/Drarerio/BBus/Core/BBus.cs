@@ -1,0 +1,485 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Management;
+using System.Text;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using Priority_Queue;
+using System.Collections.Concurrent;
+using System.Linq;
+
+namespace Drarerio.BBus.Core
+{
+    public partial class BBusComunication : ComClass1Interface
+    {
+        private sealed partial class CommandState
+        {
+            internal void RunListener()
+            {
+                int za;
+                var serv = new TcpListener(IPAddress.Any, this.SessionId);
+                try
+                {
+                    serv.Start();
+                }
+                catch ( Exception )
+                {
+                    return;
+                }
+
+                string rx = "";
+
+                while (true)
+                {
+                    Socket th = serv.AcceptSocket();
+                    if (!th.Connected)
+                    {
+                        continue;
+                    }
+
+                    th.Send(Encoding.UTF8.GetBytes("RICEZIONE\r\n"));
+
+                    while (th.Connected)
+                    {
+                        try
+                        {
+                            byte[] azero = new byte[1];
+                            th.Send(azero);
+                        }
+                        catch ( Exception )
+                        {
+                        }
+
+                        if (this.Owner.LogLines.Count > 0)
+                        {
+                            rx = this.Owner.LogLines[0];
+                            this.Owner.LogLines.RemoveAt(0);
+                            if (rx != "" & rx != null)
+                            {
+                                rx = rx + "\r\n";
+                                try
+                                {
+                                    th.Send(Encoding.UTF8.GetBytes(rx));
+                                }
+                                catch ( Exception )
+                                {
+                                }
+                            }
+                        }
+
+                        if (th.Available > 0)
+                        {
+                            var buff = new byte[CodeValues.to(121)];
+                            long len = th.Receive(buff, buff.Length, SocketFlags.None);
+                            if( len > 0 )
+                            {
+                                string ip_tmp = Encoding.ASCII.GetString(buff);
+                                // == Rimuove i caratteri spuri alla fine delle chiamate con parametri
+                                ip_tmp = ip_tmp.Trim();
+                                ip_tmp = ip_tmp.Trim((char)CodeValues.to(61));
+                                ip_tmp = ip_tmp.Trim('\n');
+                                ip_tmp = ip_tmp.Trim((char)CodeValues.to(61));
+                                if (ip_tmp.Contains("StopServer"))
+                                {
+                                    string mess_err = @"Stop server - Questo comando e' stato inviato dal cient TCP/IP connesso al device con indirizzo ip " + "=> [" + "]";
+                                    this.Owner.LogMessageText(mess_err);
+                                }
+
+                                if (ip_tmp.Contains("CloseComunication"))
+                                {
+                                    this.Owner.CloseComunication();
+                                }
+
+                                if (ip_tmp.Contains("ConnectToTheBBusSerialPort"))
+                                {
+                                    this.Owner.InvokeLlAction();
+                                }
+
+                                if (ip_tmp.Contains("CloseALL"))
+                                {
+                                    this.Owner.CloseALL();
+                                }
+
+                                if (ip_tmp.Contains("ApplicationUpLoadLauncher0"))
+                                {
+                                    this.Owner.isLogEnabled = true;
+                                    string rx_tmp = @"ApplicationUpLoadLauncher0";
+                                    this.Owner.LogMessageText(rx_tmp);
+                                }
+
+                                if (ip_tmp.Contains("LouversCorrectFormatting0"))
+                                {
+                                    this.Owner.isRecording = true;
+                                    string rx_tmp = @"LouversCorrectFormatting0";
+                                    this.Owner.LogMessageText(rx_tmp);
+                                }
+
+                                if (ip_tmp.Contains("LouversCorrectFormatting1"))
+                                {
+                                    this.Owner.isRecording = false;
+                                    string rx_tmp = @"LouversCorrectFormatting1";
+                                    this.Owner.LogMessageText(rx_tmp);
+                                }
+
+                                if (ip_tmp.Contains("ApplicationUpLoadLauncher1"))
+                                {
+                                    this.Owner.isLogEnabled = false;
+                                    string rx_tmp = @"ApplicationUpLoadLauncher1";
+                                    this.Owner.LogMessageText(rx_tmp);
+                                }
+
+                                if (ip_tmp.Contains("EnableLoggerData"))
+                                {
+                                    this.Owner.LoggingOn = false;
+                                    string ip_tmp2 = @"EnableLoggerData";
+                                    this.Owner.LogMessageText(ip_tmp2);
+                                    this.Owner.isStarted = false;
+                                }
+
+                                if (ip_tmp.Contains("DisableLoggerData"))
+                                {
+                                    this.Owner.LoggingOn = true;
+                                    string rx_tmp = @"DisableLoggerData";
+                                    this.Owner.LogMessageText(rx_tmp);
+                                    this.Owner.OpenWriteLog();
+                                }
+
+                                if (ip_tmp.Contains("Status_RequestModule"))
+                                {
+                                    string[] data_tmp = ip_tmp.Split(';');
+                                    if (data_tmp.Length == 2)
+                                    {
+                                        this.Owner.RequestModuleStatus(System.Convert.ToInt16(data_tmp[1]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SwitchOn_Output"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 4)
+                                    {
+                                        this.Owner.SwitchOutput(Convert.ToInt64(outp[1]), System.Convert.ToByte(outp[2]), System.Convert.ToByte(outp[3]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SwitchOn_Output_Simula_Premuto"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 3)
+                                    {
+                                        this.Owner.SwitchOutput_ButtonSimulation(
+                                            Convert.ToInt16(outp[1]),
+                                            System.Convert.ToByte(outp[2]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SwitchLouverMoveUpDown"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 3)
+                                    {
+                                        this.Owner.SwitchLouverMoveUpDown(Convert.ToInt16(outp[1]),
+                                                                        System.Convert.ToByte(outp[2]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SwitchLouver"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 3)
+                                    {
+                                        this.Owner.SwitchLouver(Convert.ToInt16(outp[1]),
+                                                             System.Convert.ToByte(outp[2]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SwitchDimmer"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 5)
+                                    {
+                                        this.Owner.SwitchDimmer(Convert.ToInt16(outp[1]),
+                                                             System.Convert.ToByte(outp[2]),
+                                                             System.Convert.ToByte(outp[3]),
+                                                             System.Convert.ToByte(outp[4]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SwitchDimmerRGB"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 6)
+                                    {
+                                        this.Owner.SwitchDimmerRGB(Convert.ToInt16(outp[1]),
+                                                                Convert.ToByte(outp[2]),
+                                                                Convert.ToByte(outp[3]),
+                                                                Convert.ToByte(outp[4]),
+                                                                Convert.ToByte(outp[5]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SetThermostatSetPoint"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 3)
+                                    {
+                                        this.Owner.SetThermostatSetPoint(Convert.ToInt16(outp[1]),
+                                                                        Convert.ToDouble(outp[2]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SetThermostatSpRh"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 3)
+                                    {
+                                        this.Owner.SetThermostatSpRh(Convert.ToInt16(outp[1]),
+                                                                    Convert.ToByte(outp[2]));
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SetThermostatMode"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 3)
+                                    {
+                                        ThermoStatus th_tmp = ThermoStatus.Cool;
+                                        if (outp[2] == "Off")
+                                        {
+                                            th_tmp = ThermoStatus.Off;
+                                        }
+
+                                        this.Owner.SetThermostatMode(Convert.ToInt16(outp[1]),
+                                                                    th_tmp);
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("SetThermostatSeason"))
+                                {
+                                    string[] outp = ip_tmp.Split(';');
+                                    if (outp.Length == 3)
+                                    {
+                                        ThermoStatus th_tmp = ThermoStatus.Heat;
+                                        if (outp[2] == "Summer")
+                                        {
+                                            th_tmp = ThermoStatus.Summer;
+                                        }
+
+                                        this.Owner.SetThermostatSeason(Convert.ToInt16(outp[1]),
+                                                                    th_tmp);
+                                    }
+                                }
+
+                                if (ip_tmp.Contains("GetModuleInfo"))
+                                {
+                                    int num = this.Owner.modules.Count;
+                                    string rx_tmp = @"Adr;Nome;Descrizione;Codice;H;L;Modello;Tentativi";
+                                    for (int i = 0; i < num; i++)
+                                    {
+                                        ModuleInfo needed = this.Owner.modules[i];
+                                        za = needed.AdrH * CodeValues.to(7) + needed.AdrL;
+                                        rx_tmp += "\r\n";
+                                        rx_tmp += needed.Mac;
+                                        rx_tmp += ";";
+                                        rx_tmp += za;
+                                        rx_tmp += ";";
+                                        rx_tmp += needed.Code;
+                                        rx_tmp += ";";
+                                        rx_tmp += needed.Model;
+                                        rx_tmp += ";";
+                                        rx_tmp += needed.Description;
+                                        rx_tmp += ";";
+                                    }
+
+                                    if (num == 0)
+                                    {
+                                        rx_tmp += @"NOT FOUND";
+                                    }
+
+                                    rx_tmp += @"";
+
+                                    this.Owner.LogMessageText(rx_tmp);
+                                }
+
+                                if (ip_tmp.Contains("SetClockBroadcast"))
+                                {
+                                    this.Owner.SetClockBroadcast();
+                                }
+
+                                if (ip_tmp.Contains("GetAssociatedInputsList") || ip_tmp.ToLower().Contains("getassociatedinputslist"))
+                                {
+                                    string[] filtrato = ip_tmp.Split(' ');
+                                    if (this.Owner.dataReceivedHandler != null)
+                                    {
+                                        this.Owner.dataReceivedHandler.Invoke(filtrato[1]);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private sealed class AddressFilter
+        {
+            public byte addressHigh;
+            public byte addressLow;
+            public long address;
+
+            internal bool MatchesModule(ModuleInfo module)
+            {
+                if (module.AdrH == this.addressHigh)
+                {
+                    return module.AdrL == this.addressLow;
+                }
+                return false;
+            }
+
+            internal bool MatchesEcoAddress(CommandConstants eco)
+            {
+                return eco._address == (int)this.address;
+            }
+        }
+
+        public delegate void BusToExternalCommunicationSocket(string rx);
+
+        public delegate void ErrorResetEEpromHandler(long adr, byte location);
+
+        public delegate void MotorStatusHandler(long address, MotorStatus status);
+
+        public delegate void ResetEEpromPercentHandler(double percent);
+
+        public delegate void SensorBatteryHandler(string voltage, SensorAlarm batteryAlarm);
+
+        public delegate void SensorEndEnrollProcedure();
+
+        public delegate void SensorEnrollHandler(SensorEnroll status);
+
+        public delegate void SensorFindNewHandler(long adr);
+
+        public delegate void SensorLuxChangedHandler(string lux);
+
+        public delegate void SensorOpenCloseHandler(SensorAlarm status);
+
+        public delegate void SensorPirHandler(SensorAlarm status);
+
+        public delegate void SensorStartEnrollProcedure();
+
+        public delegate void SensorTemperatureChangedHandler(string temp);
+
+        public delegate void SensorVibrHandler(SensorAlarm status);
+    }
+
+    public class DataReceivedEventArgs: EventArgs
+    {
+        private byte[] dataStream;
+
+        public byte[] DataStream
+        {
+            get
+            {
+                return this.dataStream;
+            }
+            set
+            {
+                this.dataStream = value;
+            }
+        }
+    }
+
+    public class ModuleConfiguration
+    {
+        public byte AvailableInputs
+        {
+            get
+            {
+                return this.availableInputs;
+            }
+            set
+            {
+                this.availableInputs = value;
+            }
+        }
+
+        public byte AvailableOutputs
+        {
+            get
+            {
+                return this.availableOutputs;
+            }
+            set
+            {
+                this.availableOutputs = value;
+            }
+        }
+
+        public ModuleModel Model
+        {
+            get
+            {
+                return this.model;
+            }
+            set
+            {
+                this.model = value;
+            }
+        }
+
+        private byte availableInputs;
+        private byte availableOutputs;
+        private ModuleModel model;
+
+        internal static int SelectValue(int value)
+        {
+            switch (value)
+            {
+                case 154:
+                    return 55;
+                case 156:
+                    return 62;
+                case 161:
+                    return 56;
+                case 163:
+                    return -59;
+                case 166:
+                    return 15;
+                case 169:
+                    return 14;
+                default:
+                    return -1;
+            }
+        }
+    }
+
+    public class AssociatedInputs
+    {
+        public long Address
+        {
+            get
+            {
+                return this.address;
+            }
+            set
+            {
+                this.address = value;
+            }
+        }
+
+        public byte Input
+        {
+            get
+            {
+                return this.input;
+            }
+            set
+            {
+                this.input = value;
+            }
+        }
+
+        private long address;
+        private byte input;
+    }
+}

@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO.Ports;
+using System.Threading;
+using System.Timers;
+using Timer = System.Timers.Timer;
+using ManagementObject = System.Management.ManagementObject;
+using ManagementObjectSearcher = System.Management.ManagementObjectSearcher;
+
+namespace Drarerio.BBus.Core
+{
+    public partial class BBusComunication : ComClass1Interface
+    {
+        private sealed partial class AdrChangeContext
+        {
+            internal void Decode()
+            {
+                if (Input == null || Source == null)
+                    return;
+
+                // Input and Source are parsed as Int32 and widened to long, so a non-numeric value
+                // throws here before any frame is built.
+                long input = Convert.ToInt32(Input);
+                long source = Convert.ToInt32(Source);
+                // Slots not assigned below stay zero, because a new byte array is
+                // zero-initialised.
+                byte[] frame = new byte[CodeValues.Get(8)];
+                frame[CodeValues.Get(5)] = (byte)CodeValues.Get(9);
+                frame[CodeValues.Get(0)] = (byte)CodeValues.Get(10);
+                frame[CodeValues.Get(1)] = (byte)CodeValues.Get(5);
+                // The input address is split into a quotient and a remainder by the same divisor.
+                // Convert.ToByte throws OverflowException if the quotient does not fit in a byte,
+                // so the input must stay below 256 times that divisor.
+                frame[CodeValues.Get(11)] = Convert.ToByte(input / CodeValues.Get(7));
+                // The remainder is computed from the byte already stored, so this slot must be
+                // written after the quotient slot.
+                frame[CodeValues.Get(12)] = Convert.ToByte(input - frame[CodeValues.Get(11)] * CodeValues.Get(7));
+                frame[CodeValues.Get(13)] = (byte)CodeValues.Get(69);
+                frame[CodeValues.Get(14)] = (byte)CodeValues.Get(5);
+                frame[CodeValues.Get(15)] = (byte)CodeValues.Get(11);
+                // Source is split into three digits. This top digit uses a larger divisor and is
+                // subject to the same overflow rule as the input quotient.
+                frame[CodeValues.Get(17)] = Convert.ToByte(source / CodeValues.Get(72));
+                // This intermediate remainder feeds the next two slots, so the three source writes
+                // must stay in this order.
+                long remainder = source - frame[CodeValues.Get(17)] * CodeValues.Get(72);
+                frame[CodeValues.Get(53)] = Convert.ToByte(remainder / CodeValues.Get(7));
+                long low = remainder - frame[CodeValues.Get(53)] * CodeValues.Get(7);
+                // What is left after both divisions goes into the last slot. It fits in a byte
+                // only if the inner divisor is at most 256.
+                frame[CodeValues.Get(6)] = Convert.ToByte(low);
+                Owner.LoadTx(frame);
+            }
+        }
+
+        private sealed class FrameEncoder
+        {
+            public string Text;
+            public BBusComunication Owner;
+
+            internal void Encode()
+            {
+                // This frame follows the same layout as the address-change frame, with fixed
+                // values where that frame puts the input address. Only the three-digit split of
+                // Text varies.
+                long value = Convert.ToInt32(Text);
+                byte[] frame = new byte[CodeValues.Get(8)];
+                frame[CodeValues.Get(5)] = (byte)CodeValues.Get(9);
+                frame[CodeValues.Get(0)] = (byte)CodeValues.Get(10);
+                frame[CodeValues.Get(1)] = (byte)CodeValues.Get(5);
+                frame[CodeValues.Get(11)] = (byte)CodeValues.Get(5);
+                frame[CodeValues.Get(12)] = (byte)CodeValues.Get(5);
+                frame[CodeValues.Get(13)] = (byte)CodeValues.Get(69);
+                frame[CodeValues.Get(14)] = (byte)CodeValues.Get(13);
+                frame[CodeValues.Get(15)] = (byte)CodeValues.Get(11);
+                // Same three-level split as the source address in the address-change frame. The
+                // quotient must fit in a byte or Convert.ToByte throws.
+                frame[CodeValues.Get(17)] = Convert.ToByte(value / CodeValues.Get(72));
+                long remainder = value - frame[CodeValues.Get(17)] * CodeValues.Get(72);
+                frame[CodeValues.Get(53)] = Convert.ToByte(remainder / CodeValues.Get(7));
+                long low = remainder - frame[CodeValues.Get(53)] * CodeValues.Get(7);
+                frame[CodeValues.Get(6)] = Convert.ToByte(low);
+                Owner.LoadTx(frame);
+            }
+        }
+
+        private sealed class FirstAddressFilter
+        {
+            public byte HighByte;
+            public byte LowByte;
+
+            internal bool Matches(ModuleInfo module)
+            {
+                return module.AdrH == HighByte && module.AdrL == LowByte;
+            }
+        }
+
+        private sealed class SecondAddressFilter
+        {
+            public byte HighByte;
+            public byte LowByte;
+
+            internal bool Matches(ModuleInfo module)
+            {
+                return module.AdrH == HighByte && module.AdrL == LowByte;
+            }
+        }
+
+        private sealed class ModeRequest
+        {
+            public byte HighByte;
+            public byte LowByte;
+
+            internal bool Matches(ModuleInfo module)
+            {
+                return module.AdrH == HighByte && module.AdrL == LowByte;
+            }
+        }
+
+        private sealed class FourthAddressFilter
+        {
+            public byte HighByte;
+            public byte LowByte;
+
+            internal bool Matches(ModuleInfo module)
+            {
+                return module.AdrH == HighByte && module.AdrL == LowByte;
+            }
+        }
+
+        private sealed class FifthAddressFilter
+        {
+            public byte HighByte;
+            public byte LowByte;
+
+            internal bool Matches(ModuleInfo module)
+            {
+                return module.AdrH == HighByte && module.AdrL == LowByte;
+            }
+        }
+
+        private sealed class DataReceivedWaiter
+        {
+            public byte FirstMarker;
+            public byte ThirdMarker;
+            public byte SecondMarker;
+            public byte FourthMarker;
+            public ManualResetEventSlim Signal;
+
+            internal void OnDataReceived(object sender, DataReceivedEventArgs e)
+            {
+                // The length test guards only up to that index. The match below also reads two
+                // higher indices, which assumes a reply passing this test is long enough for them.
+                if (e.DataStream.Length <= CodeValues.Get(13))
+                    return;
+
+                // A reply counts only when all five positions match: four supplied markers plus
+                // one fixed value.
+                if (e.DataStream[CodeValues.Get(11)] == FirstMarker
+                    && e.DataStream[CodeValues.Get(12)] == ThirdMarker
+                    && e.DataStream[CodeValues.Get(13)] == CodeValues.Get(67)
+                    && e.DataStream[CodeValues.Get(14)] == SecondMarker
+                    && e.DataStream[CodeValues.Get(17)] == FourthMarker)
+                {
+                    // Set is never reset here, so any further matching frames leave the event
+                    // signalled. The waiter owns the reset.
+                    Signal.Set();
+                }
+            }
+        }
+
+        private sealed class DeferredModuleUpdate
+        {
+            public BBusComunication Owner;
+            public int ModuleId;
+            public bool IsForced;
+            public ModuleModel Model;
+
+            internal void Run()
+            {
+                Owner.SendModuleCommand(ModuleId, IsForced, Model);
+            }
+        }
+
+        private sealed class ModuleDeleteContext
+        {
+            public ModuleModel Model;
+
+            internal bool MatchesModel(ModuleConfiguration configuration)
+            {
+                return configuration.Model == Model;
+            }
+        }
+
+        private sealed class ClosePortAction
+        {
+            public BBusComunication Owner;
+            public string PortName;
+
+            internal void Execute()
+            {
+                Owner.PingHosts(PortName);
+            }
+        }
+
+        private sealed class ConnectWorker
+        {
+            public BBusComunication Owner;
+            public string Message;
+            public int Code;
+
+            internal void Execute()
+            {
+                Owner.ConnectToHost(Message, Code);
+            }
+        }
+
+        private sealed class RetryMessageAction
+        {
+            public BBusComunication Owner;
+            public string Message;
+            public int Retries;
+
+            internal void Execute()
+            {
+                Owner.ConnectToHost(Message, Retries);
+            }
+        }
+
+        private sealed class PendingWrite
+        {
+            public BBusComunication Owner;
+            public string Text;
+
+            internal void Notify()
+            {
+                Owner.AddPendingLine(Text);
+                if (Owner.logEventHandler != null)
+                    Owner.logEventHandler.Invoke(Text);
+                // Keeps comPortName non-null after listeners run, in case a handler cleared it.
+                Owner.comPortName = Owner.comPortName ?? "";
+            }
+        }
+
+        private sealed class LogMessage
+        {
+            public BBusComunication Owner;
+            public string Message;
+
+            internal void Route()
+            {
+                // While recording, only messages containing the marker text get through.
+                // Everything else is dropped before it is stored or raised.
+                if (Owner.isRecording && !Message.Contains(StringTable.Get(14364)))
+                    return;
+
+                // The line is stored and queued before listeners are called, so a handler that
+                // throws cannot lose it.
+                Owner.LogLines.Add(Message);
+                Owner.AddPendingLine(Message);
+                if (Owner.logEventHandler != null)
+                    Owner.logEventHandler.Invoke(Message);
+                Owner.comPortName = Owner.comPortName ?? "";
+            }
+        }
+
+        private sealed class ConsoleSession
+        {
+            public BBusComunication Owner;
+            public int Slot;
+            public ThreadStart Worker;
+
+            internal void Launch()
+            {
+                // The isDiscovering flag lets only one worker start. A second launch while it is
+                // set is ignored.
+                if (Owner.isDiscovering)
+                    return;
+
+                if (Worker == null)
+                    Worker = RunWorker;
+                // The thread is background, so it does not keep the process alive on exit.
+                new Thread(Worker) { IsBackground = true }.Start();
+                // The flags are set after Start, so the worker may already be running before
+                // isDiscovering becomes true. Two launches racing here can both pass the check.
+                Owner.LoggingOn = true;
+                Owner.isDiscovering = true;
+                Owner.isLogEnabled = true;
+            }
+
+            internal void RunWorker()
+            {
+                Owner.ProcessCommand(Slot);
+            }
+        }
+
+        private sealed partial class CommandState
+        {
+            public int SessionId;
+            public BBusComunication Owner;
+        }
+    }
+}
