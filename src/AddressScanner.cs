@@ -11,7 +11,7 @@ internal class AddressScanner
 		// Runs only when the result is first enumerated, because this method is a lazy iterator.
 		INetworkListQuery networkList = new NetworkListManager();
 		NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-		foreach (INetworkInfo networkInfo in networkList.GetNetworksByConnectivity(NetworkConnectivityLevels.Internet))
+		foreach (INetworkInfo networkInfo in networkList.GetNetworksByConnectivity(NetworkConnectivityLevels.Connected))
 		{
 			// Read once per network and shared by every address yielded from its connections.
 			NetworkCategory category = networkInfo.GetCategory();

@@ -54,9 +54,8 @@ namespace Drarerio.BBus.Core
         /// <param name="key">Action identifier</param>
         public bool HasPendingAction(object key)
         {
-            // Keys are compared by reference here, while the pending dictionary uses Equals, so a
-            // boxed value key may match in one place and not the other.
-            return _pendingActions.ContainsKey(key) || _queue.Any(a => a.Key == key);
+            // Keys are compared with Equals in both places, so a boxed value key matches too.
+            return _pendingActions.ContainsKey(key) || _queue.Any(a => Equals(a.Key, key));
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using System.Net.Sockets;
 using Drarerio.BBus.Core.Networking;
 using System.Net.NetworkInformation;
-using PriorityQueue;
 
 namespace Drarerio.BBus.Core;
 
@@ -81,6 +80,7 @@ public delegate void UDPFileReceiveHandler(string[] data);
 /// </summary>
 public enum ModuleModel
 {
+    ALL = 0,
     BB_NICE_MOT = 1,
     BB_COM_INTERFACE = 50,
 

@@ -260,7 +260,7 @@ namespace Drarerio.BBus.Core
                                     string[] outp = ip_tmp.Split(';');
                                     if (outp.Length == 3)
                                     {
-                                        ThermoStatus th_tmp = ThermoStatus.Heat;
+                                        ThermoStatus th_tmp = ThermoStatus.Winter;
                                         if (outp[2] == "Summer")
                                         {
                                             th_tmp = ThermoStatus.Summer;

@@ -208,9 +208,9 @@ namespace Drarerio.BBus.Core
                             else if (model != CodeValues.to(19) && model != CodeValues.to(20) && Data.Length > 9)
                             {
                                 int BlockForCount = 0;
-                                // A Loader always uses four output bits. Its outputs are not
+                                // A BB_NICE_MOT always uses four output bits. Its outputs are not
                                 // reported per pin but drive the motor status below.
-                                if (foundedModule.Model == ModuleModel.Loader)
+                                if (foundedModule.Model == ModuleModel.BB_NICE_MOT)
                                 {
                                     BlockForCount = 4;
                                 }
@@ -268,7 +268,7 @@ namespace Drarerio.BBus.Core
                                         pinMapValue = 0x01;
                                     }
                                     long moduleAddress = Data[1] * 256 + Data[2];
-                                    if (foundedModule.Model != ModuleModel.Loader)
+                                    if (foundedModule.Model != ModuleModel.BB_NICE_MOT)
                                     {
                                         if (outputStatusHandler != null)
                                         {
@@ -282,7 +282,7 @@ namespace Drarerio.BBus.Core
                                 // all off, it refreshes only on a status reply, which also updates
                                 // the inputs. The old value is stored last so the next frame can
                                 // detect the edge.
-                                if (foundedModule.Model == ModuleModel.Loader)
+                                if (foundedModule.Model == ModuleModel.BB_NICE_MOT)
                                 {
                                     foundedModule.OutputStatus = Data[9];
                                     long IoLocker = Data[1] * 256 + Data[2];
@@ -306,7 +306,7 @@ namespace Drarerio.BBus.Core
                         else if (Data.Length > 8 && Data[6] == CodeValues.to(42))
                         {
                             int BlockForCount = 0;
-                            if (foundedModule.Model == ModuleModel.Loader)
+                            if (foundedModule.Model == ModuleModel.BB_NICE_MOT)
                             {
                                 BlockForCount = 4;
                             }
@@ -339,7 +339,7 @@ namespace Drarerio.BBus.Core
                                         break;
                                 }
                             }
-                            // The raw input byte is stored even for a Loader, whose inputs go only
+                            // The raw input byte is stored even for a BB_NICE_MOT, whose inputs go only
                             // to the motor status.
                             foundedModule.InputStatus = Data[8];
                             for (int i = 0; i < BlockForCount; i++)
@@ -351,7 +351,7 @@ namespace Drarerio.BBus.Core
                                     pinMapValue = 0x01;
                                 }
                                 long moduleAddress = Data[1] * 256 + Data[2];
-                                if (foundedModule.Model != ModuleModel.Loader)
+                                if (foundedModule.Model != ModuleModel.BB_NICE_MOT)
                                 {
                                     if (inputStatusHandler != null)
                                     {
@@ -360,7 +360,7 @@ namespace Drarerio.BBus.Core
                                     logText += StringTable.tk(14094) + moduleAddress + StringTable.tk(14133) + (i + 0x01) + StringTable.tk(14127) + pinMapValue + StringTable.tk(14117);
                                 }
                             }
-                            if (foundedModule.Model == ModuleModel.Loader)
+                            if (foundedModule.Model == ModuleModel.BB_NICE_MOT)
                             {
                                 long IoLocker = Data[1] * 256 + Data[2];
                                 // Clearing the outputs before the motor update makes the input
@@ -528,27 +528,27 @@ namespace Drarerio.BBus.Core
 
                             // Byte 8 bits: 0x10 is door, 0x08 is enrolled, 0x04 is battery alarm,
                             // 0x02 is vibration and 0x01 is PIR.
-                            SensorAlarm DoorStatus = SensorAlarm.Normal;
+                            SensorAlarm DoorStatus = SensorAlarm.NotAlarm;
                             if ((Data[8] & 0x10) > 0)
                             {
                                 DoorStatus = SensorAlarm.Alarm;
                             }
-                            SensorEnroll SensorEnrollStatus = SensorEnroll.NotEnrolled;
+                            SensorEnroll SensorEnrollStatus = SensorEnroll.Release;
                             if ((Data[8] & 0x08) > 0)
                             {
-                                SensorEnrollStatus = SensorEnroll.Enrolled;
+                                SensorEnrollStatus = SensorEnroll.Pressed;
                             }
-                            SensorAlarm SensorAlarmBattery = SensorAlarm.Normal;
+                            SensorAlarm SensorAlarmBattery = SensorAlarm.NotAlarm;
                             if ((Data[8] & 0x04) > 0)
                             {
                                 SensorAlarmBattery = SensorAlarm.Alarm;
                             }
-                            SensorAlarm SensorAlarmVibr = SensorAlarm.Normal;
+                            SensorAlarm SensorAlarmVibr = SensorAlarm.NotAlarm;
                             if ((Data[8] & 0x02) > 0)
                             {
                                 SensorAlarmVibr = SensorAlarm.Alarm;
                             }
-                            SensorAlarm SensorAlarmPir = SensorAlarm.Normal;
+                            SensorAlarm SensorAlarmPir = SensorAlarm.NotAlarm;
                             if ((Data[8] & 0x01) > 0)
                             {
                                 SensorAlarmPir = SensorAlarm.Alarm;

@@ -15,7 +15,7 @@ namespace Drarerio.BBus.Core
         private void UpdateMotorStatus(long address, ModuleInfo moduleObj)
         {
             byte itClose, opOpen, opClose, itOpen, opOpenOld, opCloseOld;
-            MotorStatus outputStatus = MotorStatus.NONE;
+            MotorStatus outputStatus = MotorStatus.Unknow;
 
             //izlbethe
             opOpen = (byte)(moduleObj.OutputStatus & 1);
@@ -29,32 +29,32 @@ namespace Drarerio.BBus.Core
 
             if (itOpen == 0 && itClose == 0) //stanje 0
             {
-                if (moduleObj.MotorOld == MotorStatus.NONE)
-                    outputStatus = MotorStatus.NO_DRIVER;
+                if (moduleObj.MotorOld == MotorStatus.Unknow)
+                    outputStatus = MotorStatus.Stopped;
 
                 if (opClose > 0)
                 {
-                    outputStatus = MotorStatus.SHUTTER_DOWN;
+                    outputStatus = MotorStatus.Closing;
                     // A repeated drive command with no end switch reached is reported as
-                    // NO_DRIVER, not as the same motion again.
+                    // Stopped, not as the same motion again.
                     if (moduleObj.MotorOld == outputStatus)
-                        outputStatus = MotorStatus.NO_DRIVER;
+                        outputStatus = MotorStatus.Stopped;
 
                 }
 
                 else if (opOpen > 0)
                 {
-                    outputStatus = MotorStatus.SHUTTER_UP;
+                    outputStatus = MotorStatus.Opening;
                     if (moduleObj.MotorOld == outputStatus)
-                        outputStatus = MotorStatus.NO_DRIVER;
+                        outputStatus = MotorStatus.Stopped;
 
                 }
                 // This is reached only when no output is on now or in the previous state and the
-                // previous state was neither SHUTTER_OPEN nor SHUTTER_CLOSED. A shutter that
-                // stopped between the end switches then reports NO_DRIVER.
-                if (!(opOpenOld != 0 || opCloseOld != 0 || opOpen != 0 || (opClose != 0 || (moduleObj.MotorOld != MotorStatus.SHUTTER_OPEN && moduleObj.MotorOld != MotorStatus.SHUTTER_CLOSED))))
+                // previous state was neither Open nor Close. A shutter that
+                // stopped between the end switches then reports Stopped.
+                if (!(opOpenOld != 0 || opCloseOld != 0 || opOpen != 0 || (opClose != 0 || (moduleObj.MotorOld != MotorStatus.Open && moduleObj.MotorOld != MotorStatus.Close))))
                 {
-                    outputStatus = MotorStatus.NO_DRIVER;
+                    outputStatus = MotorStatus.Stopped;
                 }
 
             }
@@ -62,28 +62,28 @@ namespace Drarerio.BBus.Core
             {
                 // An end-switch input wins over the outputs, except that driving away from it
                 // shows the opposite motion.
-                outputStatus = MotorStatus.SHUTTER_OPEN;
+                outputStatus = MotorStatus.Open;
                 if (opClose > 0)
                 {
-                    outputStatus = MotorStatus.SHUTTER_DOWN;
+                    outputStatus = MotorStatus.Closing;
                 }
 
             }
             else if (itClose != 0)
             {
-                outputStatus = MotorStatus.SHUTTER_CLOSED;
+                outputStatus = MotorStatus.Close;
                 if (opOpen > 0)
                 {
 
-                    outputStatus = MotorStatus.SHUTTER_UP;
+                    outputStatus = MotorStatus.Opening;
 
                 }
 
             }
 
-            // NONE means no rule applied. Nothing is reported, and the stored old state is left as
+            // Unknow means no rule applied. Nothing is reported, and the stored old state is left as
             // it was, so the next call compares against the last reported state.
-            if (outputStatus == MotorStatus.NONE)
+            if (outputStatus == MotorStatus.Unknow)
                 return;
 
             if (motorStatusHandler != null)
@@ -103,7 +103,7 @@ namespace Drarerio.BBus.Core
             Console.WriteLine("Dig " + address.ToString());
 
             byte itClose, opOpen, opClose, itOpen;
-            MotorStatus outputStatus = MotorStatus.NONE;
+            MotorStatus outputStatus = MotorStatus.Unknow;
 
 
             //izlbethe
@@ -138,26 +138,26 @@ namespace Drarerio.BBus.Core
             {
                 if (opOpen > 0)
                 {
-                    outputStatus = MotorStatus.SHUTTER_UP;
+                    outputStatus = MotorStatus.Opening;
                 }
                 else if (opClose > 0)
                 {
-                    outputStatus = (MotorStatus.SHUTTER_DOWN);
+                    outputStatus = (MotorStatus.Closing);
                 }
 
-                if (moduleObj.MotorOld == MotorStatus.SHUTTER_UP || moduleObj.MotorOld == MotorStatus.SHUTTER_DOWN)
+                if (moduleObj.MotorOld == MotorStatus.Opening || moduleObj.MotorOld == MotorStatus.Closing)
                 {
                     if (outputStatus == moduleObj.MotorOld)
                     {
-                        outputStatus = MotorStatus.NO_DRIVER;
+                        outputStatus = MotorStatus.Stopped;
                     }
                 }
 
                 // Any status that equals the previous one, including OPEN or CLOSED, is reported
-                // as NO_DRIVER when both inputs are off.
+                // as Stopped when both inputs are off.
                 if (outputStatus == moduleObj.MotorOld)
                 {
-                    outputStatus = MotorStatus.NO_DRIVER;
+                    outputStatus = MotorStatus.Stopped;
                 }
 
             }
@@ -168,11 +168,11 @@ namespace Drarerio.BBus.Core
                 if (itOpen > 0)
                 {
 
-                    outputStatus = MotorStatus.SHUTTER_OPEN;
+                    outputStatus = MotorStatus.Open;
 
                     if (opClose > 0)
                     {
-                        outputStatus = (MotorStatus.SHUTTER_DOWN);
+                        outputStatus = (MotorStatus.Closing);
                     }
 
                 }
@@ -180,11 +180,11 @@ namespace Drarerio.BBus.Core
                 {
 
 
-                    outputStatus = MotorStatus.SHUTTER_CLOSED;
+                    outputStatus = MotorStatus.Close;
 
                     if (opOpen > 0)
                     {
-                        outputStatus = (MotorStatus.SHUTTER_UP);
+                        outputStatus = (MotorStatus.Opening);
                     }
 
                 }
@@ -408,10 +408,34 @@ namespace Drarerio.BBus.Core
         }
 
 
-        public void AutoAdrEventCent(string adr, string code, string fwVer, string mac)
+        /// <summary>
+        /// The serial that AutoAdrEventCent reports for a MAC: the MAC with its check digit.
+        /// </summary>
+        public string GetSerialNumber(string mac)
         {
             string lastMacChar ="";
             int checkSum = 0;
+            // The "0" is appended before padding, so the placeholder always ends up as the
+            // last character. Example: "1234567" becomes "12345670", which is 8 long and is
+            // then padded to 14 inside BarcodeChecksum.
+            mac += "0";
+
+            mac = mac.PadLeft(8, '0');
+
+            // Only lengths 8, 12, 13 and 14 are accepted, so after PadLeft(8) a mac of 9 to 11
+            // or more than 14 characters returns -1, as does any non-digit character.
+            checkSum = BarcodeChecksum(mac);
+
+            lastMacChar = checkSum.ToString();
+
+            // The appended "0" is a placeholder for the check digit; this replaces it with the
+            // computed digit, or with "-1" when BarcodeChecksum rejects the padded value.
+            return mac.Remove(mac.Length - 1) + lastMacChar;
+        }
+
+        public void AutoAdrEventCent(string adr, string code, string fwVer, string mac)
+        {
+            RegisterModule(adr, code, fwVer, mac);
             if (autoAdrHandler != null)
             {
                 // The code string must parse as a byte, or Convert.ToByte throws before any
@@ -426,22 +450,7 @@ namespace Drarerio.BBus.Core
 
             if (autoAdrNewHandler != null)
             {
-                // The "0" is appended before padding, so the placeholder always ends up as the
-                // last character. Example: "1234567" becomes "12345670", which is 8 long and is
-                // then padded to 14 inside BarcodeChecksum.
-                mac += "0";
-
-                mac = mac.PadLeft(8, '0');
-
-                // Only lengths 8, 12, 13 and 14 are accepted, so after PadLeft(8) a mac of 9 to 11
-                // or more than 14 characters returns -1, as does any non-digit character.
-                checkSum = BarcodeChecksum(mac);
-
-                lastMacChar = checkSum.ToString();
-
-                // The appended "0" is a placeholder for the check digit; this replaces it with the
-                // computed digit, or with "-1" when BarcodeChecksum rejects the padded value.
-                mac = mac.Remove(mac.Length - 1) + lastMacChar;
+                mac = GetSerialNumber(mac);
 
                 LogMessageText("Auto adr request rx: " + adr + ", " + ((ModuleModel)Convert.ToByte(code)).ToString() + ", " + fwVer + ", " + mac);
 

@@ -183,7 +183,7 @@ namespace Drarerio.BBus.Core
 
                         long localsrcmac = (data[CodeValues.to(53)] * CodeValues.to(72) + data[CodeValues.to(6)] * CodeValues.to(7) + data[CodeValues.to(59)]);
 
-                        if (DeviceKind == Type.Thermocontrol)
+                        if (DeviceKind == System_Type.Brain)
                         {
                             AutoAdrEventCent(localaddres.ToString(), data[CodeValues.to(17)].ToString(), data[CodeValues.to(60)].ToString(), Convert.ToString(localsrcmac));
                         }

@@ -168,12 +168,12 @@ namespace Drarerio.BBus.Core
             addressPP = (byte)(moduleAddress - addressUtente * CodeValues.to(7));
 
             //Cerco il modulo
-            module = modules.Where(d => d.Address == addressUtente && d.Address_pp == addressPP).FirstOrDefault();
+            module = modules.Where(d => d.AdrH == addressUtente && d.AdrL == addressPP).FirstOrDefault();
             //Il modulo non esiste
             if (module == null)
                 return;
             //Il modulo non è un termostato
-            if (module.Model != CodeValues.to(21) && module.Model != CodeValues.to(22) && module.Model != CodeValues.to(23))
+            if ((int)module.Model != CodeValues.to(21) && (int)module.Model != CodeValues.to(22) && (int)module.Model != CodeValues.to(23))
                 return;
 
             //Il valore è un interno
@@ -184,10 +184,10 @@ namespace Drarerio.BBus.Core
             // Models to(21) and to(22) are put into manual mode before the new setpoint is
             // written. SetThermostatMode never calls SetThermostatSetPoint for these models, so
             // there is no call loop.
-            if (module.Model != CodeValues.to(23))
+            if ((int)module.Model != CodeValues.to(23))
             {
                 //Se il termostato non è ECO metto in modalità manuale
-                SetThermostatMode(moduleAddress, ThermoStatus.ModeManual);
+                SetThermostatMode(moduleAddress, ThermoStatus.Manual_Mode);
             }
 
             string strAction = null;
@@ -245,12 +245,12 @@ namespace Drarerio.BBus.Core
             addressPP = (byte)(moduleAddress - addressUtente * CodeValues.to(7));
 
             //Cerco il modulo
-            module = modules.Where((_module) => _module.Address == addressUtente && _module.Address_pp == addressPP).FirstOrDefault();
+            module = modules.Where((_module) => _module.AdrH == addressUtente && _module.AdrL == addressPP).FirstOrDefault();
             //Il modulo non esiste
             if (module == null)
                 return;
             //Il modulo non è un termostato
-            if (module.Model != CodeValues.to(22))
+            if ((int)module.Model != CodeValues.to(22))
                 return;
 
             strAction = "SORGENTI: BBusComunication.SetThermostatSpRh => Address " + moduleAddress + " SpRh " + sprh;
@@ -291,26 +291,26 @@ namespace Drarerio.BBus.Core
             addressPP = (byte)(moduleAddress - addressUtente * CodeValues.to(7));
 
             //Cerco il modulo
-            module = modules.Where((_module) => _module.Address == addressUtente && _module.Address_pp == addressPP).FirstOrDefault();
+            module = modules.Where((_module) => _module.AdrH == addressUtente && _module.AdrL == addressPP).FirstOrDefault();
             //Il modulo non esiste
             if (module == null)
                 return;
 
             string strAction = null;
             //Caso termostati
-            if (module.Model == CodeValues.to(21) || module.Model == CodeValues.to(22))
+            if ((int)module.Model == CodeValues.to(21) || (int)module.Model == CodeValues.to(22))
             {
                 strAction = "SORGENTI: BBusComunication.SetThermostatMode => Address " + moduleAddress + " Mode " + mode;
                 LogMessageText(strAction);
 
                 byte uscitaAttivazione = 0;
-                // ModeManual and ModeAuto both drive output 2 to 1. Every other mode drives it to
+                // Manual_Mode and Auto_Mode both drive output 2 to 1. Every other mode drives it to
                 // 0.
-                if (mode == ThermoStatus.ModeManual)
+                if (mode == ThermoStatus.Manual_Mode)
                 {
                     uscitaAttivazione = 1;
                 }
-                else if (mode == ThermoStatus.ModeAuto)
+                else if (mode == ThermoStatus.Auto_Mode)
                 {
                     uscitaAttivazione = 1;
                 }
@@ -322,7 +322,7 @@ namespace Drarerio.BBus.Core
                 RequestModuleStatus(moduleAddress);
                 return;
             }
-            if (module.Model == CodeValues.to(23))
+            if ((int)module.Model == CodeValues.to(23))
             {
                 // For model to(23) a stored setpoint other than tr(10) is rewritten unless the
                 // mode is ModeHand. SetThermostatSetPoint never calls back here for that model, so
@@ -337,12 +337,12 @@ namespace Drarerio.BBus.Core
                     LogMessageText(strAction);
 
                     byte action = 0;
-                    if (mode == ThermoStatus.ModeManual)
+                    if (mode == ThermoStatus.Manual_Mode)
                     {
                         //manuale
                         action = 1;
                     }
-                    else if(mode == ThermoStatus.ModeAuto)
+                    else if(mode == ThermoStatus.Auto_Mode)
                     {
                         //automatico
                         action = 1;
@@ -370,13 +370,13 @@ namespace Drarerio.BBus.Core
             addressPP = (byte)(moduleAddress - addressUtente * CodeValues.to(7));
 
             //Cerco il modulo
-            module = modules.Where((_module) => _module.Address == addressUtente && _module.Address_pp == addressPP).FirstOrDefault();
+            module = modules.Where((_module) => _module.AdrH == addressUtente && _module.AdrL == addressPP).FirstOrDefault();
             //Il modulo non esiste
             if (module == null)
                 return;
 
             //Caso termostati
-            if (module.Model == CodeValues.to(21) || module.Model == CodeValues.to(22) || module.Model == CodeValues.to(23))
+            if ((int)module.Model == CodeValues.to(21) || (int)module.Model == CodeValues.to(22) || (int)module.Model == CodeValues.to(23))
             {
                 string strAction = null;
 

@@ -24,31 +24,31 @@ namespace Drarerio.BBus.Core
                 long source = Convert.ToInt32(Source);
                 // Slots not assigned below stay zero, because a new byte array is
                 // zero-initialised.
-                byte[] frame = new byte[CodeValues.Get(8)];
-                frame[CodeValues.Get(5)] = (byte)CodeValues.Get(9);
-                frame[CodeValues.Get(0)] = (byte)CodeValues.Get(10);
-                frame[CodeValues.Get(1)] = (byte)CodeValues.Get(5);
+                byte[] frame = new byte[CodeValues.to(8)];
+                frame[CodeValues.to(5)] = (byte)CodeValues.to(9);
+                frame[CodeValues.to(0)] = (byte)CodeValues.to(10);
+                frame[CodeValues.to(1)] = (byte)CodeValues.to(5);
                 // The input address is split into a quotient and a remainder by the same divisor.
                 // Convert.ToByte throws OverflowException if the quotient does not fit in a byte,
                 // so the input must stay below 256 times that divisor.
-                frame[CodeValues.Get(11)] = Convert.ToByte(input / CodeValues.Get(7));
+                frame[CodeValues.to(11)] = Convert.ToByte(input / CodeValues.to(7));
                 // The remainder is computed from the byte already stored, so this slot must be
                 // written after the quotient slot.
-                frame[CodeValues.Get(12)] = Convert.ToByte(input - frame[CodeValues.Get(11)] * CodeValues.Get(7));
-                frame[CodeValues.Get(13)] = (byte)CodeValues.Get(69);
-                frame[CodeValues.Get(14)] = (byte)CodeValues.Get(5);
-                frame[CodeValues.Get(15)] = (byte)CodeValues.Get(11);
+                frame[CodeValues.to(12)] = Convert.ToByte(input - frame[CodeValues.to(11)] * CodeValues.to(7));
+                frame[CodeValues.to(13)] = (byte)CodeValues.to(69);
+                frame[CodeValues.to(14)] = (byte)CodeValues.to(5);
+                frame[CodeValues.to(15)] = (byte)CodeValues.to(11);
                 // Source is split into three digits. This top digit uses a larger divisor and is
                 // subject to the same overflow rule as the input quotient.
-                frame[CodeValues.Get(17)] = Convert.ToByte(source / CodeValues.Get(72));
+                frame[CodeValues.to(17)] = Convert.ToByte(source / CodeValues.to(72));
                 // This intermediate remainder feeds the next two slots, so the three source writes
                 // must stay in this order.
-                long remainder = source - frame[CodeValues.Get(17)] * CodeValues.Get(72);
-                frame[CodeValues.Get(53)] = Convert.ToByte(remainder / CodeValues.Get(7));
-                long low = remainder - frame[CodeValues.Get(53)] * CodeValues.Get(7);
+                long remainder = source - frame[CodeValues.to(17)] * CodeValues.to(72);
+                frame[CodeValues.to(53)] = Convert.ToByte(remainder / CodeValues.to(7));
+                long low = remainder - frame[CodeValues.to(53)] * CodeValues.to(7);
                 // What is left after both divisions goes into the last slot. It fits in a byte
                 // only if the inner divisor is at most 256.
-                frame[CodeValues.Get(6)] = Convert.ToByte(low);
+                frame[CodeValues.to(6)] = Convert.ToByte(low);
                 Owner.LoadTx(frame);
             }
         }
@@ -64,22 +64,22 @@ namespace Drarerio.BBus.Core
                 // values where that frame puts the input address. Only the three-digit split of
                 // Text varies.
                 long value = Convert.ToInt32(Text);
-                byte[] frame = new byte[CodeValues.Get(8)];
-                frame[CodeValues.Get(5)] = (byte)CodeValues.Get(9);
-                frame[CodeValues.Get(0)] = (byte)CodeValues.Get(10);
-                frame[CodeValues.Get(1)] = (byte)CodeValues.Get(5);
-                frame[CodeValues.Get(11)] = (byte)CodeValues.Get(5);
-                frame[CodeValues.Get(12)] = (byte)CodeValues.Get(5);
-                frame[CodeValues.Get(13)] = (byte)CodeValues.Get(69);
-                frame[CodeValues.Get(14)] = (byte)CodeValues.Get(13);
-                frame[CodeValues.Get(15)] = (byte)CodeValues.Get(11);
+                byte[] frame = new byte[CodeValues.to(8)];
+                frame[CodeValues.to(5)] = (byte)CodeValues.to(9);
+                frame[CodeValues.to(0)] = (byte)CodeValues.to(10);
+                frame[CodeValues.to(1)] = (byte)CodeValues.to(5);
+                frame[CodeValues.to(11)] = (byte)CodeValues.to(5);
+                frame[CodeValues.to(12)] = (byte)CodeValues.to(5);
+                frame[CodeValues.to(13)] = (byte)CodeValues.to(69);
+                frame[CodeValues.to(14)] = (byte)CodeValues.to(13);
+                frame[CodeValues.to(15)] = (byte)CodeValues.to(11);
                 // Same three-level split as the source address in the address-change frame. The
                 // quotient must fit in a byte or Convert.ToByte throws.
-                frame[CodeValues.Get(17)] = Convert.ToByte(value / CodeValues.Get(72));
-                long remainder = value - frame[CodeValues.Get(17)] * CodeValues.Get(72);
-                frame[CodeValues.Get(53)] = Convert.ToByte(remainder / CodeValues.Get(7));
-                long low = remainder - frame[CodeValues.Get(53)] * CodeValues.Get(7);
-                frame[CodeValues.Get(6)] = Convert.ToByte(low);
+                frame[CodeValues.to(17)] = Convert.ToByte(value / CodeValues.to(72));
+                long remainder = value - frame[CodeValues.to(17)] * CodeValues.to(72);
+                frame[CodeValues.to(53)] = Convert.ToByte(remainder / CodeValues.to(7));
+                long low = remainder - frame[CodeValues.to(53)] * CodeValues.to(7);
+                frame[CodeValues.to(6)] = Convert.ToByte(low);
                 Owner.LoadTx(frame);
             }
         }
@@ -151,16 +151,16 @@ namespace Drarerio.BBus.Core
             {
                 // The length test guards only up to that index. The match below also reads two
                 // higher indices, which assumes a reply passing this test is long enough for them.
-                if (e.DataStream.Length <= CodeValues.Get(13))
+                if (e.DataStream.Length <= CodeValues.to(13))
                     return;
 
                 // A reply counts only when all five positions match: four supplied markers plus
                 // one fixed value.
-                if (e.DataStream[CodeValues.Get(11)] == FirstMarker
-                    && e.DataStream[CodeValues.Get(12)] == ThirdMarker
-                    && e.DataStream[CodeValues.Get(13)] == CodeValues.Get(67)
-                    && e.DataStream[CodeValues.Get(14)] == SecondMarker
-                    && e.DataStream[CodeValues.Get(17)] == FourthMarker)
+                if (e.DataStream[CodeValues.to(11)] == FirstMarker
+                    && e.DataStream[CodeValues.to(12)] == ThirdMarker
+                    && e.DataStream[CodeValues.to(13)] == CodeValues.to(67)
+                    && e.DataStream[CodeValues.to(14)] == SecondMarker
+                    && e.DataStream[CodeValues.to(17)] == FourthMarker)
                 {
                     // Set is never reset here, so any further matching frames leave the event
                     // signalled. The waiter owns the reset.
@@ -251,7 +251,7 @@ namespace Drarerio.BBus.Core
             {
                 // While recording, only messages containing the marker text get through.
                 // Everything else is dropped before it is stored or raised.
-                if (Owner.isRecording && !Message.Contains(StringTable.Get(14364)))
+                if (Owner.isRecording && !Message.Contains(StringTable.tk(14364)))
                     return;
 
                 // The line is stored and queued before listeners are called, so a handler that

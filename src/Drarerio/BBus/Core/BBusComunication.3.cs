@@ -4,9 +4,6 @@ using System.Threading;
 
 namespace Drarerio.BBus.Core
 {
-    [ComVisibleAttribute(true), ClassInterface(ClassInterfaceType.None)]
-[ComSourceInterfaces(typeof(ComClass1Events))]
-    [ProgId("Drarerio.BBus.Core.BBusComunication")]
     public partial class BBusComunication : ComClass1Interface
     {
         /// <summary>

@@ -1,6 +1,5 @@
 using System.IO.Ports;
 using System.Management;
-using PriorityQueue;
 
 namespace Drarerio.BBus.Core
 {
@@ -10,37 +9,47 @@ namespace Drarerio.BBus.Core
 
         //EVENTS
 
-        public delegate void AutoAdrEventHandlerGUI(string sender, int id);
-        public event AutoAdrEventHandlerGUI FindAutoAddressEvent;
+        public event AutoAdrEventHandlerGUI FindAutoAddressEvent
+        {
+            add { AddHandler(ref autoAdrGuiHandler, value); }
+            remove { RemoveHandler(ref autoAdrGuiHandler, value); }
+        }
 
-        public delegate void FindLanBusHandler(string sender, int port);
-        public event FindLanBusHandler FindLanBusEvent;
+        public event FindLanBusHandler FindLanBusEvent
+        {
+            add { AddHandler(ref findLanBusHandler, value); }
+            remove { RemoveHandler(ref findLanBusHandler, value); }
+        }
 
-        /// <summary>
-        /// Same signature as AutoAdrEventHandlerGUI but a distinct delegate type, so the two are
-        /// not interchangeable.
-        /// </summary>
-        public delegate void AutoAdrEventHandler(string sender, int id);
-        public event AutoAdrEventHandler FindModulesInBroadcast;
+        public event AutoAdrEventHandler FindModulesInBroadcast
+        {
+            add { AddHandler(ref autoAdrNewHandler, value); }
+            remove { RemoveHandler(ref autoAdrNewHandler, value); }
+        }
 
-        /// <summary>
-        /// Passes no arguments; subscribers must read the changed input status themselves.
-        /// </summary>
-        public delegate void InputStatusChangedHandler();
-        public event InputStatusChangedHandler InputStatusChanged;
+        public event InputStatusChangedHandler InputStatusChanged
+        {
+            add { AddHandler(ref inputStatusHandler, value); }
+            remove { RemoveHandler(ref inputStatusHandler, value); }
+        }
 
-        /// <summary>
-        /// Takes port first, then sender, the reverse of FindLanBusHandler, so handlers must follow
-        /// this order.
-        /// </summary>
-        public delegate void LanBusConnectEventHandler(int port, string sender);
-        public event LanBusConnectEventHandler LanBusConnectEvent;
+        public event LanBusConnectEventHandler LanBusConnectEvent
+        {
+            add { AddHandler(ref lanBusConnectHandler, value); }
+            remove { RemoveHandler(ref lanBusConnectHandler, value); }
+        }
 
-        public delegate void LanBusNotConnectEventHandler(string sender);
-        public event LanBusNotConnectEventHandler LanBusNotConnectEvent;
+        public event LanBusNotConnectEventHandler LanBusNotConnectEvent
+        {
+            add { AddHandler(ref lanBusNotConnectHandler, value); }
+            remove { RemoveHandler(ref lanBusNotConnectHandler, value); }
+        }
 
-        public delegate void LanDebugHandler(string ctrlbusoutput);
-        public event LanDebugHandler LanDebug;
+        public event LanDebugHandler LanDebug
+        {
+            add { AddHandler(ref lanDebugHandler, value); }
+            remove { RemoveHandler(ref lanDebugHandler, value); }
+        }
 
     }
 }

@@ -3,30 +3,8 @@ using System.Threading;
 
 namespace Drarerio.BBus.Core
 {
-    /// <summary>
-    /// Handlers return bool; when several are combined, a multicast invoke yields only the last
-    /// handler's result.
-    /// </summary>
-    public delegate bool LanPingEventHandler();
-
-    public delegate bool OutputStatusChangedHandler(int val);
-
     public partial class BBusComunication : ComClass1Interface
     {
-        /// <summary>
-        /// The integer payloads of these delegates are passed through as received; no range is
-        /// enforced by the event plumbing here.
-        /// </summary>
-        public delegate bool MotorStatusHandler(int d1);
-
-        public delegate bool ResetEEpromPercentHandler(int val);
-
-        public delegate bool SensorBatteryHandler(int val);
-
-        public delegate bool SensorOpenCloseHandler(int val);
-
-        public delegate bool SensorEndEnrollProcedure(int code);
-
         public event LanPingEventHandler LanPingFind
         {
             add

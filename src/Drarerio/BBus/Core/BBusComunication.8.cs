@@ -14,15 +14,6 @@ namespace Drarerio.BBus.Core
 {
     public partial class BBusComunication : ComClass1Interface
     {
-        public List<ModuleConfiguration> _availableModule;
-
-        private ThermostatTermperatureEventHandler thermostatTemperatureHandler;
-
-        private UDPFileReceiveHandler udpFileReceiveHandler;
-
-        private LogEventHandler logEventHandler;
-        private LanDebugHandler debugHandler2;
-
         public event ThermostatTermperatureEventHandler ThermostatTemperatureEvent
         {
             add

@@ -335,7 +335,7 @@ namespace Drarerio.BBus.Core
         {
             // This is a linear search over the known modules. With duplicate addresses the first
             // entry is used.
-            ModuleInfo moduleInfo = this.modules.Where((ModuleInfo module) => module.Address == moduleAddress).FirstOrDefault<ModuleInfo>();
+            ModuleInfo moduleInfo = this.modules.Where((ModuleInfo module) => module.Adr == moduleAddress).FirstOrDefault<ModuleInfo>();
             // For an address that is not in the module list, nothing is sent and nothing is
             // logged.
             if (moduleInfo == null)
@@ -386,7 +386,7 @@ namespace Drarerio.BBus.Core
                 if (this.isEcoBusy)
                 {
                     // The first matching cache entry wins if the address appears more than once.
-                    CommandConstants eco = this.ecoDevices.Where((CommandConstants device) => device.Address == moduleInfo.Address).FirstOrDefault<CommandConstants>();
+                    CommandConstants eco = this.ecoDevices.Where((CommandConstants device) => device._address == moduleInfo.Adr).FirstOrDefault<CommandConstants>();
                     // The handler field is null when nobody subscribes, so it must be checked
                     // before the call.
                     if (eco != null && this.ecoPowerHandler != null)

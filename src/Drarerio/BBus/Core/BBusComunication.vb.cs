@@ -62,15 +62,15 @@ namespace Drarerio.BBus.Core
                             }
                         }
                         // The counters are bumped once per field. If the addition throws, only
-                        // _rxbyte is reset, and _globalbyte keeps its old value.
+                        // RxByteCount is reset, and _globalbyte keeps its old value.
                         try
                         {
-                            this.Owner._rxbyte = this.Owner._rxbyte + CodeValues.to(0);
+                            this.Owner.RxByteCount = this.Owner.RxByteCount + CodeValues.to(0);
                             this.Owner._globalbyte = this.Owner._globalbyte + CodeValues.to(0);
                         }
                         catch (Exception)
                         {
-                            this.Owner._rxbyte = CodeValues.to(5);
+                            this.Owner.RxByteCount = CodeValues.to(5);
                         }
                     }
 

@@ -94,5 +94,30 @@ public enum ThermoStatus
     Window_Block = 5,
     Run = 6,
     Manual_Mode = 7,
-    Auto_Mode = 8
+    Auto_Mode = 8,
+    Normal = 9,
+    Fail = 10,
+    Moment = 11,
+    Min = 12,
+    Max = 13,
+    Old = 14,
+    New = 15,
+    ModeHand = 16,
+    Cool = 17
+}
+
+/// <summary>
+/// Start byte of the message that asks the modules for their information.
+/// </summary>
+public enum MsgToSend
+{
+    GET_MODULE_INFO = 55
+}
+
+/// <summary>
+/// Address byte that every module on the bus takes as its own.
+/// </summary>
+public enum EasyNetAddress
+{
+    EN_ADDR_ALL = 255
 }

@@ -10,6 +10,23 @@ namespace Drarerio.BBus.Core;
 public class ModuleInfo
 {
 	/// <summary>
+	/// Layout of the module-list request: start byte at headerLength, the destination address
+	/// low byte at adrIndex, the model filter as the one data byte at frameTypeIndex, and the
+	/// data length at lengthIndex; frameMinLength is the size of a bus frame without data.
+	/// </summary>
+	public const int headerLength = 0;
+
+	public const int adrIndex = 4;
+
+	public const int lengthIndex = 7;
+
+	public const int frameTypeIndex = 8;
+
+	public const int frameMinLength = 17;
+
+	public const int dataListOFModulesLength = 1;
+
+	/// <summary>
 	/// Adr is kept apart from AdrH/AdrL, and no setter syncs them, so callers must update both.
 	/// </summary>
 	private long adr;
