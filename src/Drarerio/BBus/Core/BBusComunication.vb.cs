@@ -28,9 +28,9 @@ namespace Drarerio.BBus.Core
                 {
                     this.Callback = new WaitCallback(this.OnWorkItem);
                 }
-                // The work item reads lastError when it runs, not now. It can therefore see this
-                // buffer or a later one, because the buffer is cleared at the end of this method.
-                ThreadPool.QueueUserWorkItem(this.Callback);
+                // The work item gets the complete text as it is now, because the buffer is
+                // cleared at the end of this method.
+                ThreadPool.QueueUserWorkItem(this.Callback, this.Owner.lastError);
 
                 Debug.WriteLine("");
                 // Splitting on the separator leaves the text after the last separator as the final
@@ -124,7 +124,7 @@ namespace Drarerio.BBus.Core
 
             internal void OnWorkItem(object state)
             {
-                this.Owner.BroadcastToClients(this.Owner.lastError);
+                this.Owner.BroadcastToClients((string)state);
             }
         }
 

@@ -1,0 +1,16 @@
+using System.Runtime.CompilerServices;
+using Drarerio.BBus.Core;
+using Xunit;
+
+// Each BBusComunication binds the library's fixed UDP and TCP ports when it can, so the tests
+// run one at a time, and the shared instance is made first: it is the one that owns the UDP port.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+internal static class AssemblySetup
+{
+    [ModuleInitializer]
+    internal static void MakeSharedInstanceFirst()
+    {
+        _ = BBusComunication.Instance;
+    }
+}
