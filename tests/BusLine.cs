@@ -18,6 +18,9 @@ public sealed class BusLine : IDisposable
     public readonly BBusComunication Bus = new BBusComunication();
     public readonly string PortPath;
 
+    /// <summary>When set, the device confirms every EEPROM write it reads.</summary>
+    public bool AnswerWrites;
+
     public BusLine(int speed = 9600, bool open = true)
     {
         string name = "/tmp/bbus-" + Guid.NewGuid().ToString("N");
@@ -52,8 +55,14 @@ public sealed class BusLine : IDisposable
                     {
                         break;
                     }
-                    written.Add(pending.Take(size).ToArray());
+                    byte[] frame = pending.Take(size).ToArray();
                     pending.RemoveRange(0, size);
+                    written.Add(frame);
+                    if (AnswerWrites && frame[0] == 55 && frame[5] == 225)
+                    {
+                        // The module confirms an EEPROM write: same frame, itself as sender, class 226.
+                        Send(new byte[] { 55, frame[3], frame[4], frame[3], frame[4], 226 }.Concat(frame.Skip(6)).ToArray());
+                    }
                 }
             }
         }

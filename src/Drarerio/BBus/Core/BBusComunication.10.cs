@@ -686,20 +686,20 @@ namespace Drarerio.BBus.Core
                 if (frames != null && frames.Count > 0)
                 {
                     byte[] sentFrame = frames[0];
-                    bool writeOk = false;
-                    // Bytes 3 onward are compared with the sent frame. Because writeOk is never
-                    // reset, any single match makes every later callback report success.
+                    bool writeOk = true;
+                    // Bytes 3 onward are compared with the sent frame; the write is confirmed
+                    // only when every one of them matches, and the result is reported once.
                     for (int i = 3; i < 9; i++)
                     {
                         if (i < CodeValues.to(73))
                         {
-                            if (Data[i] == sentFrame[i])
+                            if (Data[i] != sentFrame[i])
                             {
-                                writeOk = true;
+                                writeOk = false;
                             }
-                            OnEepromWriteOk(writeOk);
                         }
                     }
+                    OnEepromWriteOk(writeOk);
                     frames.RemoveAt(0);
                 }
                 // While paused, the secondary decoder handles the confirmation and the handshake

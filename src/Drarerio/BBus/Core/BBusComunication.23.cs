@@ -40,7 +40,9 @@ namespace Drarerio.BBus.Core
             DefaultInterval = CodeValues.to(6);
             serialPort = new SerialPort();
             serialPort.DataReceived += (sender, e) => ReadSerialData();
-            pollTimer2 = new Timer(DefaultInterval);
+            // OnPollElapsed starts the send timer again after each frame, so one tick never
+            // overlaps the next.
+            pollTimer2 = new Timer(DefaultInterval) { AutoReset = false };
             pollTimer2.Elapsed += OnPollElapsed;
             pollTimer = new Timer(CodeValues.to(18));
             pollTimer.Elapsed += OnEnrollTimerElapsed;
