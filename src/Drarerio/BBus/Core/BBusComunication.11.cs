@@ -209,17 +209,17 @@ namespace Drarerio.BBus.Core
 
             var tempList = modules.Where(FilterCache.Instance2.HasHighAddress);
 
-            for (int i = 0; i < 4; i++)
+            for (int i = CodeValues.to(0); i < CodeValues.to(4); i++)
             {
                 var matcher = new ModuleAddressComparer();
 
-                // Addresses are split into high = i / 7 and low = i % 7. Example: i = 3 gives high
-                // 0 and low 3. With only four candidates the high part is always 0.
-                matcher.AddrHigh = (byte)(i / 7);
-                matcher.AddrLow = (byte)(i - matcher.AddrHigh * 7);
+                // Addresses are split into high = i / to(7) and low = i % to(7), as everywhere
+                // else on the bus.
+                matcher.AddrHigh = (byte)(i / CodeValues.to(7));
+                matcher.AddrLow = (byte)(i - matcher.AddrHigh * CodeValues.to(7));
 
                 // The first candidate with no module at that high/low pair is returned. -1 means
-                // all four are taken.
+                // all candidates are taken.
                 if (tempList.Where(matcher.MatchesAddressPair).FirstOrDefault() == null)
                     return i;
             }

@@ -57,7 +57,7 @@ namespace Drarerio.BBus.Core
                         if (!hasPendingReply)
                         {
                             uint localsrcmac = (uint)(data[CodeValues.to(53)] * CodeValues.to(72) + data[CodeValues.to(6)] * CodeValues.to(7) + data[CodeValues.to(59)]);
-                            short localatt = Convert.ToInt16(data[CodeValues.to(11)] * CodeValues.to(7) + data[CodeValues.to(12)]);
+                            short localatt = Convert.ToInt16(data[CodeValues.to(0)] * CodeValues.to(7) + data[CodeValues.to(1)]);
 
                             #region estensione remota
                             // Only a real address counts. Zero and the reserved value would
@@ -145,7 +145,7 @@ namespace Drarerio.BBus.Core
                                 // mark a module as addressed on this path.
                                 if (data[CodeValues.to(13)] != CodeValues.to(67))
                                 {
-                                    short remoteadr = Convert.ToInt16(data[CodeValues.to(11)] * CodeValues.to(7) + data[CodeValues.to(12)]);
+                                    short remoteadr = Convert.ToInt16(data[CodeValues.to(0)] * CodeValues.to(7) + data[CodeValues.to(1)]);
                                     uint remotemac = (uint)(data[CodeValues.to(53)] * CodeValues.to(72) + data[CodeValues.to(6)] * CodeValues.to(7) + data[CodeValues.to(59)]);
 
                                     if (remoteadr != CodeValues.to(71) && remoteadr != 0)
