@@ -41,15 +41,15 @@ namespace Drarerio.BBus.Core
                     {
                         SendBytes = new byte[CodeValues.to(8)];
 
-                        // Fields are copied by position into a zeroed frame. Positions past the
-                        // last field stay 0. Each copied field goes through Convert.ToByte, which
-                        // throws FormatException for non-numeric text and OverflowException above
-                        // 255.
+                        // The fields after the letter are copied by position into a zeroed frame.
+                        // Positions past the last field stay 0. Each copied field goes through
+                        // Convert.ToByte, which throws FormatException for non-numeric text and
+                        // OverflowException above 255.
                         for (int i = 0; i < CodeValues.to(8); i++)
                         {
                             SendBytes[i] = 0;
-                            if (i < Commands.Length)
-                                SendBytes[i] = Convert.ToByte(Commands[i]);
+                            if (i + 1 < Commands.Length)
+                                SendBytes[i] = Convert.ToByte(Commands[i + 1]);
                         }
 
                         LoadTx(SendBytes);
@@ -63,10 +63,11 @@ namespace Drarerio.BBus.Core
                         if (Commands.Length == 5)
                         {
                             SendBytes = new byte[CodeValues.to(8)];
-                            // Every built frame starts with the fixed header 0x1F 0x1C 0 0. Later
-                            // steps may read byte 3, so the header must be written first.
-                            SendBytes[0] = 0x1F;
-                            SendBytes[1] = 0x1C;
+                            // Every built frame starts with the start byte and the PC's address, like
+                            // every other frame the library sends, then 0. Later steps may read byte
+                            // 3, so the header must be written first.
+                            SendBytes[0] = (byte)CodeValues.to(9);
+                            SendBytes[1] = (byte)CodeValues.to(10);
                             SendBytes[2] = 0;
                             SendBytes[3] = 0;
 
