@@ -6,6 +6,20 @@ namespace Drarerio.BBus.Core
 {
     public partial class BBusComunication : ComClass1Interface
     {
+        /// <summary>
+        /// Where the UDP tools send their datagrams: the limited broadcast address, or the address
+        /// that the BBUS_BROADCAST_ADDRESS environment variable names (127.0.0.1 for runs on one
+        /// machine).
+        /// </summary>
+        private static IPAddress BroadcastAddress
+        {
+            get
+            {
+                string setting = System.Environment.GetEnvironmentVariable("BBUS_BROADCAST_ADDRESS");
+                return setting == null ? IPAddress.Broadcast : IPAddress.Parse(setting);
+            }
+        }
+
         private void OnLanBusConnected()
         {
             // Raising an event with no subscriber does nothing.
@@ -60,8 +74,9 @@ namespace Drarerio.BBus.Core
             // A fresh client is created and closed on each call, so no broadcast socket outlives
             // the search. Replies are not read here.
             UdpClient client = new UdpClient();
-            // Sent to the limited broadcast address, so it reaches only the local network segment.
-            IPEndPoint endPoint = new IPEndPoint(IPAddress.Broadcast, CodeValues.to(97));
+            // Sent to the limited broadcast address (BroadcastAddress), so it reaches only the
+            // local network segment.
+            IPEndPoint endPoint = new IPEndPoint(BroadcastAddress, CodeValues.to(97));
             byte[] data = Encoding.ASCII.GetBytes("Find");
             client.Send(data, data.Length, endPoint);
             client.Close();

@@ -20,18 +20,18 @@ namespace Drarerio.BBus.Core
                 return;
             }
             UdpClient udpc = new UdpClient();
-            IPEndPoint broadcast = new IPEndPoint(IPAddress.Broadcast, CodeValues.to(97));
+            IPEndPoint broadcast = new IPEndPoint(BroadcastAddress, CodeValues.to(97));
             byte[] dgram = new byte[CodeValues.to(60)];
             dgram[0] = (byte)CodeValues.to(98);
-            string[] ss = ipn.Split('/');
-            string[] lines = mac.Split('/');
+            string[] ss = ipn.Split((char)CodeValues.to(47));
+            string[] lines = mac.Split((char)CodeValues.to(47));
             // If the address does not split into exactly four parts, a datagram with only the
             // command byte set is still broadcast.
             if (ss.Length == 4)
             {
                 for (int i = 0; i < lines.Length; i++)
                 {
-                    // Each '/'-separated part is parsed as decimal; a part above 255 or not a
+                    // Each separated part is parsed as decimal; a part above 255 or not a
                     // number throws before anything is sent.
                     dgram[i + 1] = Convert.ToByte(lines[i]);
                 }
@@ -89,10 +89,10 @@ namespace Drarerio.BBus.Core
                 return;
             }
             UdpClient udpc = new UdpClient();
-            IPEndPoint broadcast = new IPEndPoint(IPAddress.Broadcast, CodeValues.to(97));
+            IPEndPoint broadcast = new IPEndPoint(BroadcastAddress, CodeValues.to(97));
             byte[] dgram = new byte[CodeValues.to(63)];
             dgram[0] = (byte)CodeValues.to(100);
-            string[] lines = mac.Split('/');
+            string[] lines = mac.Split((char)CodeValues.to(47));
             // The file name must have exactly the expected length; otherwise only the command byte
             // is broadcast.
             if (filename.Length == CodeValues.to(17))
@@ -149,9 +149,9 @@ namespace Drarerio.BBus.Core
             localIpAddress = localIpAddress + UDP;
             if (UDP.Contains('+'))
             {
-                string[] ttt = localIpAddress.Split('/');
+                string[] ttt = localIpAddress.Split((char)CodeValues.to(47));
                 string[] frame = new string[4];
-                // Fields are grouped by their position after splitting on '/': the first six go to
+                // Fields are grouped by their position after splitting on to(47): the first six go to
                 // frame[0], the next group to frame[1], one index maps to a flag in frame[2], and
                 // the rest go to frame[3].
                 for (int j = 0; j < ttt.Length; j++)
@@ -233,7 +233,7 @@ namespace Drarerio.BBus.Core
         private void PingHosts(string localIp)
         {
             int timeout = 1;
-            string[] parts = localIp.Split('/');
+            string[] parts = localIp.Split((char)CodeValues.to(47));
             System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
             string baseIp = parts[0] + StringTable.tk(13095) + parts[1] + StringTable.tk(13095) + parts[2] + StringTable.tk(13095);
             // Without a handler there is nobody to report to, so no host is pinged.

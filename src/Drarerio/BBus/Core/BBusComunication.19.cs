@@ -138,6 +138,8 @@ namespace Drarerio.BBus.Core
 				// The field is set only after Connect and the initial send succeed, so a failed
 				// attempt leaves any earlier socket in place.
 				socket = newSocket;
+				DeviceKind = System_Type.BBus;
+				pollTimer2.Start();
 				IsHalfDuplex = true;
 				isPolling2 = true;
 				LogMessageText(StringTable.tk(12887) + sIpAddress + StringTable.tk(12863) + sPort);
