@@ -74,7 +74,7 @@ namespace Drarerio.BBus.Core
                             long len = th.Receive(buff, buff.Length, SocketFlags.None);
                             if( len > 0 )
                             {
-                                string ip_tmp = Encoding.ASCII.GetString(buff);
+                                string ip_tmp = Encoding.ASCII.GetString(buff, 0, (int)len);
                                 // == Rimuove i caratteri spuri alla fine delle chiamate con parametri
                                 ip_tmp = ip_tmp.Trim();
                                 ip_tmp = ip_tmp.Trim((char)CodeValues.to(61));

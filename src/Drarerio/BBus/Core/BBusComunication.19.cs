@@ -336,10 +336,11 @@ namespace Drarerio.BBus.Core
 				DateTime date = DateTime.Now;
 				// The log name takes the date part of the culture-formatted timestamp with one
 				// character swapped, which gives one file per day; the result depends on the
-				// current culture's date format.
+				// current culture's date format. Only the port's own name goes into it, so a port
+				// named by a path still names a file.
 				string[] parts = date.ToString().Split((char)CodeValues.to(105));
 				parts[0] = parts[0].Replace((char)CodeValues.to(106), (char)CodeValues.to(107));
-				logFilePath = deviceName + StringTable.tk(15651) + serialPort.PortName + StringTable.tk(15649) + parts[0] + StringTable.tk(15711);
+				logFilePath = deviceName + StringTable.tk(15651) + Path.GetFileName(serialPort.PortName) + StringTable.tk(15649) + parts[0] + StringTable.tk(15711);
 				if (!File.Exists(logFilePath))
 				{
 					File.WriteAllText(logFilePath, "");

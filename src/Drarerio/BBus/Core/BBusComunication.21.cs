@@ -333,9 +333,8 @@ namespace Drarerio.BBus.Core
                 text = text + StringTable.tk(15955) + _txpacket.ToString() + StringTable.tk(15918) + TxByteCount.ToString() + StringTable.tk(16326);
                 text += StringTable.tk(16326);
                 text = text + StringTable.tk(15909) + serialPort.IsOpen.ToString() + StringTable.tk(16326);
-                // The socket is dereferenced without a null check, so this line throws if the
-                // serial port is open and no socket exists.
-                text = text + StringTable.tk(15889) + socket.Connected.ToString() + StringTable.tk(16326);
+                // A serial-only connection has no socket, which reports as not connected.
+                text = text + StringTable.tk(15889) + (socket != null && socket.Connected).ToString() + StringTable.tk(16326);
                 text = text + StringTable.tk(15992) + PacketQueue.Count.ToString() + StringTable.tk(16326);
 
                 if (PacketQueue.Count > 0)
