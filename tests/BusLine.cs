@@ -77,6 +77,18 @@ public sealed class BusLine : IDisposable
         return written.TryTake(out byte[] frame, ms) ? frame : null;
     }
 
+    /// <summary>Every frame the library writes next, until it has been quiet for 400 ms.</summary>
+    public List<byte[]> Drain()
+    {
+        var frames = new List<byte[]>();
+        byte[] frame;
+        while ((frame = Next(frames.Count == 0 ? 3000 : 400)) != null)
+        {
+            frames.Add(frame);
+        }
+        return frames;
+    }
+
     public List<byte[]> NextFrames(int count)
     {
         return Enumerable.Range(0, count).Select(_ => Next()).ToList();

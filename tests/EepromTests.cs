@@ -6,14 +6,9 @@ public class EepromTests
     /// <summary>The (location, value) pairs of the EEPROM writes the library sends next.</summary>
     private static List<(int, int)> Writes(BusLine line)
     {
-        var writes = new List<(int, int)>();
-        byte[] frame;
-        while ((frame = line.Next(writes.Count == 0 ? 3000 : 400)) != null)
-        {
-            Assert.Equal(new byte[] { 55, 0, 250, 1, 44, 225 }, frame.Take(6));
-            writes.Add((frame[6], frame[8]));
-        }
-        return writes;
+        var frames = line.Drain();
+        Assert.All(frames, frame => Assert.Equal(new byte[] { 55, 0, 250, 1, 44, 225 }, frame.Take(6)));
+        return frames.Select(frame => ((int)frame[6], (int)frame[8])).ToList();
     }
 
     [Fact]

@@ -3,17 +3,6 @@ using Xunit;
 
 public class ThermostatTests
 {
-    private static List<byte[]> Drain(BusLine line)
-    {
-        var frames = new List<byte[]>();
-        byte[] frame;
-        while ((frame = line.Next(400)) != null)
-        {
-            frames.Add(frame);
-        }
-        return frames;
-    }
-
     [Fact]
     public void SetPointGoesToARegisteredThermostatOnly()
     {
@@ -26,7 +15,7 @@ public class ThermostatTests
         Assert.Null(line.Next(500));
 
         line.Bus.SetThermostatSetPoint(303, 21.5);
-        var frames = Drain(line);
+        var frames = line.Drain();
         // Manual mode first (output 2 on), then the set point page write, then a status request.
         Assert.Equal(new byte[] { 2, 1, 2, 2, 2 }, frames[0].Skip(5).Take(5));
         byte[] setPoint = frames.Single(f => f[5] == 5 && f[6] == 1);
@@ -54,12 +43,12 @@ public class ThermostatTests
         using var line = new BusLine();
         line.Register(303, 64);
         line.Bus.SetThermostatSeason(303, Drarerio.BBus.Core.ThermoStatus.Summer);
-        var season = Drain(line);
+        var season = line.Drain();
         Assert.Equal(new byte[] { 2, 1, 2, 32, 0 }, season[0].Skip(5).Take(5));
         Assert.Equal(new byte[] { 2, 1, 2, 4, 4 }, season[1].Skip(5).Take(5));
         line.Bus.SetThermostatMode(303, Drarerio.BBus.Core.ThermoStatus.Off);
-        Assert.Equal(new byte[] { 2, 1, 2, 2, 0 }, Drain(line)[0].Skip(5).Take(5));
+        Assert.Equal(new byte[] { 2, 1, 2, 2, 0 }, line.Drain()[0].Skip(5).Take(5));
         line.Bus.SetThermostatSpRh(303, 120);
-        Assert.Equal(new byte[] { 225, 126, 1, 100 }, Drain(line)[0].Skip(5).Take(4));
+        Assert.Equal(new byte[] { 225, 126, 1, 100 }, line.Drain()[0].Skip(5).Take(4));
     }
 }
