@@ -48,6 +48,19 @@ public class LanTests
                 .Select(f => byte.Parse(Regex.Match(f, @"\d+$").Value)).ToArray();
         }
 
+        /// <summary>Reads what arrives until the keep-alive's zero byte is among it.</summary>
+        public void WaitForZeroByte()
+        {
+            var buffer = new byte[1024];
+            int count;
+            do
+            {
+                count = stream.Read(buffer, 0, buffer.Length);
+                Assert.True(count > 0);
+            }
+            while (Array.IndexOf(buffer, (byte)0, 0, count) < 0);
+        }
+
         public void Send(string frameText)
         {
             byte[] data = Encoding.ASCII.GetBytes(frameText);
@@ -72,6 +85,14 @@ public class LanTests
         using var other = new Bridge();
         Assert.False(other.Bus.LanBusConnectSync("127.0.0.1", closedPort));
         Assert.Equal(new[] { "not connected" }, other.Events);
+    }
+
+    [Fact]
+    public void AnIdleConnectionGetsTheKeepAliveZeroByte()
+    {
+        using var bridge = new Bridge();
+        bridge.Connect();
+        bridge.WaitForZeroByte();
     }
 
     [Fact]

@@ -16,7 +16,8 @@ namespace Drarerio.BBus.Core
         /// <summary>
         /// Creates every list, queue, timer and the serial port object that the methods use, wires
         /// each timer to its handler, and starts what runs for the object's life: the polling loop,
-        /// the start-up tasks and the UDP listener. No port or network connection is opened here.
+        /// the LAN keep-alive, the start-up tasks, the UDP listener and the external-socket
+        /// listeners. No port or network connection is opened here.
         /// </summary>
         private BBusComunication(bool enabled)
         {
@@ -54,8 +55,10 @@ namespace Drarerio.BBus.Core
             LanDebugEvent += ParseIncoming;
             LoadModuleConfigurations();
             new Thread(QueueStartup) { IsBackground = true }.Start();
+            new Thread(RestartBus) { IsBackground = true }.Start();
             RunStartupTasks();
             StartListener(CodeValues.to(101));
+            ConnectToAllAddresses();
         }
 
         /// <summary>
