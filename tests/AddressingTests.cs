@@ -51,6 +51,22 @@ public class AddressingTests
     }
 
     [Fact]
+    public void AnAssignmentRequestReportsTheQueuedModuleWithTheSameMac()
+    {
+        using var line = new BusLine();
+        var events = new List<string>();
+        line.Bus.AutoAdrEvent += (adr, code, fw, mac) => events.Add($"addressed {adr} {code} {mac}");
+        line.Bus.StartAutoAdrRequest("1.2", true, true);
+        Assert.Equal(227, line.Next()[5]);
+        Unaddressed(line, 56, 259);
+        Assert.Equal(new byte[] { 55, 255, 0, 1, 3, 227, 0, 3, 0, 1, 3 }, line.Next(4000).Take(11));
+        // The module asks for address 1 * 256 + 3 (bytes 8 and 4) with its MAC in bytes 9 to 11.
+        line.Send(55, 1, 3, 1, 3, 226, 1, 4, 1, 0, 1, 3, 0, 0);
+        BusLine.WaitFor(() => events.Count == 1, 3000);
+        Assert.Equal("addressed 259 56 259", events[0]);
+    }
+
+    [Fact]
     public void AddressCommandsSendTheirFrames()
     {
         using var line = new BusLine();

@@ -10,6 +10,10 @@ public class BrainTests
         Assert.Equal(new byte[] { 55, 255, 0, 1, 44, 2, 1, 2, 1, 1, 0, 106 }, line.Next());
         Assert.Equal(3, line.Bus.LoadTxBrain("v/0/44/1/1", 0));
         Assert.Equal(new byte[] { 55, 255, 0, 0, 44, 2, 129, 2, 1, 1, 0, 233 }, line.Next());
+        Assert.Equal(3, line.Bus.LoadTxBrain("v/2/44/7/1", 0));
+        Assert.Equal(new byte[] { 55, 255, 0, 0, 44, 2, 128, 2, 7, 1 }, line.Next().Take(10));
+        Assert.Equal(3, line.Bus.LoadTxBrain("a/0/44/setzero/1", 0));
+        Assert.Equal(new byte[] { 55, 255, 0, 0, 44, 224, 4, 0 }, line.Next().Take(8));
     }
 
     [Fact]

@@ -54,6 +54,9 @@ public class EepromTests
         Assert.Equal(new[] { (65, 4), (49, 44), (57, 2), (25, 7), (97, 9), (121, 1) }, Writes(line));
         line.Bus.SetOutputTime(300, 2, 255);
         Assert.Equal(new[] { (49, 255), (57, 1) }, Writes(line));
+        // Sequence 1 drives outputs 1 and 2; each gets its low time byte and its high part + 1.
+        line.Bus.SetEngineOutput(300, 1, 600, 100);
+        Assert.Equal(new[] { (64, 3), (48, 88), (56, 3), (65, 3), (49, 100), (57, 1) }, Writes(line));
     }
 
     [Fact]
@@ -63,7 +66,7 @@ public class EepromTests
         line.Bus.SetDigitalInputComand(300, 2, 301, 3, false, DigitalInput.Set);
         Assert.Equal(new[] { (137, 1), (145, 45), (153, 4), (161, 1), (129, 1) }, Writes(line));
         line.Bus.SetDigitalInputGroup(300, 2, 6, true);
-        Assert.Equal(new[] { (137, 0), (145, 0), (153, 6), (161, 3), (129, 0) }, Writes(line));
+        Assert.Equal(new[] { (137, 0), (145, 0), (153, 6), (161, 0), (129, 0) }, Writes(line));
         line.Bus.LogicSetOperand(300, 45, 2, false, 2, 3);
         Assert.Equal(new[] { (26, 0), (74, 45), (106, 2) }, Writes(line));
         line.Bus.LogicSetCommand(300, 45, 2, 2);

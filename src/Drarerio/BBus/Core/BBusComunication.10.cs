@@ -17,7 +17,7 @@ namespace Drarerio.BBus.Core
             FrameBuffer frameBuffer = new FrameBuffer();
             frameBuffer.AddressBytes = Data;
             // An empty frame is dropped here before any index is read. Later branches check the
-            // length only up to the highest index they test, not every index they read.
+            // length up to the highest index they read; the address lookup reads bytes 1 and 2.
             if (Data.Length <= 0)
             {
                 return;
@@ -45,7 +45,7 @@ namespace Drarerio.BBus.Core
                             // A status reply that arrives while a program search is waiting
                             // completes the search step. The busy flag is cleared and the next
                             // search trigger is re-armed before the inputs are reported.
-                            if (findProgramsBusy && findProgramsActive && Data[6] == CodeValues.to(54))
+                            if (findProgramsBusy && findProgramsActive && Data[6] == CodeValues.to(54) && Data.Length > 8)
                             {
                                 findProgramsBusy = false;
                                 findProgramsEnabled = true;
@@ -375,7 +375,7 @@ namespace Drarerio.BBus.Core
                         // Sub-code 1 or 3 records the address as the current frame index. During
                         // an active search it requests status twice and marks the search busy, so
                         // the next status reply completes that step.
-                        if (Data.Length > 5 && (Data[6] == 0x01 || Data[6] == 0x03))
+                        if (Data.Length > 6 && (Data[6] == 0x01 || Data[6] == 0x03))
                         {
                             frameIndex = Data[1] * 256 + Data[2];
 
@@ -618,7 +618,7 @@ namespace Drarerio.BBus.Core
                         // This group carries a thermostat offset for two models. Byte 8 is biased
                         // by a fixed centre value and divided, so bytes below the centre give
                         // negative offsets.
-                        if ((model == CodeValues.to(21) || model == CodeValues.to(22)) && Data[6] == CodeValues.to(25))
+                        if ((model == CodeValues.to(21) || model == CodeValues.to(22)) && Data.Length > 8 && Data[6] == CodeValues.to(25))
                         {
                             long moduleAddress = Data[1] * 256 + Data[2];
                             double offset = (Data[8] - CodeValues.to(68)) / CodeValues.tr(6);
@@ -628,7 +628,7 @@ namespace Drarerio.BBus.Core
                             }
                         }
                     }
-                    else if (Data.Length > 5 && Data[5] == CodeValues.to(55))
+                    else if (Data.Length > 6 && Data[5] == CodeValues.to(55))
                     {
                         // A command echo while the search trigger is armed requests that module's
                         // status once and marks the search busy.
@@ -649,7 +649,7 @@ namespace Drarerio.BBus.Core
 
             // An enrollment reply with any other selector is passed to the secondary decoder only
             // for sub-code 1 and is otherwise dropped.
-            if (Data.Length > 6 && Data[5] == CodeValues.to(69))
+            if (Data.Length > 8 && Data[5] == CodeValues.to(69))
             {
                 if (Data[8] != CodeValues.to(70))
                 {
@@ -666,7 +666,7 @@ namespace Drarerio.BBus.Core
                 // A reply counts only from the fixed enrollment address. A free module address is
                 // needed, and the 24-bit MAC from bytes 9 to 11 is bound to it as a decimal
                 // string.
-                if ((long)(Data[1] * 256 + Data[2]) == (long)CodeValues.to(71))
+                if ((long)(Data[1] * 256 + Data[2]) == (long)CodeValues.to(71) && Data.Length > 11)
                 {
                     long moduleAddress = FindModuleAddress();
                     if (moduleAddress == -1L)
@@ -681,7 +681,7 @@ namespace Drarerio.BBus.Core
 
             // A write confirmation always consumes the oldest pending frame, even when no bytes
             // match.
-            if (Data.Length > 5 && Data[5] == CodeValues.to(67))
+            if (Data.Length > 8 && Data[5] == CodeValues.to(67))
             {
                 if (frames != null && frames.Count > 0)
                 {
@@ -753,7 +753,7 @@ namespace Drarerio.BBus.Core
 
             // The last recognised group is the interface ready message from the same fixed
             // address. It enables auto reconnect and passes byte 6 on.
-            if (Data.Length <= 5 || Data[5] != CodeValues.to(75))
+            if (Data.Length <= 6 || Data[5] != CodeValues.to(75))
             {
                 return;
             }

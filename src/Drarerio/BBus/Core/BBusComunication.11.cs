@@ -234,9 +234,9 @@ namespace Drarerio.BBus.Core
 
             if (enrolling)
             {
-                // Setting elapsed close to the timeout makes the timer end enrolment after about
-                // ten more ticks rather than at once.
-                enrollElapsed = (enrollTimeout - 10);
+                // Setting elapsed close to the timeout makes the timer end enrolment after at most
+                // ten more ticks rather than at once; an enrolment already nearer its end keeps it.
+                enrollElapsed = Math.Max(enrollElapsed, enrollTimeout - 10);
             }
 
 

@@ -115,7 +115,7 @@ namespace Drarerio.BBus.Core
                                 #region richiesta assegnazione indirizzo
                                 else if (data[CodeValues.to(13)] == CodeValues.to(67))
                                 {
-                                    var getautoadr = discoveredModules.Where(c => c.Mac == data[CodeValues.to(16)]).FirstOrDefault();
+                                    var getautoadr = discoveredModules.Where(c => c.Mac == data[CodeValues.to(53)] * CodeValues.to(72) + data[CodeValues.to(6)] * CodeValues.to(7) + data[CodeValues.to(59)]).FirstOrDefault();
                                     if (getautoadr != null && data[CodeValues.to(14)] == CodeValues.to(0))
                                     {
                                         // The assigned address is rebuilt with the same

@@ -19,9 +19,9 @@ namespace Drarerio.BBus.Core
             // the byte conversion below stays inside the range the clamp allows.
             if (offset > CodeValues.tr(6)) offset = CodeValues.tr(6);
             if (offset < CodeValues.tr(11)) offset = CodeValues.tr(11);
-            // The offset is scaled by tr(6), truncated to a byte, then shifted by tr(7); the inner
-            // byte cast truncates toward zero, so fractional steps below one unit are dropped.
-            byte valueOffset = (byte)((byte)(offset * CodeValues.tr(6)) + CodeValues.tr(7));
+            // The offset is scaled by tr(6), truncated toward zero, then shifted by tr(7), so
+            // fractional steps below one unit are dropped and negative offsets stay below tr(7).
+            byte valueOffset = (byte)((int)(offset * CodeValues.tr(6)) + CodeValues.tr(7));
 
             var filter = new FifthAddressFilter();
             // The address is split into high and low bytes with to(7) as the divisor, so high

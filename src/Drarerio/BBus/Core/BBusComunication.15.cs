@@ -23,7 +23,7 @@ namespace Drarerio.BBus.Core
                 // These two values are the defaults for the first two settings. Some input modes
                 // below replace them.
                 byte remainder1 = (byte)(tempoGenerale / CodeValues.to(7));
-                byte remainder2 = (byte)(tempoGenerale - module * CodeValues.to(7));
+                byte remainder2 = (byte)(tempoGenerale - remainder1 * CodeValues.to(7));
                 // Convert.ToByte throws an OverflowException if the power falls outside 0 to 255,
                 // so uscita must stay small enough.
                 byte power = Convert.ToByte(Math.Pow(CodeValues.tr(3), (double)(uscita - CodeValues.to(0))));
@@ -127,7 +127,7 @@ namespace Drarerio.BBus.Core
                 {
                     remainder1O = (byte)CodeValues.to(1);
                 }
-                else if (mode == default(DigitalInputMode))
+                else if (input == (DigitalInput)CodeValues.to(11))
                 {
                     remainder1O = (byte)CodeValues.to(11);
                 }
@@ -234,18 +234,20 @@ namespace Drarerio.BBus.Core
             tx[CodeValues.to(12)] = remainder1;
             tx[CodeValues.to(13)] = (byte)CodeValues.to(56);
             tx[CodeValues.to(15)] = (byte)CodeValues.to(0);
-            // The first frame of each pair writes a fixed value to the selected output's setting.
-            // The second frame then writes the run time.
+            // The first frame of each group writes a fixed value to the selected output's setting.
+            // The next two then write the run time.
             tx[CodeValues.to(14)] = (byte)(CodeValues.to(22) + outputSelected - CodeValues.to(0));
             tx[CodeValues.to(17)] = (byte)CodeValues.to(11);
             LoadTx(tx);
             tx[CodeValues.to(14)] = (byte)(CodeValues.to(45) + outputSelected - CodeValues.to(0));
             byte moduleT = (byte)CodeValues.to(0);
-            // The time is split the same way as in SetOutputTime, but only the low byte is sent
-            // here.
+            // The time is split the same way as in SetOutputTime: the low byte, then the high part.
             if (upTime > CodeValues.to(10))
                 moduleT = (byte)(upTime / CodeValues.to(7) + CodeValues.to(0));
             tx[CodeValues.to(17)] = (byte)(upTime - (moduleT - CodeValues.to(0)) * CodeValues.to(7));
+            LoadTx(tx);
+            tx[CodeValues.to(14)] = (byte)(CodeValues.to(30) + outputSelected - CodeValues.to(0));
+            tx[CodeValues.to(17)] = moduleT;
             LoadTx(tx);
 
             // A new buffer is built for the down-time frames. Its header is identical to the
@@ -266,6 +268,9 @@ namespace Drarerio.BBus.Core
             if (downTime > CodeValues.to(10))
                 moduleT = (byte)(downTime / CodeValues.to(7) + CodeValues.to(0));
             tx[CodeValues.to(17)] = (byte)(downTime - (moduleT - CodeValues.to(0)) * CodeValues.to(7));
+            LoadTx(tx);
+            tx[CodeValues.to(14)] = (byte)(CodeValues.to(30) + remainderT - CodeValues.to(0));
+            tx[CodeValues.to(17)] = moduleT;
             LoadTx(tx);
         }
 

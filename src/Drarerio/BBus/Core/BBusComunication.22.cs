@@ -149,9 +149,8 @@ namespace Drarerio.BBus.Core
 
             internal void OnDataReceived(object sender, DataReceivedEventArgs e)
             {
-                // The length test guards only up to that index. The match below also reads two
-                // higher indices, which assumes a reply passing this test is long enough for them.
-                if (e.DataStream.Length <= CodeValues.to(13))
+                // The length test guards the highest index that the match below reads.
+                if (e.DataStream.Length <= CodeValues.to(17))
                     return;
 
                 // A reply counts only when all five positions match: four supplied markers plus

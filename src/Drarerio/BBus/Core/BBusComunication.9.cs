@@ -101,9 +101,7 @@ namespace Drarerio.BBus.Core
                                         SendBytes[5] = 2;
                                         SendBytes[CodeValues.to(14)] = (byte)CodeValues.to(55);
                                         SendBytes[CodeValues.to(15)] = 2;
-                                        // Copies header byte 3, which was set to 0 above, so this
-                                        // slot is always 0 in this sub-mode.
-                                        SendBytes[CodeValues.to(17)] = SendBytes[3];
+                                        SendBytes[CodeValues.to(17)] = Convert.ToByte(Commands[3]);
                                         SendBytes[CodeValues.to(53)] = Convert.ToByte(Commands[4]);
                                         break;
                                     default:
@@ -160,10 +158,11 @@ namespace Drarerio.BBus.Core
                             {
                                 SendBytes[4] = Convert.ToByte(Commands[2]);
                                 SendBytes[5] = (byte)CodeValues.to(24);
-                                SendBytes[CodeValues.to(14)] = Convert.ToByte(Commands[3]);
-                                // The "setzero" text overrides the value written from field 3.
+                                // The "setzero" text writes 4 in place of a number from field 3.
                                 if (Commands[3] == "setzero")
                                     SendBytes[CodeValues.to(14)] = 4;
+                                else
+                                    SendBytes[CodeValues.to(14)] = Convert.ToByte(Commands[3]);
                                 SendBytes[CodeValues.to(15)] = 0;
                             }
                             else if (Commands[0] == "m")
