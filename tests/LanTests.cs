@@ -107,6 +107,10 @@ public class LanTests
         Assert.Equal(sent[11], (byte)sent.Take(11).Sum(b => b));
         byte[] plain = sent.Take(10).Select((b, i) => i == 0 || i == 7 ? b : (byte)((b + 3 * key) % 256)).ToArray();
         Assert.Equal(new byte[] { 55, 255, 0, 1, 44, 2, 1, 2, 1, 1 }, plain);
+        // Module 15 matches only one of the two clock-frame markers, so it gets a random key too.
+        bridge.Bus.SwitchOutput(15, 1, 1);
+        bridge.Bus.SwitchOutput(15, 1, 1);
+        Assert.Contains(new[] { bridge.NextFrame()[10], bridge.NextFrame()[10] }, key => key != 0);
     }
 
     [Fact]

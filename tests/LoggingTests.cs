@@ -48,7 +48,6 @@ public class LoggingTests
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        line.Bus.OpenWriteLog();
         line.Bus.LoggerConsolleStart(port);
         using var client = new TcpClient();
         BusLine.WaitFor(() =>
@@ -74,8 +73,15 @@ public class LoggingTests
             stream.Write(data, 0, data.Length);
         }
         ReadUntil("RICEZIONE");
+        Command("EnableLoggerData");
         Command("SwitchOn_Output;300;2;1");
         Assert.Equal(new byte[] { 55, 255, 0, 1, 44, 2, 1, 2, 2, 2 }, line.Next().Take(10));
+        // Only the move command runs, not also the plain louver command its name contains.
+        Command("SwitchLouverMoveUpDown;300;1");
+        Assert.Equal(new byte[] { 1, 0 }, line.Drain().Select(f => f[9]));
+        // A malformed command is dropped and the next one is still served.
+        Command("SwitchOn_Output;300;x;1");
+        Thread.Sleep(300);
         Command("GetModuleInfo");
         ReadUntil("258;300;56;BB_4in_4out_DIN");
         // The status report of a serial-only connection: its lines are hidden strings.
@@ -109,6 +115,10 @@ public class LoggingTests
                 return texts.Count > 0;
             }, 10000);
             Assert.Equal("55.1.44.255.0.2.130.1.1.0.0.+", texts[0]);
+            // Each accepted connection is closed once its pass is over.
+            using var last = new TcpClient("127.0.0.1", 9999);
+            last.GetStream().ReadTimeout = 3000;
+            Assert.Equal(0, last.GetStream().Read(new byte[1], 0, 1));
         }
         finally
         {

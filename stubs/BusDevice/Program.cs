@@ -92,7 +92,7 @@ new Thread(() =>
                 }
                 // The bridge clock frame (to 255,15) travels as it is; every other frame is
                 // scrambled with the key stored right after its data, checksum over the scrambled bytes.
-                if (fields[3] == 255 || fields[4] == 15)
+                if (fields[3] == 255 && fields[4] == 15)
                 {
                     Received(fields, true);
                     continue;

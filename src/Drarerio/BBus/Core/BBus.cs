@@ -32,7 +32,7 @@ namespace Drarerio.BBus.Core
 
                 while (true)
                 {
-                    Socket th = serv.AcceptSocket();
+                    using Socket th = serv.AcceptSocket();
                     if (!th.Connected)
                     {
                         continue;
@@ -73,6 +73,8 @@ namespace Drarerio.BBus.Core
                             var buff = new byte[CodeValues.to(121)];
                             long len = th.Receive(buff, buff.Length, SocketFlags.None);
                             if( len > 0 )
+                            // A malformed command is dropped, and the next one is still served.
+                            try
                             {
                                 string ip_tmp = Encoding.ASCII.GetString(buff, 0, (int)len);
                                 // == Rimuove i caratteri spuri alla fine delle chiamate con parametri
@@ -129,18 +131,18 @@ namespace Drarerio.BBus.Core
                                     this.Owner.LogMessageText(rx_tmp);
                                 }
 
-                                if (ip_tmp.Contains("EnableLoggerData"))
+                                if (ip_tmp.Contains("DisableLoggerData"))
                                 {
                                     this.Owner.LoggingOn = false;
-                                    string ip_tmp2 = @"EnableLoggerData";
+                                    string ip_tmp2 = @"DisableLoggerData";
                                     this.Owner.LogMessageText(ip_tmp2);
                                     this.Owner.isStarted = false;
                                 }
 
-                                if (ip_tmp.Contains("DisableLoggerData"))
+                                if (ip_tmp.Contains("EnableLoggerData"))
                                 {
                                     this.Owner.LoggingOn = true;
-                                    string rx_tmp = @"DisableLoggerData";
+                                    string rx_tmp = @"EnableLoggerData";
                                     this.Owner.LogMessageText(rx_tmp);
                                     this.Owner.OpenWriteLog();
                                 }
@@ -184,7 +186,7 @@ namespace Drarerio.BBus.Core
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SwitchLouver"))
+                                if (ip_tmp.Contains("SwitchLouver") && !ip_tmp.Contains("SwitchLouverMoveUpDown"))
                                 {
                                     string[] outp = ip_tmp.Split(';');
                                     if (outp.Length == 3)
@@ -315,6 +317,9 @@ namespace Drarerio.BBus.Core
                                         this.Owner.dataReceivedHandler.Invoke(filtrato[1]);
                                     }
                                 }
+                            }
+                            catch ( Exception )
+                            {
                             }
                         }
                     }

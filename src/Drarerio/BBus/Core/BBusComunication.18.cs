@@ -19,7 +19,7 @@ namespace Drarerio.BBus.Core
             {
                 return;
             }
-            UdpClient udpc = new UdpClient();
+            using UdpClient udpc = new UdpClient();
             IPEndPoint broadcast = new IPEndPoint(BroadcastAddress, CodeValues.to(97));
             byte[] dgram = new byte[CodeValues.to(60)];
             dgram[0] = (byte)CodeValues.to(98);
@@ -88,7 +88,7 @@ namespace Drarerio.BBus.Core
             {
                 return;
             }
-            UdpClient udpc = new UdpClient();
+            using UdpClient udpc = new UdpClient();
             IPEndPoint broadcast = new IPEndPoint(BroadcastAddress, CodeValues.to(97));
             byte[] dgram = new byte[CodeValues.to(63)];
             dgram[0] = (byte)CodeValues.to(100);
@@ -115,7 +115,7 @@ namespace Drarerio.BBus.Core
             // Any failure to bind the listening port is swallowed, and no receive is started.
             try
             {
-                IPEndPoint listenOn = new IPEndPoint(IPAddress.Any, CodeValues.to(101));
+                IPEndPoint listenOn = new IPEndPoint(IPAddress.Any, port);
                 udpClient = new UdpClient(listenOn);
                 udpClient.BeginReceive(new AsyncCallback(OnReceive), null);
             }

@@ -36,9 +36,9 @@ namespace Drarerio.BBus.Core
 			byte checksum = 0;
 			int index = 0;
 			protocolVersion = 0;
-			// Frames whose bytes 3 and 4 match these marker values skip scrambling and the
+			// Frames whose bytes 3 and 4 both match these marker values skip scrambling and the
 			// checksum and go out as they are.
-			if (frame[3] != CodeValues.to(10) && frame[4] != CodeValues.to(63))
+			if (frame[3] != CodeValues.to(10) || frame[4] != CodeValues.to(63))
 			{
 				key = (byte)new Random().Next(0, CodeValues.to(10));
 				// The scrambled range is the header plus the data, and frame[7] holds the data
@@ -128,7 +128,7 @@ namespace Drarerio.BBus.Core
 				// attempted anyway.
 				LogMessageText(StringTable.tk(12825) + sIpAddress + StringTable.tk(12835));
 			}
-			Socket newSocket;
+			Socket newSocket = null;
 			byte[] buffer;
 			try
 			{
@@ -154,6 +154,7 @@ namespace Drarerio.BBus.Core
 			}
 			catch
 			{
+				newSocket?.Close();
 				IsHalfDuplex = false;
 				isPolling2 = false;
 				if (connectEvent != null)
@@ -318,15 +319,22 @@ namespace Drarerio.BBus.Core
 			{
 				return;
 			}
-			// The timer stays stopped while a line is written and AppendLogLine restarts it, so
-			// writes from the queue never overlap.
+			// The timer stays stopped while a line is written and is restarted even when the write
+			// fails, so writes from the queue never overlap and never stop.
 			heartbeatTimer.Stop();
 			sLog = pendingLines[0];
 			if (pendingLines.Count > 0)
 			{
 				pendingLines.RemoveAt(0);
 			}
-			AppendLogLine(sLog);
+			try
+			{
+				AppendLogLine(sLog);
+			}
+			finally
+			{
+				heartbeatTimer.Start();
+			}
 		}
 
 		private void AppendLogLine(string sLog)

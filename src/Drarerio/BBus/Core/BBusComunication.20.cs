@@ -62,8 +62,9 @@ namespace Drarerio.BBus.Core
 			while (true)
 			{
 				// Reads only the bytes already available when the socket is accepted. A client
-				// whose data arrives later is skipped, and the next connection is awaited.
-				Socket socket = tcpListener.AcceptSocket();
+				// whose data arrives later is skipped, and the next connection is awaited; each
+				// accepted socket is closed at the end of its pass.
+				using Socket socket = tcpListener.AcceptSocket();
 				if (!socket.Connected)
 				{
 					continue;
