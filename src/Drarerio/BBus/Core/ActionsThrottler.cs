@@ -44,8 +44,8 @@ namespace Drarerio.BBus.Core
                 throw new ArgumentNullException("check");
             }
 
-            var threadAction = new ThrottledAction(key, action, timeoutCallback, check, priority, TriggerNextActionAsync, RemoveAction, withRetry);
-            RemoveAction(threadAction);
+            var threadAction = new ThrottledAction(key, action, timeoutCallback, check, priority, TriggerNextActionAsync, EnqueueAction, withRetry);
+            EnqueueAction(threadAction);
         }
 
         /// <summary>
@@ -99,13 +99,13 @@ namespace Drarerio.BBus.Core
                     while (_queue.Count > 0 && _pendingActions.Count < MaxPendingActions)
                     {
                         var firstAction = _queue.Dequeue();
-                        MoveActionTo(firstAction);
+                        MoveToPending(firstAction);
                     }
                 }
             }
         }
 
-        private void RemoveAction(ThrottledAction action)
+        private void EnqueueAction(ThrottledAction action)
         {
             // Removing the entry for this key first means a re-added key replaces the pending
             // action instead of running beside it.
@@ -125,7 +125,7 @@ namespace Drarerio.BBus.Core
         }
 
         //Return true if action is moved to pending actions and run, or false if it is removed from pending actions
-        private bool MoveActionTo(ThrottledAction action)
+        private bool MoveToPending(ThrottledAction action)
         {
             // Dequeued actions are no longer in the queue; this call is for actions still held
             // there.

@@ -15,7 +15,7 @@ namespace Drarerio.BBus.Core
         /// is logged, not rethrown, so a short or malformed frame cannot escape to the receive
         /// loop.
         /// </summary>
-        private void ProcessFrame2(byte[] data)
+        private void ProcessAutoAddressingFrame(byte[] data)
         {
             try
             {
@@ -54,7 +54,7 @@ namespace Drarerio.BBus.Core
                     {
                         // Without a pending reply, any frame that carries a real address marks
                         // that module as already addressed.
-                        if (!hasPendingReply)
+                        if (!shiftAddresses)
                         {
                             uint localsrcmac = (uint)(data[CodeValues.to(53)] * CodeValues.to(72) + data[CodeValues.to(6)] * CodeValues.to(7) + data[CodeValues.to(59)]);
                             short localatt = Convert.ToInt16(data[CodeValues.to(0)] * CodeValues.to(7) + data[CodeValues.to(1)]);
@@ -80,7 +80,7 @@ namespace Drarerio.BBus.Core
                                     // queue and the sequence counter restarts. The same reset
                                     // follows every removal in this method.
                                     discoveredModules.Remove(getinfo);
-                                    currentSequence = (byte)CodeValues.to(5);
+                                    addressAttempts = (byte)CodeValues.to(5);
                                 }
                             }
                             #endregion
@@ -133,7 +133,7 @@ namespace Drarerio.BBus.Core
                                         AutoAdrEventCent(autoadr.ToString(), getautoadr.Code.ToString(), getautoadr.Version.ToString(), getautoadr.Mac.ToString());
 
                                         discoveredModules.Remove(getautoadr);
-                                        currentSequence = (byte)CodeValues.to(5);
+                                        addressAttempts = (byte)CodeValues.to(5);
                                     }
                                 }
                                 #endregion
@@ -161,7 +161,7 @@ namespace Drarerio.BBus.Core
                                         if (getinfo != null)
                                         {
                                             discoveredModules.Remove(getinfo);
-                                            currentSequence = (byte)CodeValues.to(5);
+                                            addressAttempts = (byte)CodeValues.to(5);
                                         }
                                     }
                                 }
@@ -212,12 +212,12 @@ namespace Drarerio.BBus.Core
 
         public void ChangeAdrFromMac(string newadr, string macMod)
         {
-            SafeInvoke(() => LoadAddress_SetNewAddress(newadr, macMod, this));
+            SafeInvoke(() => SetNewAddress(newadr, macMod, this));
         }
 
         public void FindModuleFromMac(string macMod)
         {
-            SafeInvoke(() => IdMod_SetModule(macMod, this));
+            SafeInvoke(() => IdentifyModule(macMod, this));
         }
 
         public void NightDimmerSet(byte percent, byte transitiontimeSecond)

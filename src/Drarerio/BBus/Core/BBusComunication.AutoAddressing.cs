@@ -203,11 +203,11 @@ namespace Drarerio.BBus.Core
         }
 
 
-        private long FindModuleAddress()
+        private long FindFreeAddress()
         {
             long adr = -1;
 
-            var tempList = modules.Where(FilterCache.Instance2.HasHighAddress);
+            var tempList = modules.Where(FilterCache.Instance.HasAddress);
 
             for (int i = CodeValues.to(0); i < CodeValues.to(4); i++)
             {
@@ -259,7 +259,7 @@ namespace Drarerio.BBus.Core
 
             enrollElapsed = 0;
             enrolling = true;
-            pollTimer.Start();
+            enrollTimer.Start();
 
             if (sensorStartEnrollCallback != null)
             {
@@ -277,7 +277,7 @@ namespace Drarerio.BBus.Core
             // end handler runs.
             if (enrollElapsed >= enrollTimeout)
             {
-                pollTimer.Stop();
+                enrollTimer.Stop();
                 enrollElapsed = 0;
                 enrolling = false;
 
@@ -336,8 +336,8 @@ namespace Drarerio.BBus.Core
 
             request.Text = usedAddress;
             request.Owner = this;
-            request.Enabled = shiftAdr;
-            request.Persist = autoAddress;
+            request.ShiftAddresses = shiftAdr;
+            request.AutoAddress = autoAddress;
 
             SafeInvoke(request.ParseConfig);
         }
@@ -413,7 +413,7 @@ namespace Drarerio.BBus.Core
         /// </summary>
         public string GetSerialNumber(string mac)
         {
-            string lastMacChar ="";
+            string checkDigit ="";
             int checkSum = 0;
             // The "0" is appended before padding, so the placeholder always ends up as the
             // last character. Example: "1234567" becomes "12345670", which is 8 long and is
@@ -426,11 +426,11 @@ namespace Drarerio.BBus.Core
             // or more than 14 characters returns -1, as does any non-digit character.
             checkSum = BarcodeChecksum(mac);
 
-            lastMacChar = checkSum.ToString();
+            checkDigit = checkSum.ToString();
 
             // The appended "0" is a placeholder for the check digit; this replaces it with the
             // computed digit, or with "-1" when BarcodeChecksum rejects the padded value.
-            return mac.Remove(mac.Length - 1) + lastMacChar;
+            return mac.Remove(mac.Length - 1) + checkDigit;
         }
 
         public void AutoAdrEventCent(string adr, string code, string fwVer, string mac)

@@ -34,31 +34,31 @@ namespace Drarerio.BBus.Core
             LogLines = new List<string>();
             pendingLines = new List<string>();
             ecoDevices = new List<CommandConstants>();
-            deviceName = AppContext.BaseDirectory;
-            logFilePath = deviceName + StringTable.tk(15711);
-            lastPollTicks = -1;
+            baseDirectory = AppContext.BaseDirectory;
+            logFilePath = baseDirectory + StringTable.tk(15711);
+            statusPollAddress = -1;
             // The send loop waits this long between frames; the other timers tick every to(18) ms.
             DefaultInterval = CodeValues.to(6);
             serialPort = new SerialPort();
             serialPort.DataReceived += (sender, e) => ReadSerialData();
-            // OnPollElapsed starts the send timer again after each frame, so one tick never
+            // OnSendTimerElapsed starts the send timer again after each frame, so one tick never
             // overlaps the next.
-            pollTimer2 = new Timer(DefaultInterval) { AutoReset = false };
-            pollTimer2.Elapsed += OnPollElapsed;
-            pollTimer = new Timer(CodeValues.to(18));
-            pollTimer.Elapsed += OnEnrollTimerElapsed;
+            sendTimer = new Timer(DefaultInterval) { AutoReset = false };
+            sendTimer.Elapsed += OnSendTimerElapsed;
+            enrollTimer = new Timer(CodeValues.to(18));
+            enrollTimer.Elapsed += OnEnrollTimerElapsed;
             statusTimer = new Timer(CodeValues.to(18));
             statusTimer.Elapsed += OnStatusTimerElapsed;
-            heartbeatTimer = new Timer(CodeValues.to(18));
-            heartbeatTimer.Elapsed += OnLogTimerElapsed;
-            heartbeatTimer.Start();
+            logTimer = new Timer(CodeValues.to(18));
+            logTimer.Elapsed += OnLogTimerElapsed;
+            logTimer.Start();
             LanDebugEvent += ParseIncoming;
             LoadModuleConfigurations();
-            new Thread(QueueStartup) { IsBackground = true }.Start();
-            new Thread(RestartBus) { IsBackground = true }.Start();
+            new Thread(RunPollingThread) { IsBackground = true }.Start();
+            new Thread(RunHeartbeatLoop) { IsBackground = true }.Start();
             RunStartupTasks();
             StartListener(CodeValues.to(101));
-            ConnectToAllAddresses();
+            ListenOnAllAddresses();
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace Drarerio.BBus.Core
                 return -1;
             }
             DeviceKind = speed == 57600 || speed == 115200 ? System_Type.Brain : System_Type.BBus;
-            pollTimer2.Start();
+            sendTimer.Start();
             OnBusConnected();
             return 0;
         }
@@ -106,10 +106,10 @@ namespace Drarerio.BBus.Core
         {
             CloseComunication();
             LanBusDisconnect();
-            pollTimer.Stop();
-            pollTimer2.Stop();
+            enrollTimer.Stop();
+            sendTimer.Stop();
             statusTimer.Stop();
-            heartbeatTimer.Stop();
+            logTimer.Stop();
         }
 
         /// <summary>
@@ -152,15 +152,15 @@ namespace Drarerio.BBus.Core
         }
 
         /// <summary>
-        /// Entry of every received text (serial port, LAN socket, TCP input port): RunSend adds it
+        /// Entry of every received text (serial port, LAN socket, TCP input port): ProcessReceived adds it
         /// to the receive buffer and decodes each complete frame in it.
         /// </summary>
-        private void RxStr(string text)
+        private void ReceiveText(string text)
         {
             RxStringState state = new RxStringState();
             state.Owner = this;
             state.Message = text;
-            SafeInvoke(state.RunSend);
+            SafeInvoke(state.ProcessReceived);
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace Drarerio.BBus.Core
         /// Listens on one local address for clients of the external socket and adds each one that
         /// connects to clientSessions.
         /// </summary>
-        private async Task ConnectAsync(IPAddress ip)
+        private async Task ListenForClientsAsync(IPAddress ip)
         {
             TcpListener listener = new TcpListener(ip, CodeValues.to(101));
             listener.Start();
@@ -202,16 +202,16 @@ namespace Drarerio.BBus.Core
             }
         }
 
-        private static void LoadAddress_SetNewAddress(string newadr, string mac, BBusComunication owner)
+        private static void SetNewAddress(string newadr, string mac, BBusComunication owner)
         {
             AdrChangeContext context = new AdrChangeContext();
             context.Input = newadr;
             context.Source = mac;
             context.Owner = owner;
-            context.Decode();
+            context.Encode();
         }
 
-        private static void IdMod_SetModule(string mac, BBusComunication owner)
+        private static void IdentifyModule(string mac, BBusComunication owner)
         {
             FrameEncoder encoder = new FrameEncoder();
             encoder.Text = mac;
@@ -220,40 +220,40 @@ namespace Drarerio.BBus.Core
         }
 
         /// <summary>
-        /// The EEPROM reset that ResetModule starts on its thread. From channelIndex up to the last
+        /// The EEPROM reset that ResetModule starts on its thread. From resetLocation up to the last
         /// location, each location gets the reset value, and the worker waits up to delayMs for
-        /// the module's confirmation, which makes ProcessFrame clear lastStatusByte and move
-        /// channelIndex on. An unconfirmed location is written again; once to(13) writes stay
+        /// the module's confirmation, which makes ProcessFrame clear awaitingConfirmation and move
+        /// resetLocation on. An unconfirmed location is written again; once to(13) writes stay
         /// unconfirmed the reset stops with ErrorResetEEpromEvent for that location.
         /// </summary>
-        private void SendModuleCommand(int id, bool forced, ModuleModel model)
+        private void ResetEEpromLocations(int id, bool forced, ModuleModel model)
         {
             awaitingReply = true;
-            int first = channelIndex;
-            lastErrorCode = (byte)CodeValues.to(5);
-            while (channelIndex < CodeValues.to(10))
+            int first = resetLocation;
+            resetValue = (byte)CodeValues.to(5);
+            while (resetLocation < CodeValues.to(10))
             {
-                int location = channelIndex;
-                lastStatusByte = (byte)CodeValues.to(0);
-                ProgramEEpromLocation(id, (byte)location, lastErrorCode);
-                for (int waited = 0; lastStatusByte != 0 && waited < delayMs; waited += CodeValues.to(6))
+                int location = resetLocation;
+                awaitingConfirmation = (byte)CodeValues.to(0);
+                ProgramEEpromLocation(id, (byte)location, resetValue);
+                for (int waited = 0; awaitingConfirmation != 0 && waited < delayMs; waited += CodeValues.to(6))
                 {
                     Thread.Sleep(CodeValues.to(6));
                 }
-                if (lastStatusByte != 0)
+                if (awaitingConfirmation != 0)
                 {
-                    ackCode++;
-                    if (ackCode < CodeValues.to(13))
+                    unconfirmedWrites++;
+                    if (unconfirmedWrites < CodeValues.to(13))
                     {
                         continue;
                     }
                     OnErrorResetEEprom(id, (byte)location);
                     break;
                 }
-                ackCode = (byte)CodeValues.to(5);
-                OnResetEEpromPercent((channelIndex - first) * CodeValues.to(18) / (double)(CodeValues.to(10) - first));
+                unconfirmedWrites = (byte)CodeValues.to(5);
+                OnResetEEpromPercent((resetLocation - first) * CodeValues.to(18) / (double)(CodeValues.to(10) - first));
             }
-            if (channelIndex >= CodeValues.to(10))
+            if (resetLocation >= CodeValues.to(10))
             {
                 OnEndResetEEprom(id);
             }
@@ -270,14 +270,14 @@ namespace Drarerio.BBus.Core
 
         private sealed class FilterCache
         {
-            internal static readonly FilterCache Instance2 = new FilterCache();
+            internal static readonly FilterCache Instance = new FilterCache();
 
             internal int ParseInt(string text)
             {
                 return Convert.ToInt32(text);
             }
 
-            internal bool IsAnyAddress(AddressEntry entry)
+            internal bool IsIPv4(AddressEntry entry)
             {
                 return entry.Address.AddressFamily == AddressFamily.InterNetwork;
             }
@@ -287,7 +287,7 @@ namespace Drarerio.BBus.Core
                 return entry.Address;
             }
 
-            internal bool HasHighAddress(ModuleInfo module)
+            internal bool HasAddress(ModuleInfo module)
             {
                 return module.Adr > CodeValues.to(5);
             }

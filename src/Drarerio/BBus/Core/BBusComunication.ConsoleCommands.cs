@@ -18,7 +18,7 @@ namespace Drarerio.BBus.Core
             internal void RunListener()
             {
                 int za;
-                var serv = new TcpListener(IPAddress.Any, this.SessionId);
+                var serv = new TcpListener(IPAddress.Any, this.Port);
                 try
                 {
                     serv.Start();
@@ -95,7 +95,7 @@ namespace Drarerio.BBus.Core
 
                                 if (ip_tmp.Contains("ConnectToTheBBusSerialPort"))
                                 {
-                                    this.Owner.InvokeLlAction();
+                                    this.Owner.ReportStatusInBackground();
                                 }
 
                                 if (ip_tmp.Contains("CloseALL"))

@@ -12,8 +12,8 @@ namespace Drarerio.BBus.Core
         /// </summary>
         public event EventHandler<DataReceivedEventArgs> DataReceivedEvent
         {
-            add { AddHandler(ref dataReceivedHandler2, value); }
-            remove { RemoveHandler(ref dataReceivedHandler2, value); }
+            add { AddHandler(ref dataReceivedEventHandler, value); }
+            remove { RemoveHandler(ref dataReceivedEventHandler, value); }
         }
 
         public event MyEventHandler debugEvent

@@ -404,7 +404,7 @@ namespace Drarerio.BBus.Core
         /// </summary>
         public void ResetModule(int address, bool resetadr, ModuleModel model, int tick, bool wait = false)
         {
-            DeferredModuleUpdate update = new DeferredModuleUpdate();
+            ModuleResetWorker update = new ModuleResetWorker();
             update.Owner = this;
             update.ModuleId = address;
             update.IsForced = resetadr;
@@ -416,17 +416,17 @@ namespace Drarerio.BBus.Core
                 // A new event is made for each reset, starting in the state given by the constant,
                 // so waiting uses only this run's event.
                 this.resetEvent = new ManualResetEvent(CodeValues.to(5) != 0);
-                this.channelIndex = CodeValues.to(48);
+                this.resetLocation = CodeValues.to(48);
                 // These models use a different channel index from all others.
                 if (((int) update.Model == CodeValues.to(21)) || ((int) update.Model == CodeValues.to(22)) || ((int) update.Model == CodeValues.to(23)))
                 {
-                    this.channelIndex = CodeValues.to(8);
+                    this.resetLocation = CodeValues.to(8);
                 }
                 // Counters and status bytes are reset before the thread starts, so the worker
                 // never reads values from a previous run.
-                this.cycleCount = update.ModuleId;
-                this.ackCode = (byte) CodeValues.to(5);
-                this.lastStatusByte = (byte) CodeValues.to(5);
+                this.resetModuleAddress = update.ModuleId;
+                this.unconfirmedWrites = (byte) CodeValues.to(5);
+                this.awaitingConfirmation = (byte) CodeValues.to(5);
                 // The thread is a background thread, so it doesn't keep the process alive at exit.
                 new Thread(new ThreadStart(update.Run)) { IsBackground = CodeValues.to(0) != 0 }.Start();
                 if (wait)

@@ -23,7 +23,7 @@ namespace Drarerio.BBus.Core
             // fractional steps below one unit are dropped and negative offsets stay below tr(7).
             byte valueOffset = (byte)((int)(offset * CodeValues.tr(6)) + CodeValues.tr(7));
 
-            var filter = new FifthAddressFilter();
+            var filter = new ModuleAddressFilter();
             // The address is split into high and low bytes with to(7) as the divisor, so high
             // times to(7) plus low gives back the original address.
             filter.HighByte = (byte)(moduleAddress / CodeValues.to(7));
@@ -68,11 +68,11 @@ namespace Drarerio.BBus.Core
             // The status poll is armed only after the frames are queued; the counter starts at
             // to(5) and the timer keeps skipping ticks until the counter passes to(79).
             statusTimer.Start();
-            errorCount = CodeValues.to(5);
-            lastResponseA = CodeValues.to(79);
+            statusPollTicks = CodeValues.to(5);
+            statusPollDelay = CodeValues.to(79);
             // The module address is stored here so the timer handler knows which module to poll;
             // -1 means no poll is pending.
-            lastPollTicks = moduleAddress;
+            statusPollAddress = moduleAddress;
         }
 
         /// <summary>
@@ -84,27 +84,27 @@ namespace Drarerio.BBus.Core
         {
             // A pending address of -1 means there is nothing to poll, so the timer stops itself
             // and the counter is reset.
-            if (lastPollTicks == -1)
+            if (statusPollAddress == -1)
             {
-                errorCount = CodeValues.to(5);
+                statusPollTicks = CodeValues.to(5);
                 statusTimer.Stop();
                 return;
             }
 
             // Each tick at or below the threshold only advances the counter, which holds the
             // status request back while the queued frames go out.
-            if (errorCount <= lastResponseA)
+            if (statusPollTicks <= statusPollDelay)
             {
-                errorCount += CodeValues.to(0);
+                statusPollTicks += CodeValues.to(0);
                 return;
             }
 
             // The status is requested exactly once, then the timer stops and the pending address
             // is cleared so later ticks do nothing.
-            RequestModuleStatus(lastPollTicks);
+            RequestModuleStatus(statusPollAddress);
             statusTimer.Stop();
-            lastPollTicks = -1;
-            errorCount = CodeValues.to(5);
+            statusPollAddress = -1;
+            statusPollTicks = CodeValues.to(5);
         }
 
 
@@ -160,10 +160,10 @@ namespace Drarerio.BBus.Core
             // The waiter matches replies on the module high and low bytes, the location and the
             // value, so only the confirmation for this exact write releases it.
             var waiter = new DataReceivedWaiter();
-            waiter.SecondMarker = location;
-            waiter.FourthMarker = value;
-            waiter.FirstMarker = (byte)(module_address / CodeValues.to(7));
-            waiter.ThirdMarker = (byte)(module_address - waiter.FirstMarker * CodeValues.to(7));
+            waiter.Location = location;
+            waiter.Value = value;
+            waiter.AddressHigh = (byte)(module_address / CodeValues.to(7));
+            waiter.AddressLow = (byte)(module_address - waiter.AddressHigh * CodeValues.to(7));
 
             int attempt = CodeValues.to(5);
             // The event starts unsignalled, so the wait can only succeed after a matching reply
@@ -179,7 +179,7 @@ namespace Drarerio.BBus.Core
                 // limit is reached; it returns false only when every wait times out.
                 for (; attempt < CodeValues.to(13); attempt += CodeValues.to(0))
                 {
-                    ProgramEEpromLocation(module_address, waiter.SecondMarker, waiter.FourthMarker);
+                    ProgramEEpromLocation(module_address, waiter.Location, waiter.Value);
                     if (waiter.Signal.Wait(CodeValues.to(2)))
                     {
                         return CodeValues.to(0) != 0;

@@ -9,35 +9,35 @@ namespace Drarerio.BBus.Core
     {
         private sealed partial class RxStringState
         {
-            internal void RunSend()
+            internal void ProcessReceived()
             {
-                this.Owner.lastError = string.Concat(this.Owner.lastError, this.Message);
+                this.Owner.receiveBuffer = string.Concat(this.Owner.receiveBuffer, this.Message);
                 Debug.Write(this.Message);
                 // Frames are only cut once the buffer ends with the frame separator. A short
                 // buffer skips this test and falls through to the contains check below, so a
                 // partial frame is never split.
-                if (this.Owner.lastError.Length > CodeValues.to(5) && this.Owner.lastError[this.Owner.lastError.Length - CodeValues.to(0)] != CodeValues.to(43))
+                if (this.Owner.receiveBuffer.Length > CodeValues.to(5) && this.Owner.receiveBuffer[this.Owner.receiveBuffer.Length - CodeValues.to(0)] != CodeValues.to(43))
                 {
                     return;
                 }
-                if (!Enumerable.Contains(this.Owner.lastError, (char)CodeValues.to(43)))
+                if (!Enumerable.Contains(this.Owner.receiveBuffer, (char)CodeValues.to(43)))
                 {
                     return;
                 }
                 if (this.Callback == null)
                 {
-                    this.Callback = new WaitCallback(this.OnWorkItem);
+                    this.Callback = new WaitCallback(this.BroadcastReceived);
                 }
                 // The work item gets the complete text as it is now, because the buffer is
                 // cleared at the end of this method.
-                ThreadPool.QueueUserWorkItem(this.Callback, this.Owner.lastError);
+                ThreadPool.QueueUserWorkItem(this.Callback, this.Owner.receiveBuffer);
 
                 Debug.WriteLine("");
                 // Splitting on the separator leaves the text after the last separator as the final
                 // element. The loop bound below excludes that element, so an unfinished tail is
                 // dropped.
-                string[] frames = this.Owner.lastError.Replace(StringTable.tk(14621), "").Trim().Split(new char[] { (char)CodeValues.to(43) });
-                Debug.WriteLine(string.Concat(StringTable.tk(16096), this.Owner.lastError));
+                string[] frames = this.Owner.receiveBuffer.Replace(StringTable.tk(14621), "").Trim().Split(new char[] { (char)CodeValues.to(43) });
+                Debug.WriteLine(string.Concat(StringTable.tk(16096), this.Owner.receiveBuffer));
                 Debug.WriteLine("");
 
                 // Each frame is processed in full (counters, dispatch, logging, ProcessFrame)
@@ -98,7 +98,7 @@ namespace Drarerio.BBus.Core
                     else if ((int)this.Owner.DeviceKind == CodeValues.to(0))
                     {
                         this.Owner.LogMessageText(StringTable.tk(14675));
-                        this.Owner.QueueSend(data);
+                        this.Owner.RaiseDataReceived(data);
                     }
 
                     // Length is checked before reading the first byte, because an empty field list
@@ -119,10 +119,10 @@ namespace Drarerio.BBus.Core
                 }
                 // Clearing here makes the next Message start a fresh buffer. Frames already
                 // processed are not seen again.
-                this.Owner.lastError = "";
+                this.Owner.receiveBuffer = "";
             }
 
-            internal void OnWorkItem(object state)
+            internal void BroadcastReceived(object state)
             {
                 this.Owner.BroadcastToClients((string)state);
             }
@@ -140,7 +140,7 @@ namespace Drarerio.BBus.Core
             /// </summary>
             internal void BuildPacket()
             {
-                // One packet array is shared by every QueueSend in this call. Fields that a later
+                // One packet array is shared by every RaiseDataReceived in this call. Fields that a later
                 // send does not overwrite keep the values from the previous send in the same
                 // branch.
                 byte[] packet = new byte[CodeValues.to(13)];
@@ -179,7 +179,7 @@ namespace Drarerio.BBus.Core
                     }
                     packet[CodeValues.to(11)] = this.Payload[CodeValues.to(17)];
                     packet[CodeValues.to(12)] = this.Payload[CodeValues.to(53)];
-                    this.Owner.QueueSend(packet);
+                    this.Owner.RaiseDataReceived(packet);
                 }
                 else if (this.Payload[CodeValues.to(13)] == CodeValues.to(55))
                 {
@@ -195,7 +195,7 @@ namespace Drarerio.BBus.Core
                         packet[CodeValues.to(11)] = (byte)CodeValues.to(5);
                     }
                     packet[CodeValues.to(12)] = this.Payload[CodeValues.to(53)];
-                    this.Owner.QueueSend(packet);
+                    this.Owner.RaiseDataReceived(packet);
                 }
                 else if (this.Payload[CodeValues.to(13)] == CodeValues.to(56))
                 {
@@ -204,7 +204,7 @@ namespace Drarerio.BBus.Core
                     packet[CodeValues.to(1)] = this.Payload[CodeValues.to(12)];
                     packet[CodeValues.to(11)] = this.Payload[CodeValues.to(14)];
                     packet[CodeValues.to(12)] = this.Payload[CodeValues.to(17)];
-                    this.Owner.QueueSend(packet);
+                    this.Owner.RaiseDataReceived(packet);
                 }
                 else if (this.Payload[CodeValues.to(13)] == CodeValues.to(67))
                 {
@@ -219,7 +219,7 @@ namespace Drarerio.BBus.Core
                     packet[CodeValues.to(1)] = this.Payload[CodeValues.to(12)];
                     packet[CodeValues.to(11)] = this.Payload[CodeValues.to(14)];
                     packet[CodeValues.to(12)] = this.Payload[CodeValues.to(17)];
-                    this.Owner.QueueSend(packet);
+                    this.Owner.RaiseDataReceived(packet);
                 }
                 else if (this.Payload[CodeValues.to(13)] == CodeValues.to(11))
                 {
@@ -234,19 +234,19 @@ namespace Drarerio.BBus.Core
                         // shared by all four.
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(0);
                         packet[CodeValues.to(12)] = this.Payload[CodeValues.to(53)];
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
 
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(1);
                         packet[CodeValues.to(12)] = this.Payload[CodeValues.to(6)];
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
 
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(11);
                         packet[CodeValues.to(12)] = this.Payload[CodeValues.to(59)];
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
 
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(12);
                         packet[CodeValues.to(12)] = this.Payload[CodeValues.to(60)];
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
                     }
                 }
                 else if (this.Payload[CodeValues.to(13)] == CodeValues.to(12))
@@ -261,7 +261,7 @@ namespace Drarerio.BBus.Core
                         // Convert.ToByte throws OverflowException if the quotient exceeds 255, and
                         // that ends BuildPacket before anything is queued or logged.
                         packet[CodeValues.to(12)] = Convert.ToByte((this.Payload[CodeValues.to(53)] * CodeValues.to(7) + this.Payload[CodeValues.to(6)]) / CodeValues.to(12));
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
                     }
                 }
                 else if (this.Payload[CodeValues.to(13)] == CodeValues.to(13) && this.Payload[CodeValues.to(14)] == CodeValues.to(55))
@@ -276,22 +276,22 @@ namespace Drarerio.BBus.Core
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(0);
                         packet[CodeValues.to(11)] = this.Payload[CodeValues.to(53)];
                         packet[CodeValues.to(12)] = this.Payload[CodeValues.to(6)];
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
 
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(1);
                         packet[CodeValues.to(11)] = this.Payload[CodeValues.to(59)];
                         packet[CodeValues.to(12)] = (byte)CodeValues.to(5);
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
 
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(13);
                         packet[CodeValues.to(11)] = this.Payload[CodeValues.to(60)];
                         packet[CodeValues.to(12)] = this.Payload[CodeValues.to(61)];
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
 
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(12);
                         packet[CodeValues.to(11)] = this.Payload[CodeValues.to(62)];
                         packet[CodeValues.to(12)] = (byte)CodeValues.to(5);
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
                     }
                     else if (this.Payload[CodeValues.to(17)] == CodeValues.to(66))
                     {
@@ -301,17 +301,17 @@ namespace Drarerio.BBus.Core
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(0);
                         packet[CodeValues.to(11)] = this.Payload[CodeValues.to(53)];
                         packet[CodeValues.to(12)] = this.Payload[CodeValues.to(6)];
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
 
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(1);
                         packet[CodeValues.to(11)] = this.Payload[CodeValues.to(59)];
                         packet[CodeValues.to(12)] = (byte)CodeValues.to(5);
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
 
                         packet[CodeValues.to(0)] = (byte)CodeValues.to(11);
                         packet[CodeValues.to(11)] = this.Payload[CodeValues.to(60)];
                         packet[CodeValues.to(12)] = this.Payload[CodeValues.to(61)];
-                        this.Owner.QueueSend(packet);
+                        this.Owner.RaiseDataReceived(packet);
                     }
                 }
 
@@ -352,7 +352,7 @@ namespace Drarerio.BBus.Core
                         return;
                     }
                     // A frame with this exact byte signature is never forwarded to
-                    // dataReceivedHandler2.
+                    // dataReceivedEventHandler.
                     if (this.Frame[CodeValues.to(5)] == CodeValues.to(9)
                         && this.Frame[CodeValues.to(11)] == CodeValues.to(18)
                         && this.Frame[CodeValues.to(12)] == CodeValues.to(0)
@@ -363,7 +363,7 @@ namespace Drarerio.BBus.Core
                     }
                     // The handler is copied to a local first, so the null check and the invoke see
                     // the same delegate even if it is unsubscribed in between.
-                    EventHandler<DataReceivedEventArgs> handler = this.Owner.dataReceivedHandler2;
+                    EventHandler<DataReceivedEventArgs> handler = this.Owner.dataReceivedEventHandler;
                     if (handler == null)
                     {
                         return;
@@ -406,8 +406,8 @@ namespace Drarerio.BBus.Core
             internal void PumpSerial()
             {
                 // "Not connected" is reported only when a port object exists but is closed, and
-                // only outside half-duplex mode. A null port goes on to enqueue.
-                if (!this.Owner.IsHalfDuplex && this.Owner.serialPort != null && !this.Owner.serialPort.IsOpen)
+                // only without a LAN connection. A null port goes on to enqueue.
+                if (!this.Owner.lanConnected && this.Owner.serialPort != null && !this.Owner.serialPort.IsOpen)
                 {
                     if (this.Owner.busNotConnectHandler != null)
                     {
@@ -428,7 +428,7 @@ namespace Drarerio.BBus.Core
             }
         }
 
-        private sealed class FrameBuffer
+        private sealed class FrameAddressFilter
         {
             public byte[] AddressBytes;
 
@@ -477,8 +477,8 @@ namespace Drarerio.BBus.Core
         {
             public string Text;
             public BBusComunication Owner;
-            public bool Enabled;
-            public bool Persist;
+            public bool ShiftAddresses;
+            public bool AutoAddress;
 
             /// <summary>
             /// Applies the auto-address settings, resets the idle and pause state, and then loads
@@ -494,14 +494,12 @@ namespace Drarerio.BBus.Core
                     string[] parts = this.Text.Split(new char[] { (char)CodeValues.to(47) });
                     if (parts.Length != 0)
                     {
-                        this.Owner.ignoredAddresses.AddRange(parts.Select<string, int>(FilterCache.Instance2.ParseInt).ToList());
+                        this.Owner.ignoredAddresses.AddRange(parts.Select<string, int>(FilterCache.Instance.ParseInt).ToList());
                     }
                 }
-                this.Owner.hasPendingReply = this.Enabled;
-                this.Owner.autoAdrEnabled = this.Persist;
+                this.Owner.shiftAddresses = this.ShiftAddresses;
+                this.Owner.autoAdrEnabled = this.AutoAddress;
                 this.Owner.IdleTicks = CodeValues.to(5);
-                // IsPaused is set from a comparison of a CodeValues constant with zero, not from a
-                // literal.
                 this.Owner.IsPaused = CodeValues.to(0) != 0;
 
                 byte[] packet = new byte[CodeValues.to(8)];
@@ -517,13 +515,13 @@ namespace Drarerio.BBus.Core
             }
         }
 
-        private sealed class FrameBuffer2
+        private sealed class TailAddressFilter
         {
             public byte[] TailAddressBytes;
 
             internal bool MatchesTailAddress(ModuleInfo module)
             {
-                // Same pair comparison as FrameBuffer, but it reads the address from two later
+                // Same pair comparison as FrameAddressFilter, but it reads the address from two later
                 // positions in the array.
                 return module.AdrH == this.TailAddressBytes[CodeValues.to(11)] && module.AdrL == this.TailAddressBytes[CodeValues.to(12)];
             }

@@ -12,7 +12,7 @@ namespace Drarerio.BBus.Core
 {
 	public partial class BBusComunication : ComClass1Interface
 	{
-		private byte EncodeChecksum(int value, int key)
+		private byte UnscrambleByte(int value, int key)
 		{
 			// Wraps the value and key arithmetic into a byte; the result is reduced modulo the
 			// same table value that SendFrame uses when it sums the checksum.
@@ -20,10 +20,10 @@ namespace Drarerio.BBus.Core
 		}
 
 		/// <summary>
-		/// Applies the opposite key arithmetic to EncodeChecksum, so a value passed through one and
+		/// Applies the opposite key arithmetic to UnscrambleByte, so a value passed through one and
 		/// then the other comes back reduced by the same modulus.
 		/// </summary>
-		private byte DecodeChecksum(int value, int key)
+		private byte ScrambleByte(int value, int key)
 		{
 			return (byte)((value + key * 2 - key - key * 4) % CodeValues.to(7));
 		}
@@ -35,7 +35,7 @@ namespace Drarerio.BBus.Core
 			byte dataLength = 0;
 			byte checksum = 0;
 			int index = 0;
-			protocolVersion = 0;
+			idleTicks = 0;
 			// Frames whose bytes 3 and 4 both match these marker values skip scrambling and the
 			// checksum and go out as they are.
 			if (frame[3] != CodeValues.to(10) || frame[4] != CodeValues.to(63))
@@ -55,7 +55,7 @@ namespace Drarerio.BBus.Core
 					// it to find the key and the checksum.
 					if (index != 7)
 					{
-						frame[index] = DecodeChecksum(frame[index], key);
+						frame[index] = ScrambleByte(frame[index], key);
 					}
 				}
 				checksum = 0;
@@ -75,7 +75,7 @@ namespace Drarerio.BBus.Core
 				text = text + frame[index] + StringTable.tk(13294);
 			}
 			text += StringTable.tk(13292);
-			// A send failure or a dropped socket reports the link as down and clears isPolling2,
+			// A send failure or a dropped socket reports the link as down and clears lanReceiving,
 			// which also ends the receive loop in ConnectToHost.
 			if (socket.Connected)
 			{
@@ -86,14 +86,14 @@ namespace Drarerio.BBus.Core
 				catch
 				{
 					OnLanBusNotConnected();
-					IsHalfDuplex = false;
-					isPolling2 = false;
+					lanConnected = false;
+					lanReceiving = false;
 				}
 				return;
 			}
 			OnLanBusNotConnected();
-			IsHalfDuplex = false;
-			isPolling2 = false;
+			lanConnected = false;
+			lanReceiving = false;
 		}
 
 		private void ConnectToHost(string sIpAddress, int sPort)
@@ -107,13 +107,13 @@ namespace Drarerio.BBus.Core
 				Ping ping = new Ping();
 				PingReply pingReply = ping.Send(sIpAddress, CodeValues.to(103));
 				// A failed ping ends the attempt before any socket is opened; connectEvent is
-				// still signalled, with connectionAborted false, so a waiting caller is not left
+				// still signalled, with connectSucceeded false, so a waiting caller is not left
 				// blocked.
 				if (pingReply == null || pingReply.Status != IPStatus.Success)
 				{
 					if (connectEvent != null)
 					{
-						connectionAborted = false;
+						connectSucceeded = false;
 						connectEvent.Set();
 					}
 					OnLanBusNotConnected();
@@ -139,13 +139,13 @@ namespace Drarerio.BBus.Core
 				// attempt leaves any earlier socket in place.
 				socket = newSocket;
 				DeviceKind = System_Type.BBus;
-				pollTimer2.Start();
-				IsHalfDuplex = true;
-				isPolling2 = true;
+				sendTimer.Start();
+				lanConnected = true;
+				lanReceiving = true;
 				LogMessageText(StringTable.tk(12887) + sIpAddress + StringTable.tk(12863) + sPort);
 				if (connectEvent != null)
 				{
-					connectionAborted = true;
+					connectSucceeded = true;
 					connectEvent.Set();
 				}
 				LogMessageText(StringTable.tk(12898));
@@ -155,11 +155,11 @@ namespace Drarerio.BBus.Core
 			catch
 			{
 				newSocket?.Close();
-				IsHalfDuplex = false;
-				isPolling2 = false;
+				lanConnected = false;
+				lanReceiving = false;
 				if (connectEvent != null)
 				{
-					connectionAborted = false;
+					connectSucceeded = false;
 					connectEvent.Set();
 				}
 				OnLanBusNotConnected();
@@ -172,8 +172,8 @@ namespace Drarerio.BBus.Core
 			}
 			LogMessageText(StringTable.tk(13036));
 			// This loop spins on a 5 microsecond poll on the connecting thread and runs until a
-			// receive error, a closed connection or SendFrame clears isPolling2.
-			while (isPolling2)
+			// receive error, a closed connection or SendFrame clears lanReceiving.
+			while (lanReceiving)
 			{
 				if (socket.Poll(5, SelectMode.SelectRead))
 				{
@@ -186,19 +186,19 @@ namespace Drarerio.BBus.Core
 						if (received == 0)
 						{
 							OnLanBusNotConnected();
-							IsHalfDuplex = false;
-							isPolling2 = false;
+							lanConnected = false;
+							lanReceiving = false;
 							continue;
 						}
 						text = Encoding.UTF8.GetString(buffer, 0, received);
 						LogMessageText(StringTable.tk(15625) + text);
-						RxStr(text);
+						ReceiveText(text);
 					}
 					catch
 					{
 						OnLanBusNotConnected();
-						IsHalfDuplex = false;
-						isPolling2 = false;
+						lanConnected = false;
+						lanReceiving = false;
 					}
 				}
 			}
@@ -227,12 +227,12 @@ namespace Drarerio.BBus.Core
 			SafeInvoke(logMessage.Route);
 		}
 
-		private void InvokeLkAction()
+		private void TrimLogInBackground()
 		{
 			SafeInvoke(TrimLog);
 		}
 
-		private void InvokeLlAction()
+		private void ReportStatusInBackground()
 		{
 			SafeInvoke(ReportStatus);
 		}
@@ -259,7 +259,7 @@ namespace Drarerio.BBus.Core
 		{
 			ConsoleSession consoleSession = new ConsoleSession();
 			consoleSession.Owner = this;
-			consoleSession.Slot = port;
+			consoleSession.Port = port;
 			SafeInvoke(consoleSession.Launch);
 		}
 
@@ -267,10 +267,10 @@ namespace Drarerio.BBus.Core
 		{
 		}
 
-		private void ProcessCommand(int timeExecution)
+		private void RunConsoleListener(int port)
 		{
 			CommandState commandState = new CommandState();
-			commandState.SessionId = timeExecution;
+			commandState.Port = port;
 			commandState.Owner = this;
 			SafeInvoke(commandState.RunListener);
 		}
@@ -321,7 +321,7 @@ namespace Drarerio.BBus.Core
 			}
 			// The timer stays stopped while a line is written and is restarted even when the write
 			// fails, so writes from the queue never overlap and never stop.
-			heartbeatTimer.Stop();
+			logTimer.Stop();
 			sLog = pendingLines[0];
 			if (pendingLines.Count > 0)
 			{
@@ -333,7 +333,7 @@ namespace Drarerio.BBus.Core
 			}
 			finally
 			{
-				heartbeatTimer.Start();
+				logTimer.Start();
 			}
 		}
 
@@ -348,7 +348,7 @@ namespace Drarerio.BBus.Core
 				// named by a path still names a file.
 				string[] parts = date.ToString().Split((char)CodeValues.to(105));
 				parts[0] = parts[0].Replace((char)CodeValues.to(106), (char)CodeValues.to(107));
-				logFilePath = deviceName + StringTable.tk(15651) + Path.GetFileName(serialPort.PortName) + StringTable.tk(15649) + parts[0] + StringTable.tk(15711);
+				logFilePath = baseDirectory + StringTable.tk(15651) + Path.GetFileName(serialPort.PortName) + StringTable.tk(15649) + parts[0] + StringTable.tk(15711);
 				if (!File.Exists(logFilePath))
 				{
 					File.WriteAllText(logFilePath, "");
@@ -368,7 +368,7 @@ namespace Drarerio.BBus.Core
 					}
 				}
 			}
-			heartbeatTimer.Start();
+			logTimer.Start();
 		}
 
 		public List<UsbConnectedInfo> SearchUSB()

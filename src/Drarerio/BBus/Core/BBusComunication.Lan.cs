@@ -131,25 +131,25 @@ namespace Drarerio.BBus.Core
             byte[] data = udpClient.EndReceive(ar, ref remoteEP);
             string message = Encoding.UTF8.GetString(data, 0, data.Length);
             string remoteIp = remoteEP.ToString();
-            if (debugHandler2 != null)
+            if (lanDebugEventHandler != null)
             {
-                debugHandler2(message + remoteIp);
+                lanDebugEventHandler(message + remoteIp);
             }
             // Receiving is re-armed only after the current datagram is handled, so one datagram is
             // processed at a time.
             udpClient.BeginReceive(new AsyncCallback(OnReceive), null);
         }
         /// <summary>
-        /// UDP text arrives in pieces, so each call appends to localIpAddress; a frame is only
+        /// UDP text arrives in pieces, so each call appends to udpTextBuffer; a frame is only
         /// split and reported once a piece containing '+' arrives, and the buffer is cleared only
         /// then.
         /// </summary>
         private void ParseIncoming(string UDP)
         {
-            localIpAddress = localIpAddress + UDP;
+            udpTextBuffer = udpTextBuffer + UDP;
             if (UDP.Contains('+'))
             {
-                string[] ttt = localIpAddress.Split((char)CodeValues.to(47));
+                string[] ttt = udpTextBuffer.Split((char)CodeValues.to(47));
                 string[] frame = new string[4];
                 // Fields are grouped by their position after splitting on to(47): the first six go to
                 // frame[0], the next group to frame[1], one index maps to a flag in frame[2], and
@@ -178,7 +178,7 @@ namespace Drarerio.BBus.Core
                     }
                 }
                 OnFindLanBus(frame);
-                localIpAddress = "";
+                udpTextBuffer = "";
                 return;
             }
             if (!UDP.Contains(StringTable.tk(13097)))
@@ -190,7 +190,7 @@ namespace Drarerio.BBus.Core
         {
             // Runs on a background thread so the caller is not blocked and the process can exit
             // while it runs.
-            Thread thread = new Thread(new ThreadStart(new ClosePortAction { Owner = this, PortName = localIp }.Execute));
+            Thread thread = new Thread(new ThreadStart(new PingHostsAction { Owner = this, LocalIp = localIp }.Execute));
             thread.IsBackground = true;
             thread.Start();
         }
@@ -202,13 +202,13 @@ namespace Drarerio.BBus.Core
             {
                 // The counter makes the keep-alive fire only once every few loop passes, not on
                 // every sleep.
-                if (protocolVersion < CodeValues.to(18))
+                if (idleTicks < CodeValues.to(18))
                 {
-                    protocolVersion = (byte)(protocolVersion + 1);
+                    idleTicks = (byte)(idleTicks + 1);
                 }
                 else
                 {
-                    protocolVersion = 0;
+                    idleTicks = 0;
                     if (socket != null && socket.Connected)
                     {
                         byte[] dump = new byte[1];
@@ -222,8 +222,8 @@ namespace Drarerio.BBus.Core
                         catch
                         {
                             OnLanBusNotConnected();
-                            IsHalfDuplex = false;
-                            isPolling2 = false;
+                            lanConnected = false;
+                            lanReceiving = false;
                         }
                     }
                 }
@@ -258,10 +258,10 @@ namespace Drarerio.BBus.Core
         {
             ConnectWorker worker = new ConnectWorker();
             worker.Owner = this;
-            worker.Message = ip;
-            worker.Code = port;
-            // When IsHalfDuplex is already set, no connect thread is started.
-            if (!IsHalfDuplex)
+            worker.Ip = ip;
+            worker.Port = port;
+            // When lanConnected is already set, no connect thread is started.
+            if (!lanConnected)
             {
                 new Thread(new ThreadStart(worker.Execute))
                 {
@@ -271,36 +271,35 @@ namespace Drarerio.BBus.Core
         }
         public bool LanBusConnectSync(string ip, int port)
         {
-            RetryMessageAction action = new RetryMessageAction();
+            ConnectSyncWorker action = new ConnectSyncWorker();
             action.Owner = this;
-            action.Message = ip;
-            // The port argument is passed on as the retry count.
-            action.Retries = port;
-            LogMessageText(StringTable.tk(13093) + action.Message + StringTable.tk(13136) + action.Retries.ToString() + StringTable.tk(13126) + IsHalfDuplex.ToString());
-            if (IsHalfDuplex)
+            action.Ip = ip;
+            action.Port = port;
+            LogMessageText(StringTable.tk(13093) + action.Ip + StringTable.tk(13136) + action.Port.ToString() + StringTable.tk(13126) + lanConnected.ToString());
+            if (lanConnected)
             {
                 LogMessageText(StringTable.tk(13270));
-                // Returns true at once when IsHalfDuplex is already set, without starting a new
+                // Returns true at once when lanConnected is already set, without starting a new
                 // attempt.
-                return IsHalfDuplex;
+                return lanConnected;
             }
             // A fresh event and reset flag are set up before the worker starts, so the worker can
             // signal or abort this attempt.
             connectEvent = new ManualResetEvent(false);
-            connectionAborted = false;
-            LogMessageText(StringTable.tk(13250) + connectionAborted.ToString());
+            connectSucceeded = false;
+            LogMessageText(StringTable.tk(13250) + connectSucceeded.ToString());
             Thread thread = new Thread(new ThreadStart(action.Execute));
             LogMessageText(StringTable.tk(13173));
             thread.IsBackground = true;
             thread.Start();
             LogMessageText(StringTable.tk(13156));
-            // The wait is bounded; the result is whatever connectionAborted holds when the wait
+            // The wait is bounded; the result is whatever connectSucceeded holds when the wait
             // ends, whether or not the worker signalled.
             connectEvent.WaitOne(CodeValues.to(102));
             LogMessageText(StringTable.tk(13235));
             connectEvent = null;
             LogMessageText(StringTable.tk(13270));
-            return connectionAborted;
+            return connectSucceeded;
         }
         public void LanBusDisconnect()
         {
@@ -308,8 +307,8 @@ namespace Drarerio.BBus.Core
             {
                 // Flags are cleared and the event is raised before the socket call, so state is
                 // reset even if Disconnect throws.
-                IsHalfDuplex = false;
-                isPolling2 = false;
+                lanConnected = false;
+                lanReceiving = false;
                 OnLanBusNotConnected();
                 if (socket != null)
                 {

@@ -14,8 +14,8 @@ namespace Drarerio.BBus.Core
         void ProcessFrame(byte[] _Data)
         {
             byte[] Data = _Data;
-            FrameBuffer frameBuffer = new FrameBuffer();
-            frameBuffer.AddressBytes = Data;
+            FrameAddressFilter addressFilter = new FrameAddressFilter();
+            addressFilter.AddressBytes = Data;
             // An empty frame is dropped here before any index is read. Later branches check the
             // length up to the highest index they read; the address lookup reads bytes 1 and 2.
             if (Data.Length <= 0)
@@ -31,7 +31,7 @@ namespace Drarerio.BBus.Core
             // further down run for every device kind.
             if ((int)DeviceKind == 1)
             {
-                var foundedModule = modules.Where(frameBuffer.MatchesAddress).FirstOrDefault();
+                var foundedModule = modules.Where(addressFilter.MatchesAddress).FirstOrDefault();
                 if (foundedModule != null)
                 {
                     string logText = "";
@@ -49,7 +49,7 @@ namespace Drarerio.BBus.Core
                             {
                                 findProgramsBusy = false;
                                 findProgramsEnabled = true;
-                                int KOIOCount = 0;
+                                int inputCount = 0;
                                 // The number of input pins depends on the model's offset from a
                                 // base code. Models outside this table report no inputs unless the
                                 // default branch matches them.
@@ -57,25 +57,25 @@ namespace Drarerio.BBus.Core
                                 {
                                     case 0:
                                     case 1:
-                                        KOIOCount = 3;
+                                        inputCount = 3;
                                         break;
                                     case 2:
-                                        KOIOCount = 6;
+                                        inputCount = 6;
                                         break;
                                     case 3:
                                     case 5:
-                                        KOIOCount = 4;
+                                        inputCount = 4;
                                         break;
                                     case 9:
-                                        KOIOCount = 8;
+                                        inputCount = 8;
                                         break;
                                     case 15:
-                                        KOIOCount = 2;
+                                        inputCount = 2;
                                         break;
                                     default:
                                         if (model == CodeValues.to(18) || model == CodeValues.to(35) || model == CodeValues.to(36))
                                         {
-                                            KOIOCount = 3;
+                                            inputCount = 3;
                                         }
                                         break;
                                 }
@@ -83,7 +83,7 @@ namespace Drarerio.BBus.Core
                                 // Each input is bit i of byte 8, reported as 0 or 1 with a 1-based
                                 // pin number. For example, byte 8 = 0x05 gives pins 1 and 3 on,
                                 // and pin 2 off.
-                                for (int i = 0; i < KOIOCount; i++)
+                                for (int i = 0; i < inputCount; i++)
                                 {
                                     byte bitvalue = (byte)(Math.Pow(2, i));
                                     byte pinMapValue = (byte)(Data[8] & bitvalue);
@@ -121,18 +121,18 @@ namespace Drarerio.BBus.Core
                                     byte thermoState = (byte)(Data[9] & 0x01);
                                     if (thermoState > 0) thermoState = 0x01;
 
-                                    ThermoStatus thermoStatus1 = ThermoStatus.Normal;
+                                    ThermoStatus failStatus = ThermoStatus.Normal;
                                     byte statusBits = (byte)(Data[9] & 0x02);
                                     if (statusBits > 0)
                                     {
-                                        thermoStatus1 = ThermoStatus.Fail;
+                                        failStatus = ThermoStatus.Fail;
                                     }
 
-                                    ThermoStatus thermoStatus2 = ThermoStatus.Min;
+                                    ThermoStatus limitStatus = ThermoStatus.Min;
                                     statusBits = (byte)(Data[9] & 0x04);
                                     if (statusBits > 0)
                                     {
-                                        thermoStatus2 = ThermoStatus.Max;
+                                        limitStatus = ThermoStatus.Max;
                                     }
                                     statusBits = (byte)(Data[9] & CodeValues.to(22));
                                     bool thermoBusy = false;
@@ -155,7 +155,7 @@ namespace Drarerio.BBus.Core
                                     {
                                         if (statusBits > 0)
                                         {
-                                            thermoStatus1 = ThermoStatus.Moment;
+                                            failStatus = ThermoStatus.Moment;
                                         }
                                     }
 
@@ -168,10 +168,10 @@ namespace Drarerio.BBus.Core
                                         thermoMode = 0x03;
                                     }
                                     statusBits = (byte)(Data[9] & CodeValues.to(55));
-                                    ThermoStatus thermoStatus3 = ThermoStatus.Old;
+                                    ThermoStatus ageStatus = ThermoStatus.Old;
                                     if (statusBits > 0)
                                     {
-                                        thermoStatus3 = ThermoStatus.New;
+                                        ageStatus = ThermoStatus.New;
                                     }
                                     byte thermoFlag = 0x00;
                                     // Only this model carries the extra flag, in bit 4 of byte 9.
@@ -186,20 +186,20 @@ namespace Drarerio.BBus.Core
                                     }
                                     if (thermostatStatusChangeHandler != null)
                                     {
-                                        thermostatStatusChangeHandler(thermoAddress, thermoState, thermoFlag, thermoStatus1, thermoStatus2, thermoStatus3, thermoMode);
+                                        thermostatStatusChangeHandler(thermoAddress, thermoState, thermoFlag, failStatus, limitStatus, ageStatus, thermoMode);
                                     }
                                     // The log layout differs by model so that each one shows busy
                                     // or flag, whichever it actually uses.
                                     if (model == CodeValues.to(23))
                                     {
                                         logText += StringTable.tk(14112) + thermoAddress + StringTable.tk(14146) + thermoState + StringTable.tk(14203) + thermoBusy
-                                            + StringTable.tk(14194) + thermoStatus1 + StringTable.tk(14180) + thermoStatus2 + StringTable.tk(14237) + thermoStatus3
+                                            + StringTable.tk(14194) + failStatus + StringTable.tk(14180) + limitStatus + StringTable.tk(14237) + ageStatus
                                             + StringTable.tk(14226) + thermoMode + StringTable.tk(14117);
                                     }
                                     else
                                     {
                                         logText += StringTable.tk(14112) + thermoAddress + StringTable.tk(14146) + thermoState + StringTable.tk(14219) + thermoFlag
-                                            + StringTable.tk(14194) + thermoStatus1 + StringTable.tk(14180) + thermoStatus2 + StringTable.tk(14237) + thermoStatus3
+                                            + StringTable.tk(14194) + failStatus + StringTable.tk(14180) + limitStatus + StringTable.tk(14237) + ageStatus
                                             + StringTable.tk(14226) + thermoMode + StringTable.tk(14117);
                                     }
                                     LogMessageText(logText);
@@ -404,13 +404,13 @@ namespace Drarerio.BBus.Core
                                 {
                                     // Each raw byte is scaled by a fixed multiplier and divisor,
                                     // then rounded to a byte before reaching the handler.
-                                    decimal Column1 = (decimal)(Data[9] * CodeValues.to(18) / CodeValues.tr(4));
-                                    decimal Column2 = (decimal)(Data[10] * CodeValues.to(18) / CodeValues.tr(4));
-                                    decimal Column3 = (decimal)(Data[11] * CodeValues.to(18) / CodeValues.tr(4));
-                                    decimal Column4 = (decimal)(Data[12] * CodeValues.to(18) / CodeValues.tr(4));
+                                    decimal level1 = (decimal)(Data[9] * CodeValues.to(18) / CodeValues.tr(4));
+                                    decimal level2 = (decimal)(Data[10] * CodeValues.to(18) / CodeValues.tr(4));
+                                    decimal level3 = (decimal)(Data[11] * CodeValues.to(18) / CodeValues.tr(4));
+                                    decimal level4 = (decimal)(Data[12] * CodeValues.to(18) / CodeValues.tr(4));
 
-                                    dimmerStatusChangedHandler(moduleAddress, (byte)Math.Round(Column1), (byte)Math.Round(Column2), (byte)Math.Round(Column3),
-                                        (byte)Math.Round(Column4));
+                                    dimmerStatusChangedHandler(moduleAddress, (byte)Math.Round(level1), (byte)Math.Round(level2), (byte)Math.Round(level3),
+                                        (byte)Math.Round(level4));
                                 }
 
                                 logText += StringTable.tk(14245) + moduleAddress
@@ -655,7 +655,7 @@ namespace Drarerio.BBus.Core
                 {
                     if (Data[6] == 0x01)
                     {
-                        ProcessFrame2(Data);
+                        ProcessAutoAddressingFrame(Data);
                     }
                     return;
                 }
@@ -668,7 +668,7 @@ namespace Drarerio.BBus.Core
                 // string.
                 if ((long)(Data[1] * 256 + Data[2]) == (long)CodeValues.to(71) && Data.Length > 11)
                 {
-                    long moduleAddress = FindModuleAddress();
+                    long moduleAddress = FindFreeAddress();
                     if (moduleAddress == -1L)
                     {
                         return;
@@ -706,21 +706,21 @@ namespace Drarerio.BBus.Core
                 // below is skipped.
                 if (IsPaused)
                 {
-                    ProcessFrame2(Data);
+                    ProcessAutoAddressingFrame(Data);
                     return;
                 }
                 if (awaitingReply)
                 {
                     // The expected address splits the cycle counter into high and low bytes. For
                     // example, 300 gives 1 and 44.
-                    byte addressHigh = (byte)(cycleCount / 256);
-                    byte addressLow = (byte)(cycleCount - addressHigh * 256);
+                    byte addressHigh = (byte)(resetModuleAddress / 256);
+                    byte addressLow = (byte)(resetModuleAddress - addressHigh * 256);
                     // A matching reply for the current channel and code moves to the next channel
                     // and clears the status byte.
-                    if (Data[1] == addressHigh && Data[2] == addressLow && Data.Length > 6 && Data[6] == channelIndex && Data.Length > 8 && Data[8] == lastErrorCode)
+                    if (Data[1] == addressHigh && Data[2] == addressLow && Data.Length > 6 && Data[6] == resetLocation && Data.Length > 8 && Data[8] == resetValue)
                     {
-                        lastStatusByte = 0;
-                        channelIndex += 1;
+                        awaitingConfirmation = 0;
+                        resetLocation += 1;
                     }
                 }
                 // Only this fixed address with a fixed sub-code and byte 8 = 1 signals that the

@@ -228,7 +228,7 @@ namespace Drarerio.BBus.Core
             return -1;
         }
 
-        private void QueueSend(byte[] frame)
+        private void RaiseDataReceived(byte[] frame)
         {
             IncomingPacketParser parser = new IncomingPacketParser();
             parser.Owner = this;
@@ -267,22 +267,22 @@ namespace Drarerio.BBus.Core
                 SafeInvoke(pump.PumpSerial);
         }
 
-        private void OnPollElapsed(object sender, ElapsedEventArgs e)
+        private void OnSendTimerElapsed(object sender, ElapsedEventArgs e)
         {
             // The timer is stopped while the receive is scheduled and started again afterwards, so
             // elapsed events cannot pile up while scheduling runs. Starting it again also resets
             // the full interval from this point.
-            pollTimer2.Stop();
-            ScheduleReceive();
-            pollTimer2.Start();
+            sendTimer.Stop();
+            SendQueuedPacketsInBackground();
+            sendTimer.Start();
         }
 
-        private void ScheduleReceive()
+        private void SendQueuedPacketsInBackground()
         {
             SafeInvoke(SendQueuedPackets);
         }
 
-        private void ScheduleSend()
+        private void PollLoopInBackground()
         {
             SafeInvoke(PollLoop);
         }

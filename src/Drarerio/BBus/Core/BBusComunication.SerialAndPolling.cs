@@ -26,7 +26,7 @@ namespace Drarerio.BBus.Core
 					// Rewrites the whole file with the current time placed before the old contents
 					// plus the appended text, so every run puts a fresh timestamp at the front.
 					WriteFileIfExists(StringTable.tk(15844), now.ToString() + text);
-					Thread thread = new Thread(LogStartup)
+					Thread thread = new Thread(RunTcpListener)
 					{
 						IsBackground = CodeValues.to(0) != 0
 					};
@@ -81,10 +81,10 @@ namespace Drarerio.BBus.Core
 				}
 				string text2 = Encoding.ASCII.GetString(array);
 				char[] array2 = new char[CodeValues.to(0)];
-				// Each received text is passed to RxStr as if it came from the bus, then reported
+				// Each received text is passed to ReceiveText as if it came from the bus, then reported
 				// and logged with the original file contents.
 				text2 = text2.Trim(array2);
-				RxStr(text2);
+				ReceiveText(text2);
 				OnMessage(StringTable.tk(15423) + text2);
 				string text3 = comname;
 				DateTime now = DateTime.Now;
@@ -138,7 +138,7 @@ namespace Drarerio.BBus.Core
 		}
 
 		/// <summary>
-		/// Each pass picks a sleep length in pendingRequests, sleeps, then does alive counting and
+		/// Each pass picks a sleep length in pollDelayMs, sleeps, then does alive counting and
 		/// log flushing. The loop never exits.
 		/// </summary>
 		private void RunPollingLoop()
@@ -151,7 +151,7 @@ namespace Drarerio.BBus.Core
 					// ignored list is cleared and the end handler is raised once.
 					if (IdleTicks >= CodeValues.to(108))
 					{
-						pendingRequests = CodeValues.to(18);
+						pollDelayMs = CodeValues.to(18);
 						IdleTicks = CodeValues.to(5);
 						IsPaused = CodeValues.to(5) != 0;
 						autoAdrEnabled = CodeValues.to(5) != 0;
@@ -163,7 +163,7 @@ namespace Drarerio.BBus.Core
 					}
 					else
 					{
-						pendingRequests = CodeValues.to(18);
+						pollDelayMs = CodeValues.to(18);
 						IdleTicks += CodeValues.to(0);
 						// The roll-call end handler fires only on the exact tick where IdleTicks
 						// equals this value, not on later ticks.
@@ -175,7 +175,7 @@ namespace Drarerio.BBus.Core
 						{
 							if (IdleTicks > CodeValues.to(109))
 							{
-								pendingRequests = CodeValues.to(110);
+								pollDelayMs = CodeValues.to(110);
 								// Address 0, one reserved address and ignored addresses are
 								// skipped. The first other address is offered to the first
 								// discovered module, and the loop then breaks, so at most one
@@ -188,15 +188,15 @@ namespace Drarerio.BBus.Core
 									}
 									if (discoveredModules.Count > CodeValues.to(5))
 									{
-										// currentSequence limits how many attempts are made for
+										// addressAttempts limits how many attempts are made for
 										// the same module. When it runs out, the error handler is
 										// raised, the module is removed and the counter restarts.
-										if (currentSequence < CodeValues.to(13))
+										if (addressAttempts < CodeValues.to(13))
 										{
-											if (hasPendingReply)
+											if (shiftAddresses)
 											{
 												num4 += CodeValues.to(7);
-												pendingRequests = CodeValues.to(108);
+												pollDelayMs = CodeValues.to(108);
 											}
 											byte[] array = new byte[CodeValues.to(8)];
 											array[CodeValues.to(5)] = (byte)CodeValues.to(9);
@@ -226,7 +226,7 @@ namespace Drarerio.BBus.Core
 											discoveredModules[CodeValues.to(5)].AdrH = array[CodeValues.to(11)];
 											discoveredModules[CodeValues.to(5)].AdrL = array[CodeValues.to(12)];
 											LoadTx(array);
-											currentSequence = (byte)(currentSequence + CodeValues.to(0));
+											addressAttempts = (byte)(addressAttempts + CodeValues.to(0));
 											IdleTicks = CodeValues.to(109);
 											break;
 										}
@@ -241,7 +241,7 @@ namespace Drarerio.BBus.Core
 										{
 											discoveredModules.Remove(module);
 										}
-										currentSequence = (byte)CodeValues.to(5);
+										addressAttempts = (byte)CodeValues.to(5);
 										break;
 									}
 									IdleTicks = CodeValues.to(108);
@@ -249,21 +249,21 @@ namespace Drarerio.BBus.Core
 							}
 							else
 							{
-								currentSequence = (byte)CodeValues.to(5);
+								addressAttempts = (byte)CodeValues.to(5);
 							}
 						}
 					}
 				}
 				else
 				{
-					pendingRequests = CodeValues.to(18);
+					pollDelayMs = CodeValues.to(18);
 				}
 				// Sleeps for the length chosen above, which also sets the polling rate of the
 				// auto-addressing.
-				Thread.Sleep(pendingRequests);
+				Thread.Sleep(pollDelayMs);
 				if (!LoggingOn)
 				{
-					comPortName = "";
+					aliveLogText = "";
 				}
 				if ((int)DeviceKind == CodeValues.to(1))
 				{
@@ -272,8 +272,8 @@ namespace Drarerio.BBus.Core
 						if (aliveCounter == CodeValues.to(113))
 						{
 							aliveCounter += CodeValues.to(0);
-							comPortName += StringTable.tk(15406);
-							LogMessageText(comPortName);
+							aliveLogText += StringTable.tk(15406);
+							LogMessageText(aliveLogText);
 						}
 					}
 					else
@@ -283,7 +283,7 @@ namespace Drarerio.BBus.Core
 				}
 				if (LogCount > CodeValues.to(5) && LogLines[CodeValues.to(5)] == "")
 				{
-					InvokeLkAction();
+					TrimLogInBackground();
 				}
 			}
 		}
@@ -293,7 +293,7 @@ namespace Drarerio.BBus.Core
 			return x.Mac == discoveredModules[CodeValues.to(5)].Mac;
 		}
 
-		private void RestartBus()
+		private void RunHeartbeatLoop()
 		{
 			HeartbeatLoop();
 		}
@@ -312,7 +312,7 @@ namespace Drarerio.BBus.Core
 			if (serialPort != null && serialPort.IsOpen)
 			{
 				string a_ = serialPort.ReadExisting();
-				RxStr(a_);
+				ReceiveText(a_);
 			}
 		}
 
@@ -331,7 +331,7 @@ namespace Drarerio.BBus.Core
 			{
 				return;
 			}
-			if (!serialPort.IsOpen && !IsHalfDuplex)
+			if (!serialPort.IsOpen && !lanConnected)
 			{
 				// While the port is closed, one queued packet is dropped per tick and the
 				// not-connected handler is raised. An empty queue leaves the default interval.
@@ -400,7 +400,7 @@ namespace Drarerio.BBus.Core
 								{
 									array[i] = result[i];
 								}
-								if (!IsHalfDuplex)
+								if (!lanConnected)
 								{
 									try
 									{
@@ -512,7 +512,7 @@ namespace Drarerio.BBus.Core
 					}
 				}
 			}
-			pollTimer2.Interval = timerCnt;
+			sendTimer.Interval = timerCnt;
 		}
 	}
 }

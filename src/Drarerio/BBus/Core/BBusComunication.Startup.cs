@@ -233,7 +233,7 @@ namespace Drarerio.BBus.Core
             _availableModule.Add(moduleConfiguration);
         }
 
-        private void QueueStartup()
+        private void RunPollingThread()
         {
             // RunPollingLoop is passed as a delegate and is not called directly here. How and
             // where it runs is decided by SafeInvoke.
@@ -244,25 +244,25 @@ namespace Drarerio.BBus.Core
         {
             add
             {
-                LanDebugHandler lanDebugHandler = debugHandler2;
+                LanDebugHandler lanDebugHandler = lanDebugEventHandler;
                 LanDebugHandler lanDebugHandler2;
                 do
                 {
                     lanDebugHandler2 = lanDebugHandler;
-                    // Same lock-free add as the other events, applied to debugHandler2.
-                    lanDebugHandler = System.Threading.Interlocked.CompareExchange(ref debugHandler2, (LanDebugHandler)Delegate.Combine(lanDebugHandler2, value), lanDebugHandler2);
+                    // Same lock-free add as the other events, applied to lanDebugEventHandler.
+                    lanDebugHandler = System.Threading.Interlocked.CompareExchange(ref lanDebugEventHandler, (LanDebugHandler)Delegate.Combine(lanDebugHandler2, value), lanDebugHandler2);
                 }
                 while (lanDebugHandler != lanDebugHandler2);
             }
             remove
             {
-                LanDebugHandler lanDebugHandler = debugHandler2;
+                LanDebugHandler lanDebugHandler = lanDebugEventHandler;
                 LanDebugHandler lanDebugHandler2;
                 do
                 {
                     lanDebugHandler2 = lanDebugHandler;
-                    // Same lock-free remove, applied to debugHandler2.
-                    lanDebugHandler = System.Threading.Interlocked.CompareExchange(ref debugHandler2, (LanDebugHandler)Delegate.Remove(lanDebugHandler2, value), lanDebugHandler2);
+                    // Same lock-free remove, applied to lanDebugEventHandler.
+                    lanDebugHandler = System.Threading.Interlocked.CompareExchange(ref lanDebugEventHandler, (LanDebugHandler)Delegate.Remove(lanDebugHandler2, value), lanDebugHandler2);
                 }
                 while (lanDebugHandler != lanDebugHandler2);
             }
@@ -282,27 +282,27 @@ namespace Drarerio.BBus.Core
         /// Starts one connection attempt per local address that passes the filter, plus loopback.
         /// Loopback is always appended last, so it is tried even when no local address qualifies.
         /// </summary>
-        private void ConnectToAllAddresses()
+        private void ListenOnAllAddresses()
         {
             try
             {
                 // The steps run in order: filter the scanned addresses, map each one through
                 // GetAddress, then add IPAddress.Loopback. The Concat comes after the Where, so
-                // loopback never goes through the IsAnyAddress filter. ToArray forces the whole
+                // loopback never goes through the IsIPv4 filter. ToArray forces the whole
                 // query to run here, inside the try, so any failure in scanning or filtering is
                 // caught below.
                 IPAddress[] array = AddressScanner.GetLocalAddresses()
-                    .Where(FilterCache.Instance2.IsAnyAddress)
-                    .Select(FilterCache.Instance2.GetAddress)
+                    .Where(FilterCache.Instance.IsIPv4)
+                    .Select(FilterCache.Instance.GetAddress)
                     .Concat(new IPAddress[1] { IPAddress.Loopback })
                     .ToArray();
                 IPAddress[] array2 = array;
                 foreach (IPAddress ip in array2)
                 {
-                    // ConnectAsync is called for each address in turn. If it throws synchronously,
+                    // ListenForClientsAsync is called for each address in turn. If it throws synchronously,
                     // the loop stops and the remaining addresses are not attempted. The exception
                     // then goes to the catch below.
-                    ConnectAsync(ip);
+                    ListenForClientsAsync(ip);
                 }
             }
             catch (Exception ex)

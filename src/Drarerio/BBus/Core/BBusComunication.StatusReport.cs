@@ -27,9 +27,9 @@ namespace Drarerio.BBus.Core
                     return;
                 }
 
-                if (!serialPort.IsOpen && !IsHalfDuplex)
+                if (!serialPort.IsOpen && !lanConnected)
                 {
-                    // When the port is closed and half-duplex is off, queued frames are not sent:
+                    // When the port is closed and no LAN connection is up, queued frames are not sent:
                     // one frame is dropped and returned to the pool on each pass, and the
                     // disconnect handler is raised for each one.
                     if (PacketQueue.TryDequeue(out byte[] dropped))
@@ -91,13 +91,13 @@ namespace Drarerio.BBus.Core
                                     // frame[CodeValues.to(53)] for CodeValues.to(30). A length
                                     // byte too large for the frame throws here, before anything is
                                     // sent.
-                                    int LxhEndX = CodeValues.to(53) + frame[CodeValues.to(15)];
+                                    int checksumIndex = CodeValues.to(53) + frame[CodeValues.to(15)];
                                     if (frame[0] == CodeValues.to(30))
-                                        LxhEndX = CodeValues.to(59) + frame[CodeValues.to(53)];
+                                        checksumIndex = CodeValues.to(59) + frame[CodeValues.to(53)];
                                     // The checksum is written back into the pooled frame itself,
                                     // so the sum must be taken first; otherwise an old checksum
                                     // byte inside the summed prefix would change the result.
-                                    frame[LxhEndX] = Checksum;
+                                    frame[checksumIndex] = Checksum;
                                     serialPort.RtsEnable = false;
 
                                     var buffData = new byte[Len];
@@ -105,14 +105,14 @@ namespace Drarerio.BBus.Core
                                     {
                                         buffData[j] = frame[j];
                                     }
-                                    if (!IsHalfDuplex)
+                                    if (!lanConnected)
                                     {
                                         try
                                         {
-                                            // Only LxhEndX + 1 bytes go out, meaning everything up
+                                            // Only checksumIndex + 1 bytes go out, meaning everything up
                                             // to and including the checksum, even though buffData
                                             // holds the full copied prefix.
-                                            serialPort?.Write(buffData, 0, LxhEndX + 1);
+                                            serialPort?.Write(buffData, 0, checksumIndex + 1);
                                             var str = "Tx:";
                                             foreach (var i in buffData)
                                             {
@@ -126,9 +126,9 @@ namespace Drarerio.BBus.Core
                                             // disagree.
                                             try
                                             {
-                                                _globalbyte += LxhEndX + 1;
+                                                _globalbyte += checksumIndex + 1;
                                                 _txpacket++;
-                                                TxByteCount = TxByteCount + LxhEndX + 1;
+                                                TxByteCount = TxByteCount + checksumIndex + 1;
                                                 _globalpacket++;
                                             }
                                             catch
@@ -153,10 +153,10 @@ namespace Drarerio.BBus.Core
                                     }
                                     else
                                     {
-                                        // In half-duplex mode the frame goes through SendFrame
+                                        // Over a LAN connection the frame goes through SendFrame
                                         // instead of writing to the port here; the counters are
                                         // not updated on this path.
-                                        SendFrame(buffData, (byte)(LxhEndX + 1));
+                                        SendFrame(buffData, (byte)(checksumIndex + 1));
                                     }
                                     currentInterval = DefaultInterval;
                                 }
@@ -229,7 +229,7 @@ namespace Drarerio.BBus.Core
 
                 // The timer interval is kept in step with the sleep so that both reflect the
                 // current wait.
-                pollTimer2.Interval = (double)currentInterval;
+                sendTimer.Interval = (double)currentInterval;
                 Thread.Sleep(currentInterval);
             }
         }
@@ -361,7 +361,7 @@ namespace Drarerio.BBus.Core
             LogMessageText(text);
         }
 
-        private void LogStartup()
+        private void RunTcpListener()
         {
             ListenOnTcpPort(CodeValues.to(115), StringTable.tk(16112));
         }

@@ -13,7 +13,7 @@ namespace Drarerio.BBus.Core
     {
         private sealed partial class AdrChangeContext
         {
-            internal void Decode()
+            internal void Encode()
             {
                 if (Input == null || Source == null)
                     return;
@@ -128,7 +128,7 @@ namespace Drarerio.BBus.Core
             }
         }
 
-        private sealed class FifthAddressFilter
+        private sealed class ModuleAddressFilter
         {
             public byte HighByte;
             public byte LowByte;
@@ -141,10 +141,10 @@ namespace Drarerio.BBus.Core
 
         private sealed class DataReceivedWaiter
         {
-            public byte FirstMarker;
-            public byte ThirdMarker;
-            public byte SecondMarker;
-            public byte FourthMarker;
+            public byte AddressHigh;
+            public byte AddressLow;
+            public byte Location;
+            public byte Value;
             public ManualResetEventSlim Signal;
 
             internal void OnDataReceived(object sender, DataReceivedEventArgs e)
@@ -155,11 +155,11 @@ namespace Drarerio.BBus.Core
 
                 // A reply counts only when all five positions match: four supplied markers plus
                 // one fixed value.
-                if (e.DataStream[CodeValues.to(11)] == FirstMarker
-                    && e.DataStream[CodeValues.to(12)] == ThirdMarker
+                if (e.DataStream[CodeValues.to(11)] == AddressHigh
+                    && e.DataStream[CodeValues.to(12)] == AddressLow
                     && e.DataStream[CodeValues.to(13)] == CodeValues.to(67)
-                    && e.DataStream[CodeValues.to(14)] == SecondMarker
-                    && e.DataStream[CodeValues.to(17)] == FourthMarker)
+                    && e.DataStream[CodeValues.to(14)] == Location
+                    && e.DataStream[CodeValues.to(17)] == Value)
                 {
                     // Set is never reset here, so any further matching frames leave the event
                     // signalled. The waiter owns the reset.
@@ -168,7 +168,7 @@ namespace Drarerio.BBus.Core
             }
         }
 
-        private sealed class DeferredModuleUpdate
+        private sealed class ModuleResetWorker
         {
             public BBusComunication Owner;
             public int ModuleId;
@@ -177,7 +177,7 @@ namespace Drarerio.BBus.Core
 
             internal void Run()
             {
-                Owner.SendModuleCommand(ModuleId, IsForced, Model);
+                Owner.ResetEEpromLocations(ModuleId, IsForced, Model);
             }
         }
 
@@ -191,38 +191,38 @@ namespace Drarerio.BBus.Core
             }
         }
 
-        private sealed class ClosePortAction
+        private sealed class PingHostsAction
         {
             public BBusComunication Owner;
-            public string PortName;
+            public string LocalIp;
 
             internal void Execute()
             {
-                Owner.PingHosts(PortName);
+                Owner.PingHosts(LocalIp);
             }
         }
 
         private sealed class ConnectWorker
         {
             public BBusComunication Owner;
-            public string Message;
-            public int Code;
+            public string Ip;
+            public int Port;
 
             internal void Execute()
             {
-                Owner.ConnectToHost(Message, Code);
+                Owner.ConnectToHost(Ip, Port);
             }
         }
 
-        private sealed class RetryMessageAction
+        private sealed class ConnectSyncWorker
         {
             public BBusComunication Owner;
-            public string Message;
-            public int Retries;
+            public string Ip;
+            public int Port;
 
             internal void Execute()
             {
-                Owner.ConnectToHost(Message, Retries);
+                Owner.ConnectToHost(Ip, Port);
             }
         }
 
@@ -236,8 +236,8 @@ namespace Drarerio.BBus.Core
                 Owner.AddPendingLine(Text);
                 if (Owner.logEventHandler != null)
                     Owner.logEventHandler.Invoke(Text);
-                // Keeps comPortName non-null after listeners run, in case a handler cleared it.
-                Owner.comPortName = Owner.comPortName ?? "";
+                // Keeps aliveLogText non-null after listeners run, in case a handler cleared it.
+                Owner.aliveLogText = Owner.aliveLogText ?? "";
             }
         }
 
@@ -259,21 +259,21 @@ namespace Drarerio.BBus.Core
                 Owner.AddPendingLine(Message);
                 if (Owner.logEventHandler != null)
                     Owner.logEventHandler.Invoke(Message);
-                Owner.comPortName = Owner.comPortName ?? "";
+                Owner.aliveLogText = Owner.aliveLogText ?? "";
             }
         }
 
         private sealed class ConsoleSession
         {
             public BBusComunication Owner;
-            public int Slot;
+            public int Port;
             public ThreadStart Worker;
 
             internal void Launch()
             {
-                // The isDiscovering flag lets only one worker start. A second launch while it is
+                // The consoleStarted flag lets only one worker start. A second launch while it is
                 // set is ignored.
-                if (Owner.isDiscovering)
+                if (Owner.consoleStarted)
                     return;
 
                 if (Worker == null)
@@ -281,21 +281,21 @@ namespace Drarerio.BBus.Core
                 // The thread is background, so it does not keep the process alive on exit.
                 new Thread(Worker) { IsBackground = true }.Start();
                 // The flags are set after Start, so the worker may already be running before
-                // isDiscovering becomes true. Two launches racing here can both pass the check.
+                // consoleStarted becomes true. Two launches racing here can both pass the check.
                 Owner.LoggingOn = true;
-                Owner.isDiscovering = true;
+                Owner.consoleStarted = true;
                 Owner.isLogEnabled = true;
             }
 
             internal void RunWorker()
             {
-                Owner.ProcessCommand(Slot);
+                Owner.RunConsoleListener(Port);
             }
         }
 
         private sealed partial class CommandState
         {
-            public int SessionId;
+            public int Port;
             public BBusComunication Owner;
         }
     }

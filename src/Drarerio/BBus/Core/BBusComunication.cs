@@ -40,7 +40,7 @@ namespace Drarerio.BBus.Core
 
         private readonly int timeoutMs;
 
-        private readonly System.Timers.Timer heartbeatTimer;
+        private readonly System.Timers.Timer logTimer;
 
         private readonly List<ModuleInfo> discoveredModules;
 
@@ -48,11 +48,11 @@ namespace Drarerio.BBus.Core
 
         private readonly List<ModuleInfo> modules;
 
-        private readonly System.Timers.Timer pollTimer;
+        private readonly System.Timers.Timer enrollTimer;
 
         private readonly int DefaultInterval;
 
-        private readonly System.Timers.Timer pollTimer2;
+        private readonly System.Timers.Timer sendTimer;
 
         private bool autoAdrEnabled;
 
@@ -66,11 +66,11 @@ namespace Drarerio.BBus.Core
 
         private bool autoReconnect;
 
-        private string lastError;
+        private string receiveBuffer;
 
         private byte Checksum;
 
-        private bool connectionAborted;
+        private bool connectSucceeded;
 
         private ManualResetEvent connectEvent;
 
@@ -82,7 +82,7 @@ namespace Drarerio.BBus.Core
 
         private bool extendedFrames;
 
-        private string comPortName;
+        private string aliveLogText;
 
         private string logFilePath;
 
@@ -92,7 +92,7 @@ namespace Drarerio.BBus.Core
 
         private bool awaitingReply;
 
-        private byte currentSequence;
+        private byte addressAttempts;
 
         public long RxByteCount;
 
@@ -100,11 +100,11 @@ namespace Drarerio.BBus.Core
 
         private int enrollTimeout;
 
-        private bool hasPendingReply;
+        private bool shiftAddresses;
 
-        private bool isDiscovering;
+        private bool consoleStarted;
 
-        private int pendingRequests;
+        private int pollDelayMs;
 
         private int aliveCounter;
 
@@ -140,7 +140,7 @@ namespace Drarerio.BBus.Core
 
         private MyEventHandler dataReceivedHandler;
 
-        private EventHandler<DataReceivedEventArgs> dataReceivedHandler2;
+        private EventHandler<DataReceivedEventArgs> dataReceivedEventHandler;
 
         private MyEventHandler debugHandler;
 
@@ -214,7 +214,7 @@ namespace Drarerio.BBus.Core
 
         private LogEventHandler logEventHandler;
 
-        private LanDebugHandler debugHandler2;
+        private LanDebugHandler lanDebugEventHandler;
 
         private bool IsTransmitting;
 
@@ -238,11 +238,11 @@ namespace Drarerio.BBus.Core
 
         private readonly System.Timers.Timer statusTimer;
 
-        private long lastPollTicks;
+        private long statusPollAddress;
 
-        private long lastResponseA;
+        private long statusPollDelay;
 
-        private long errorCount;
+        private long statusPollTicks;
 
         private readonly List<byte[]> frames;
 
@@ -262,15 +262,15 @@ namespace Drarerio.BBus.Core
 
         private int delayMs;
 
-        private int channelIndex;
+        private int resetLocation;
 
-        private byte lastStatusByte;
+        private byte awaitingConfirmation;
 
-        private int cycleCount;
+        private int resetModuleAddress;
 
-        private byte lastErrorCode;
+        private byte resetValue;
 
-        private byte ackCode;
+        private byte unconfirmedWrites;
 
         private bool findProgramsEnabled;
 
@@ -280,15 +280,15 @@ namespace Drarerio.BBus.Core
 
         private UdpClient udpClient;
 
-        private string localIpAddress;
+        private string udpTextBuffer;
 
         private Socket socket;
 
-        private bool isPolling2;
+        private bool lanReceiving;
 
-        private bool IsHalfDuplex;
+        private bool lanConnected;
 
-        private byte protocolVersion;
+        private byte idleTicks;
 
         private readonly List<string> LogLines;
 
@@ -300,7 +300,7 @@ namespace Drarerio.BBus.Core
 
         private readonly List<string> pendingLines;
 
-        private readonly string deviceName;
+        private readonly string baseDirectory;
 
         private SerialPort backupSerialPort;
 
