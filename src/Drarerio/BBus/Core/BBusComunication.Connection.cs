@@ -17,7 +17,7 @@ namespace Drarerio.BBus.Core
         /// Creates every list, queue, timer and the serial port object that the methods use, wires
         /// each timer to its handler, and starts what runs for the object's life: the polling loop,
         /// the LAN keep-alive, the start-up tasks, the UDP listener and the external-socket
-        /// listeners. No port or network connection is opened here.
+        /// listeners. No serial port or LAN bus connection is opened here.
         /// </summary>
         private BBusComunication(bool enabled)
         {
@@ -205,8 +205,8 @@ namespace Drarerio.BBus.Core
         private static void SetNewAddress(string newadr, string mac, BBusComunication owner)
         {
             AdrChangeContext context = new AdrChangeContext();
-            context.Input = newadr;
-            context.Source = mac;
+            context.NewAddress = newadr;
+            context.Mac = mac;
             context.Owner = owner;
             context.Encode();
         }
@@ -214,7 +214,7 @@ namespace Drarerio.BBus.Core
         private static void IdentifyModule(string mac, BBusComunication owner)
         {
             FrameEncoder encoder = new FrameEncoder();
-            encoder.Text = mac;
+            encoder.Mac = mac;
             encoder.Owner = owner;
             encoder.Encode();
         }

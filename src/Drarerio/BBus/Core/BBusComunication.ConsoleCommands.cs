@@ -17,35 +17,35 @@ namespace Drarerio.BBus.Core
         {
             internal void RunListener()
             {
-                int za;
-                var serv = new TcpListener(IPAddress.Any, this.Port);
+                int address;
+                var listener = new TcpListener(IPAddress.Any, this.Port);
                 try
                 {
-                    serv.Start();
+                    listener.Start();
                 }
                 catch ( Exception )
                 {
                     return;
                 }
 
-                string rx = "";
+                string logLine = "";
 
                 while (true)
                 {
-                    using Socket th = serv.AcceptSocket();
-                    if (!th.Connected)
+                    using Socket client = listener.AcceptSocket();
+                    if (!client.Connected)
                     {
                         continue;
                     }
 
-                    th.Send(Encoding.UTF8.GetBytes("RICEZIONE\r\n"));
+                    client.Send(Encoding.UTF8.GetBytes("RICEZIONE\r\n"));
 
-                    while (th.Connected)
+                    while (client.Connected)
                     {
                         try
                         {
-                            byte[] azero = new byte[1];
-                            th.Send(azero);
+                            byte[] keepAlive = new byte[1];
+                            client.Send(keepAlive);
                         }
                         catch ( Exception )
                         {
@@ -53,14 +53,14 @@ namespace Drarerio.BBus.Core
 
                         if (this.Owner.LogLines.Count > 0)
                         {
-                            rx = this.Owner.LogLines[0];
+                            logLine = this.Owner.LogLines[0];
                             this.Owner.LogLines.RemoveAt(0);
-                            if (rx != "" & rx != null)
+                            if (logLine != "" & logLine != null)
                             {
-                                rx = rx + "\r\n";
+                                logLine = logLine + "\r\n";
                                 try
                                 {
-                                    th.Send(Encoding.UTF8.GetBytes(rx));
+                                    client.Send(Encoding.UTF8.GetBytes(logLine));
                                 }
                                 catch ( Exception )
                                 {
@@ -68,78 +68,77 @@ namespace Drarerio.BBus.Core
                             }
                         }
 
-                        if (th.Available > 0)
+                        if (client.Available > 0)
                         {
                             var buff = new byte[CodeValues.to(121)];
-                            long len = th.Receive(buff, buff.Length, SocketFlags.None);
+                            long len = client.Receive(buff, buff.Length, SocketFlags.None);
                             if( len > 0 )
                             // A malformed command is dropped, and the next one is still served.
                             try
                             {
-                                string ip_tmp = Encoding.ASCII.GetString(buff, 0, (int)len);
+                                string command = Encoding.ASCII.GetString(buff, 0, (int)len);
                                 // == Rimuove i caratteri spuri alla fine delle chiamate con parametri
-                                ip_tmp = ip_tmp.Trim();
-                                ip_tmp = ip_tmp.Trim((char)CodeValues.to(61));
-                                ip_tmp = ip_tmp.Trim('\n');
-                                ip_tmp = ip_tmp.Trim((char)CodeValues.to(61));
-                                if (ip_tmp.Contains("StopServer"))
+                                command = command.Trim();
+                                command = command.Trim((char)CodeValues.to(61));
+                                command = command.Trim('\n');
+                                command = command.Trim((char)CodeValues.to(61));
+                                if (command.Contains("StopServer"))
                                 {
                                     string mess_err = @"Stop server - Questo comando e' stato inviato dal cient TCP/IP connesso al device con indirizzo ip " + "=> [" + "]";
                                     this.Owner.LogMessageText(mess_err);
                                 }
 
-                                if (ip_tmp.Contains("CloseComunication"))
+                                if (command.Contains("CloseComunication"))
                                 {
                                     this.Owner.CloseComunication();
                                 }
 
-                                if (ip_tmp.Contains("ConnectToTheBBusSerialPort"))
+                                if (command.Contains("ConnectToTheBBusSerialPort"))
                                 {
                                     this.Owner.ReportStatusInBackground();
                                 }
 
-                                if (ip_tmp.Contains("CloseALL"))
+                                if (command.Contains("CloseALL"))
                                 {
                                     this.Owner.CloseALL();
                                 }
 
-                                if (ip_tmp.Contains("ApplicationUpLoadLauncher0"))
+                                if (command.Contains("ApplicationUpLoadLauncher0"))
                                 {
                                     this.Owner.isLogEnabled = true;
                                     string rx_tmp = @"ApplicationUpLoadLauncher0";
                                     this.Owner.LogMessageText(rx_tmp);
                                 }
 
-                                if (ip_tmp.Contains("LouversCorrectFormatting0"))
+                                if (command.Contains("LouversCorrectFormatting0"))
                                 {
                                     this.Owner.isRecording = true;
                                     string rx_tmp = @"LouversCorrectFormatting0";
                                     this.Owner.LogMessageText(rx_tmp);
                                 }
 
-                                if (ip_tmp.Contains("LouversCorrectFormatting1"))
+                                if (command.Contains("LouversCorrectFormatting1"))
                                 {
                                     this.Owner.isRecording = false;
                                     string rx_tmp = @"LouversCorrectFormatting1";
                                     this.Owner.LogMessageText(rx_tmp);
                                 }
 
-                                if (ip_tmp.Contains("ApplicationUpLoadLauncher1"))
+                                if (command.Contains("ApplicationUpLoadLauncher1"))
                                 {
                                     this.Owner.isLogEnabled = false;
                                     string rx_tmp = @"ApplicationUpLoadLauncher1";
                                     this.Owner.LogMessageText(rx_tmp);
                                 }
 
-                                if (ip_tmp.Contains("DisableLoggerData"))
+                                if (command.Contains("DisableLoggerData"))
                                 {
                                     this.Owner.LoggingOn = false;
-                                    string ip_tmp2 = @"DisableLoggerData";
-                                    this.Owner.LogMessageText(ip_tmp2);
+                                    this.Owner.LogMessageText(@"DisableLoggerData");
                                     this.Owner.isStarted = false;
                                 }
 
-                                if (ip_tmp.Contains("EnableLoggerData"))
+                                if (command.Contains("EnableLoggerData"))
                                 {
                                     this.Owner.LoggingOn = true;
                                     string rx_tmp = @"EnableLoggerData";
@@ -147,27 +146,27 @@ namespace Drarerio.BBus.Core
                                     this.Owner.OpenWriteLog();
                                 }
 
-                                if (ip_tmp.Contains("Status_RequestModule"))
+                                if (command.Contains("Status_RequestModule"))
                                 {
-                                    string[] data_tmp = ip_tmp.Split(';');
-                                    if (data_tmp.Length == 2)
+                                    string[] parts = command.Split(';');
+                                    if (parts.Length == 2)
                                     {
-                                        this.Owner.RequestModuleStatus(System.Convert.ToInt16(data_tmp[1]));
+                                        this.Owner.RequestModuleStatus(System.Convert.ToInt16(parts[1]));
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SwitchOn_Output"))
+                                if (command.Contains("SwitchOn_Output"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 4)
                                     {
                                         this.Owner.SwitchOutput(Convert.ToInt64(outp[1]), System.Convert.ToByte(outp[2]), System.Convert.ToByte(outp[3]));
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SwitchOn_Output_Simula_Premuto"))
+                                if (command.Contains("SwitchOn_Output_Simula_Premuto"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 3)
                                     {
                                         this.Owner.SwitchOutput_ButtonSimulation(
@@ -176,9 +175,9 @@ namespace Drarerio.BBus.Core
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SwitchLouverMoveUpDown"))
+                                if (command.Contains("SwitchLouverMoveUpDown"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 3)
                                     {
                                         this.Owner.SwitchLouverMoveUpDown(Convert.ToInt16(outp[1]),
@@ -186,9 +185,9 @@ namespace Drarerio.BBus.Core
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SwitchLouver") && !ip_tmp.Contains("SwitchLouverMoveUpDown"))
+                                if (command.Contains("SwitchLouver") && !command.Contains("SwitchLouverMoveUpDown"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 3)
                                     {
                                         this.Owner.SwitchLouver(Convert.ToInt16(outp[1]),
@@ -196,9 +195,9 @@ namespace Drarerio.BBus.Core
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SwitchDimmer"))
+                                if (command.Contains("SwitchDimmer"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 5)
                                     {
                                         this.Owner.SwitchDimmer(Convert.ToInt16(outp[1]),
@@ -208,9 +207,9 @@ namespace Drarerio.BBus.Core
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SwitchDimmerRGB"))
+                                if (command.Contains("SwitchDimmerRGB"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 6)
                                     {
                                         this.Owner.SwitchDimmerRGB(Convert.ToInt16(outp[1]),
@@ -221,9 +220,9 @@ namespace Drarerio.BBus.Core
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SetThermostatSetPoint"))
+                                if (command.Contains("SetThermostatSetPoint"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 3)
                                     {
                                         this.Owner.SetThermostatSetPoint(Convert.ToInt16(outp[1]),
@@ -231,9 +230,9 @@ namespace Drarerio.BBus.Core
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SetThermostatSpRh"))
+                                if (command.Contains("SetThermostatSpRh"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 3)
                                     {
                                         this.Owner.SetThermostatSpRh(Convert.ToInt16(outp[1]),
@@ -241,60 +240,60 @@ namespace Drarerio.BBus.Core
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SetThermostatMode"))
+                                if (command.Contains("SetThermostatMode"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 3)
                                     {
-                                        ThermoStatus th_tmp = ThermoStatus.Cool;
+                                        ThermoStatus mode = ThermoStatus.Cool;
                                         if (outp[2] == "Off")
                                         {
-                                            th_tmp = ThermoStatus.Off;
+                                            mode = ThermoStatus.Off;
                                         }
 
                                         this.Owner.SetThermostatMode(Convert.ToInt16(outp[1]),
-                                                                    th_tmp);
+                                                                    mode);
                                     }
                                 }
 
-                                if (ip_tmp.Contains("SetThermostatSeason"))
+                                if (command.Contains("SetThermostatSeason"))
                                 {
-                                    string[] outp = ip_tmp.Split(';');
+                                    string[] outp = command.Split(';');
                                     if (outp.Length == 3)
                                     {
-                                        ThermoStatus th_tmp = ThermoStatus.Winter;
+                                        ThermoStatus season = ThermoStatus.Winter;
                                         if (outp[2] == "Summer")
                                         {
-                                            th_tmp = ThermoStatus.Summer;
+                                            season = ThermoStatus.Summer;
                                         }
 
                                         this.Owner.SetThermostatSeason(Convert.ToInt16(outp[1]),
-                                                                    th_tmp);
+                                                                    season);
                                     }
                                 }
 
-                                if (ip_tmp.Contains("GetModuleInfo"))
+                                if (command.Contains("GetModuleInfo"))
                                 {
-                                    int num = this.Owner.modules.Count;
+                                    int moduleCount = this.Owner.modules.Count;
                                     string rx_tmp = @"Adr;Nome;Descrizione;Codice;H;L;Modello;Tentativi";
-                                    for (int i = 0; i < num; i++)
+                                    for (int i = 0; i < moduleCount; i++)
                                     {
-                                        ModuleInfo needed = this.Owner.modules[i];
-                                        za = needed.AdrH * CodeValues.to(7) + needed.AdrL;
+                                        ModuleInfo module = this.Owner.modules[i];
+                                        address = module.AdrH * CodeValues.to(7) + module.AdrL;
                                         rx_tmp += "\r\n";
-                                        rx_tmp += needed.Mac;
+                                        rx_tmp += module.Mac;
                                         rx_tmp += ";";
-                                        rx_tmp += za;
+                                        rx_tmp += address;
                                         rx_tmp += ";";
-                                        rx_tmp += needed.Code;
+                                        rx_tmp += module.Code;
                                         rx_tmp += ";";
-                                        rx_tmp += needed.Model;
+                                        rx_tmp += module.Model;
                                         rx_tmp += ";";
-                                        rx_tmp += needed.Description;
+                                        rx_tmp += module.Description;
                                         rx_tmp += ";";
                                     }
 
-                                    if (num == 0)
+                                    if (moduleCount == 0)
                                     {
                                         rx_tmp += @"NOT FOUND";
                                     }
@@ -304,14 +303,14 @@ namespace Drarerio.BBus.Core
                                     this.Owner.LogMessageText(rx_tmp);
                                 }
 
-                                if (ip_tmp.Contains("SetClockBroadcast"))
+                                if (command.Contains("SetClockBroadcast"))
                                 {
                                     this.Owner.SetClockBroadcast();
                                 }
 
-                                if (ip_tmp.Contains("GetAssociatedInputsList") || ip_tmp.ToLower().Contains("getassociatedinputslist"))
+                                if (command.Contains("GetAssociatedInputsList") || command.ToLower().Contains("getassociatedinputslist"))
                                 {
-                                    string[] filtrato = ip_tmp.Split(' ');
+                                    string[] filtrato = command.Split(' ');
                                     if (this.Owner.dataReceivedHandler != null)
                                     {
                                         this.Owner.dataReceivedHandler.Invoke(filtrato[1]);

@@ -88,7 +88,7 @@ namespace Drarerio.BBus.Core
                     }
 
                     // DeviceKind decides the direction. One kind passes the frame to
-                    // DispatchFrame, the other puts it on the send queue. Any other kind does
+                    // DispatchFrame, the other hands it to RaiseDataReceived. Any other kind does
                     // neither, but the frame is still logged and passed to ProcessFrame.
                     if ((int)this.Owner.DeviceKind == CodeValues.to(1))
                     {
@@ -578,8 +578,8 @@ namespace Drarerio.BBus.Core
 
         private sealed partial class AdrChangeContext
         {
-            public string Input;
-            public string Source;
+            public string NewAddress;
+            public string Mac;
             public BBusComunication Owner;
         }
     }

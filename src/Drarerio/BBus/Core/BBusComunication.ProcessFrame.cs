@@ -11,9 +11,8 @@ namespace Drarerio.BBus.Core
         /// the module address (high byte first), byte 5 selects the message group and byte 6 the
         /// sub-code. Frames failing the start check are dropped silently.
         /// </summary>
-        void ProcessFrame(byte[] _Data)
+        void ProcessFrame(byte[] Data)
         {
-            byte[] Data = _Data;
             FrameAddressFilter addressFilter = new FrameAddressFilter();
             addressFilter.AddressBytes = Data;
             // An empty frame is dropped here before any index is read. Later branches check the
@@ -29,7 +28,7 @@ namespace Drarerio.BBus.Core
             // Module state is decoded only for this device kind and only for a module whose
             // address matches the frame. The enrollment, write-confirmation and ready checks
             // further down run for every device kind.
-            if ((int)DeviceKind == 1)
+            if (DeviceKind == System_Type.BBus)
             {
                 var foundedModule = modules.Where(addressFilter.MatchesAddress).FirstOrDefault();
                 if (foundedModule != null)
@@ -285,18 +284,18 @@ namespace Drarerio.BBus.Core
                                 if (foundedModule.Model == ModuleModel.BB_NICE_MOT)
                                 {
                                     foundedModule.OutputStatus = Data[9];
-                                    long IoLocker = Data[1] * 256 + Data[2];
+                                    long motorAddress = Data[1] * 256 + Data[2];
                                     if (foundedModule.OutputStatus > 0)
                                     {
                                         if (foundedModule.OutputStatusGeneralOld == 0)
                                         {
-                                            UpdateMotorStatus(IoLocker, foundedModule);
+                                            UpdateMotorStatus(motorAddress, foundedModule);
                                         }
                                     }
                                     else if (Data[6] == CodeValues.to(54))
                                     {
                                         foundedModule.InputStatus = Data[8];
-                                        UpdateMotorStatus(IoLocker, foundedModule);
+                                        UpdateMotorStatus(motorAddress, foundedModule);
                                     }
                                     foundedModule.OutputStatusGeneralOld = foundedModule.OutputStatus;
                                 }
@@ -362,30 +361,30 @@ namespace Drarerio.BBus.Core
                             }
                             if (foundedModule.Model == ModuleModel.BB_NICE_MOT)
                             {
-                                long IoLocker = Data[1] * 256 + Data[2];
+                                long motorAddress = Data[1] * 256 + Data[2];
                                 // Clearing the outputs before the motor update makes the input
                                 // change drive the motor state.
-                                foundedModule.OutputStatus = (byte)0x00;
+                                foundedModule.OutputStatus = 0x00;
 
-                                UpdateMotorStatus(IoLocker, foundedModule);
+                                UpdateMotorStatus(motorAddress, foundedModule);
                             }
                             LogMessageText(logText);
                         }
 
-                        // Sub-code 1 or 3 records the address as the current frame index. During
+                        // Sub-code 1 or 3 records the address in lastEchoAddress. During
                         // an active search it requests status twice and marks the search busy, so
                         // the next status reply completes that step.
                         if (Data.Length > 6 && (Data[6] == 0x01 || Data[6] == 0x03))
                         {
-                            frameIndex = Data[1] * 256 + Data[2];
+                            lastEchoAddress = Data[1] * 256 + Data[2];
 
                             if (findProgramsActive)
                             {
-                                int TmpId = Data[1] * 256 + Data[2];
+                                int moduleAddress = Data[1] * 256 + Data[2];
                                 findProgramsEnabled = false;
 
-                                RequestModuleStatus(TmpId);
-                                RequestModuleStatus(TmpId);
+                                RequestModuleStatus(moduleAddress);
+                                RequestModuleStatus(moduleAddress);
                                 findProgramsBusy = true;
                             }
                         }
@@ -467,7 +466,7 @@ namespace Drarerio.BBus.Core
                         // point.
                         if (Data.Length > 14 && Data[6] == CodeValues.to(55) && (Data[8] == CodeValues.to(65) || Data[8] == CodeValues.to(66)))
                         {
-                            long Name = Data[1] * 256 + Data[2];
+                            long thermoAddress = Data[1] * 256 + Data[2];
                             if (Data[8] == CodeValues.to(65))
                             {
                                 if (thermostatTemperatureHandler != null)
@@ -475,15 +474,15 @@ namespace Drarerio.BBus.Core
                                     // Temperature is the integer byte plus the fraction byte over
                                     // a divisor. Values above a threshold are shifted and
                                     // rescaled, which suggests a second unit or a signed range.
-                                    double Tmp = Data[9] + Data[10] / CodeValues.tr(6);
-                                    if (Tmp > CodeValues.tr(7))
+                                    double temperature = Data[9] + Data[10] / CodeValues.tr(6);
+                                    if (temperature > CodeValues.tr(7))
                                     {
-                                        Tmp = (Tmp - CodeValues.tr(8)) * CodeValues.tr(9);
+                                        temperature = (temperature - CodeValues.tr(8)) * CodeValues.tr(9);
                                     }
-                                    double Hum = Data[12] + Data[13] / CodeValues.tr(6);
-                                    thermostatTemperatureHandler(Name, Tmp, Hum);
+                                    double spRun = Data[12] + Data[13] / CodeValues.tr(6);
+                                    thermostatTemperatureHandler(thermoAddress, temperature, spRun);
                                 }
-                                logText += StringTable.tk(13881) + Name + StringTable.tk(13910) + Data[9] + StringTable.tk(13905) + Data[10]
+                                logText += StringTable.tk(13881) + thermoAddress + StringTable.tk(13910) + Data[9] + StringTable.tk(13905) + Data[10]
                                     + StringTable.tk(13903) + Data[12] + StringTable.tk(13905) + Data[13] + StringTable.tk(14117);
                                 // Only this model adds humidity and a humidity set point, read
                                 // from bytes 11 and 14.
@@ -491,22 +490,22 @@ namespace Drarerio.BBus.Core
                                 {
                                     if (thermostatSetPointHumidityHandler != null)
                                     {
-                                        thermostatSetPointHumidityHandler(Name, Data[14]);
+                                        thermostatSetPointHumidityHandler(thermoAddress, Data[14]);
                                     }
                                     if (thermostatHumidityHandler != null)
                                     {
-                                        thermostatHumidityHandler(Name, Data[11]);
+                                        thermostatHumidityHandler(thermoAddress, Data[11]);
                                     }
-                                    logText += StringTable.tk(13895) + Name + StringTable.tk(13935) + Data[11] + StringTable.tk(13929) + Data[14] + StringTable.tk(14117);
+                                    logText += StringTable.tk(13895) + thermoAddress + StringTable.tk(13935) + Data[11] + StringTable.tk(13929) + Data[14] + StringTable.tk(14117);
                                 }
                             }
                             if (Data[8] == CodeValues.to(66))
                             {
                                 if (thermostatSetPointTHandler != null)
                                 {
-                                    thermostatSetPointTHandler(Name, Data[12] + Data[13] / CodeValues.tr(6));
+                                    thermostatSetPointTHandler(thermoAddress, Data[12] + Data[13] / CodeValues.tr(6));
                                 }
-                                logText += StringTable.tk(13920) + Name + StringTable.tk(13958) + Data[12] + StringTable.tk(13905) + Data[13] + StringTable.tk(14117);
+                                logText += StringTable.tk(13920) + thermoAddress + StringTable.tk(13958) + Data[12] + StringTable.tk(13905) + Data[13] + StringTable.tk(14117);
                             }
                             LogMessageText(logText);
                         }
@@ -666,7 +665,7 @@ namespace Drarerio.BBus.Core
                 // A reply counts only from the fixed enrollment address. A free module address is
                 // needed, and the 24-bit MAC from bytes 9 to 11 is bound to it as a decimal
                 // string.
-                if ((long)(Data[1] * 256 + Data[2]) == (long)CodeValues.to(71) && Data.Length > 11)
+                if (Data[1] * 256 + Data[2] == CodeValues.to(71) && Data.Length > 11)
                 {
                     long moduleAddress = FindFreeAddress();
                     if (moduleAddress == -1L)

@@ -15,35 +15,35 @@ namespace Drarerio.BBus.Core
         {
             internal void Encode()
             {
-                if (Input == null || Source == null)
+                if (NewAddress == null || Mac == null)
                     return;
 
-                // Input and Source are parsed as Int32 and widened to long, so a non-numeric value
+                // NewAddress and Mac are parsed as Int32 and widened to long, so a non-numeric value
                 // throws here before any frame is built.
-                long input = Convert.ToInt32(Input);
-                long source = Convert.ToInt32(Source);
+                long newAddress = Convert.ToInt32(NewAddress);
+                long mac = Convert.ToInt32(Mac);
                 // Slots not assigned below stay zero, because a new byte array is
                 // zero-initialised.
                 byte[] frame = new byte[CodeValues.to(8)];
                 frame[CodeValues.to(5)] = (byte)CodeValues.to(9);
                 frame[CodeValues.to(0)] = (byte)CodeValues.to(10);
                 frame[CodeValues.to(1)] = (byte)CodeValues.to(5);
-                // The input address is split into a quotient and a remainder by the same divisor.
+                // The new address is split into a quotient and a remainder by the same divisor.
                 // Convert.ToByte throws OverflowException if the quotient does not fit in a byte,
-                // so the input must stay below 256 times that divisor.
-                frame[CodeValues.to(11)] = Convert.ToByte(input / CodeValues.to(7));
+                // so the new address must stay below 256 times that divisor.
+                frame[CodeValues.to(11)] = Convert.ToByte(newAddress / CodeValues.to(7));
                 // The remainder is computed from the byte already stored, so this slot must be
                 // written after the quotient slot.
-                frame[CodeValues.to(12)] = Convert.ToByte(input - frame[CodeValues.to(11)] * CodeValues.to(7));
+                frame[CodeValues.to(12)] = Convert.ToByte(newAddress - frame[CodeValues.to(11)] * CodeValues.to(7));
                 frame[CodeValues.to(13)] = (byte)CodeValues.to(69);
                 frame[CodeValues.to(14)] = (byte)CodeValues.to(5);
                 frame[CodeValues.to(15)] = (byte)CodeValues.to(11);
-                // Source is split into three digits. This top digit uses a larger divisor and is
-                // subject to the same overflow rule as the input quotient.
-                frame[CodeValues.to(17)] = Convert.ToByte(source / CodeValues.to(72));
-                // This intermediate remainder feeds the next two slots, so the three source writes
+                // The MAC is split into three digits. This top digit uses a larger divisor and is
+                // subject to the same overflow rule as the new-address quotient.
+                frame[CodeValues.to(17)] = Convert.ToByte(mac / CodeValues.to(72));
+                // This intermediate remainder feeds the next two slots, so the three MAC writes
                 // must stay in this order.
-                long remainder = source - frame[CodeValues.to(17)] * CodeValues.to(72);
+                long remainder = mac - frame[CodeValues.to(17)] * CodeValues.to(72);
                 frame[CodeValues.to(53)] = Convert.ToByte(remainder / CodeValues.to(7));
                 long low = remainder - frame[CodeValues.to(53)] * CodeValues.to(7);
                 // What is left after both divisions goes into the last slot. It fits in a byte
@@ -55,15 +55,15 @@ namespace Drarerio.BBus.Core
 
         private sealed class FrameEncoder
         {
-            public string Text;
+            public string Mac;
             public BBusComunication Owner;
 
             internal void Encode()
             {
                 // This frame follows the same layout as the address-change frame, with fixed
                 // values where that frame puts the input address. Only the three-digit split of
-                // Text varies.
-                long value = Convert.ToInt32(Text);
+                // Mac varies.
+                long value = Convert.ToInt32(Mac);
                 byte[] frame = new byte[CodeValues.to(8)];
                 frame[CodeValues.to(5)] = (byte)CodeValues.to(9);
                 frame[CodeValues.to(0)] = (byte)CodeValues.to(10);
@@ -73,7 +73,7 @@ namespace Drarerio.BBus.Core
                 frame[CodeValues.to(13)] = (byte)CodeValues.to(69);
                 frame[CodeValues.to(14)] = (byte)CodeValues.to(13);
                 frame[CodeValues.to(15)] = (byte)CodeValues.to(11);
-                // Same three-level split as the source address in the address-change frame. The
+                // Same three-level split as the MAC in the address-change frame. The
                 // quotient must fit in a byte or Convert.ToByte throws.
                 frame[CodeValues.to(17)] = Convert.ToByte(value / CodeValues.to(72));
                 long remainder = value - frame[CodeValues.to(17)] * CodeValues.to(72);

@@ -230,7 +230,7 @@ namespace Drarerio.BBus.Core
 
         private readonly int frameSize;
 
-        private int frameIndex;
+        private int lastEchoAddress;
 
         private int enrollElapsed;
 
@@ -423,8 +423,7 @@ namespace Drarerio.BBus.Core
             }
             // This line is reached for every known module after its frames are queued, whatever
             // its model.
-            string text = "Moduleinfo null!" + moduleAddress.ToString() + " - " + moduleInfo.Model.ToString() + " - ";
-            this.LogMessageText(text);
+            this.LogMessageText("Moduleinfo null!" + moduleAddress.ToString() + " - " + moduleInfo.Model.ToString() + " - ");
         }
 
         /// <summary>
