@@ -41,7 +41,7 @@ namespace Drarerio.BBus.Core
                             // With auto-addressing on, the module is only queued and no event is
                             // raised yet. The event is raised later, when the module gets or
                             // reports an address.
-                            discoveredModules.Add(new ModuleInfo { Mac = remotesrcmac, Code = data[CodeValues.to(17)], Version = (byte)(data[CodeValues.to(60)]) });
+                            discoveredModules.Add(new ModuleInfo { Mac = remotesrcmac, Code = data[CodeValues.to(17)], Version = data[CodeValues.to(60)] });
                         }
                         else
                         {
@@ -57,20 +57,20 @@ namespace Drarerio.BBus.Core
                         if (!shiftAddresses)
                         {
                             uint localsrcmac = (uint)(data[CodeValues.to(53)] * CodeValues.to(72) + data[CodeValues.to(6)] * CodeValues.to(7) + data[CodeValues.to(59)]);
-                            short localatt = Convert.ToInt16(data[CodeValues.to(0)] * CodeValues.to(7) + data[CodeValues.to(1)]);
+                            short localAddress = Convert.ToInt16(data[CodeValues.to(0)] * CodeValues.to(7) + data[CodeValues.to(1)]);
 
                             #region estensione remota
                             // Only a real address counts. Zero and the reserved value would
                             // collide with the not-yet-addressed case above.
-                            if (localatt != CodeValues.to(71) && localatt != 0)
+                            if (localAddress != CodeValues.to(71) && localAddress != 0)
                             {
-                                AutoAdrEventCent(localatt.ToString(), data[CodeValues.to(17)].ToString(), data[CodeValues.to(60)].ToString(), Convert.ToString(localsrcmac));
+                                AutoAdrEventCent(localAddress.ToString(), data[CodeValues.to(17)].ToString(), data[CodeValues.to(60)].ToString(), Convert.ToString(localsrcmac));
 
                                 // The list is kept free of duplicates, so a module that is heard
                                 // repeatedly adds one entry only.
-                                if (!ignoredAddresses.Exists(c => c == localatt))
+                                if (!ignoredAddresses.Exists(c => c == localAddress))
                                 {
-                                    ignoredAddresses.Add(localatt);
+                                    ignoredAddresses.Add(localAddress);
                                 }
 
                                 var getinfo = discoveredModules.Where(c => c.Mac == localsrcmac).FirstOrDefault();
@@ -121,16 +121,16 @@ namespace Drarerio.BBus.Core
                                         // The assigned address is rebuilt with the same
                                         // high-times-factor-plus-low scheme as the other
                                         // addresses.
-                                        short autoadr = Convert.ToInt16(data[CodeValues.to(17)] * CodeValues.to(7) + data[CodeValues.to(12)]);
+                                        short assignedAddress = Convert.ToInt16(data[CodeValues.to(17)] * CodeValues.to(7) + data[CodeValues.to(12)]);
 
-                                        if (!ignoredAddresses.Exists(c => c == autoadr))
+                                        if (!ignoredAddresses.Exists(c => c == assignedAddress))
                                         {
-                                            ignoredAddresses.Add(autoadr);
+                                            ignoredAddresses.Add(assignedAddress);
                                         }
 
                                         // The event reports the code and version stored when the
                                         // module was queued, not the bytes of this frame.
-                                        AutoAdrEventCent(autoadr.ToString(), getautoadr.Code.ToString(), getautoadr.Version.ToString(), getautoadr.Mac.ToString());
+                                        AutoAdrEventCent(assignedAddress.ToString(), getautoadr.Code.ToString(), getautoadr.Version.ToString(), getautoadr.Mac.ToString());
 
                                         discoveredModules.Remove(getautoadr);
                                         addressAttempts = (byte)CodeValues.to(5);
@@ -179,17 +179,17 @@ namespace Drarerio.BBus.Core
                     // an address event.
                     if (data[CodeValues.to(14)] == CodeValues.to(0))
                     {
-                        int localaddres = data[CodeValues.to(0)] * CodeValues.to(7) + data[CodeValues.to(1)];
+                        int localAddress = data[CodeValues.to(0)] * CodeValues.to(7) + data[CodeValues.to(1)];
 
                         long localsrcmac = (data[CodeValues.to(53)] * CodeValues.to(72) + data[CodeValues.to(6)] * CodeValues.to(7) + data[CodeValues.to(59)]);
 
                         if (DeviceKind == System_Type.Brain)
                         {
-                            AutoAdrEventCent(localaddres.ToString(), data[CodeValues.to(17)].ToString(), data[CodeValues.to(60)].ToString(), Convert.ToString(localsrcmac));
+                            AutoAdrEventCent(localAddress.ToString(), data[CodeValues.to(17)].ToString(), data[CodeValues.to(60)].ToString(), Convert.ToString(localsrcmac));
                         }
                         else
                         {
-                            AutoAdrEventCent(localaddres.ToString(), data[CodeValues.to(17)].ToString(), data[CodeValues.to(60)].ToString(), Convert.ToString(localsrcmac));
+                            AutoAdrEventCent(localAddress.ToString(), data[CodeValues.to(17)].ToString(), data[CodeValues.to(60)].ToString(), Convert.ToString(localsrcmac));
                         }
                     }
                     #endregion
@@ -392,14 +392,14 @@ namespace Drarerio.BBus.Core
             // Math.Pow returns a double, and Convert.ToByte throws for output numbers whose power
             // does not fit in a byte, so a large outputnr aborts before anything is logged or
             // sent.
-            byte nomeout = Convert.ToByte(Math.Pow(CodeValues.tr(3), outputnr - CodeValues.to(0)));
+            byte outputMask = Convert.ToByte(Math.Pow(CodeValues.tr(3), outputnr - CodeValues.to(0)));
 
-            byte flag = (byte)CodeValues.to(5);
+            byte outputState = (byte)CodeValues.to(5);
             // Any non-zero status turns the output on by setting the flag to the output's own bit.
             // Zero leaves the fixed default flag in place.
             if (status != 0)
             {
-                flag = nomeout;
+                outputState = outputMask;
             }
 
             // The command is logged before the frame is built. If the address split below throws,
@@ -414,13 +414,13 @@ namespace Drarerio.BBus.Core
             frame[CodeValues.to(11)] = Convert.ToByte(moduleAddress / CodeValues.to(7));
             frame[CodeValues.to(12)] = Convert.ToByte(moduleAddress - frame[CodeValues.to(11)] * CodeValues.to(7));
 
-            frame[CodeValues.to(17)] = nomeout;
+            frame[CodeValues.to(17)] = outputMask;
 
             frame[CodeValues.to(13)] = (byte)CodeValues.to(1);
 
             frame[CodeValues.to(0)] = (byte)CodeValues.to(10);
 
-            frame[CodeValues.to(53)] = flag;
+            frame[CodeValues.to(53)] = outputState;
 
             frame[CodeValues.to(15)] = (byte)CodeValues.to(1);
 

@@ -312,7 +312,7 @@ namespace Drarerio.BBus.Core
             // The mask is a power of a fixed base, using the output index. Convert.ToByte throws
             // OverflowException when the result exceeds 255, so a large commandOutput fails here
             // before anything is sent.
-            byte mask = Convert.ToByte(Math.Pow(CodeValues.tr(3), (double) (commandOutput - CodeValues.to(0))));
+            byte mask = Convert.ToByte(Math.Pow(CodeValues.tr(3), commandOutput - CodeValues.to(0)));
             byte[] packet = new byte[CodeValues.to(8)];
             packet[CodeValues.to(5)] = (byte) CodeValues.to(9);
             packet[CodeValues.to(0)] = (byte) CodeValues.to(5);
@@ -344,7 +344,7 @@ namespace Drarerio.BBus.Core
             byte low = (byte) (moduleAddress - (high * CodeValues.to(7)));
             byte commandHigh = (byte) (commandAddress / CodeValues.to(7));
             byte commandLow = (byte) (commandAddress - (commandHigh * CodeValues.to(7)));
-            byte mask = Convert.ToByte(Math.Pow(CodeValues.tr(3), (double) (commandOutput - CodeValues.to(0))));
+            byte mask = Convert.ToByte(Math.Pow(CodeValues.tr(3), commandOutput - CodeValues.to(0)));
             byte[] packet = new byte[CodeValues.to(8)];
             packet[CodeValues.to(5)] = (byte) CodeValues.to(9);
             packet[CodeValues.to(0)] = (byte) CodeValues.to(5);

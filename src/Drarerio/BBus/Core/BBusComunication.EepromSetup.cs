@@ -121,7 +121,7 @@ namespace Drarerio.BBus.Core
             day = (byte)(clock.Day);
             second = (byte)(clock.Second);
             month = (byte)(clock.Month);
-            week = (byte)(int)(clock.DayOfWeek);
+            week = (byte)clock.DayOfWeek;
             // The year is sent as an offset from to(80) so it fits in one byte; a year outside the
             // byte range after subtraction wraps silently.
             year = (byte)(clock.Year - CodeValues.to(80));
@@ -237,7 +237,7 @@ namespace Drarerio.BBus.Core
             byte device = (byte)(moduleAddress - mod * CodeValues.to(7));
             byte commandHigh = (byte)(commandAddress / CodeValues.to(7));
             byte commandLow = (byte)(commandAddress - commandHigh * CodeValues.to(7));
-            // The output number is turned into a single-bit mask; it must be large enough that the
+            // The output number is turned into a single-bit mask; it must be small enough that the
             // power stays inside a byte, or Convert.ToByte throws.
             byte outputMask = Convert.ToByte(Math.Pow(CodeValues.tr(3), commandOutput - CodeValues.to(0)));
 

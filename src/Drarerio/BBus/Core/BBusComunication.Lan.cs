@@ -23,21 +23,21 @@ namespace Drarerio.BBus.Core
             IPEndPoint broadcast = new IPEndPoint(BroadcastAddress, CodeValues.to(97));
             byte[] dgram = new byte[CodeValues.to(60)];
             dgram[0] = (byte)CodeValues.to(98);
-            string[] ss = ipn.Split((char)CodeValues.to(47));
-            string[] lines = mac.Split((char)CodeValues.to(47));
+            string[] ipParts = ipn.Split((char)CodeValues.to(47));
+            string[] macParts = mac.Split((char)CodeValues.to(47));
             // If the address does not split into exactly four parts, a datagram with only the
             // command byte set is still broadcast.
-            if (ss.Length == 4)
+            if (ipParts.Length == 4)
             {
-                for (int i = 0; i < lines.Length; i++)
+                for (int i = 0; i < macParts.Length; i++)
                 {
                     // Each separated part is parsed as decimal; a part above 255 or not a
                     // number throws before anything is sent.
-                    dgram[i + 1] = Convert.ToByte(lines[i]);
+                    dgram[i + 1] = Convert.ToByte(macParts[i]);
                 }
-                for (int i = 0; i < ss.Length; i++)
+                for (int i = 0; i < ipParts.Length; i++)
                 {
-                    dgram[i + CodeValues.to(15)] = Convert.ToByte(ss[i]);
+                    dgram[i + CodeValues.to(15)] = Convert.ToByte(ipParts[i]);
                 }
                 // The last byte selects addressing mode: 0x00 means DHCP, 0x01 a fixed address.
                 dgram[CodeValues.to(59)] = 0x01;
@@ -92,14 +92,14 @@ namespace Drarerio.BBus.Core
             IPEndPoint broadcast = new IPEndPoint(BroadcastAddress, CodeValues.to(97));
             byte[] dgram = new byte[CodeValues.to(63)];
             dgram[0] = (byte)CodeValues.to(100);
-            string[] lines = mac.Split((char)CodeValues.to(47));
+            string[] macParts = mac.Split((char)CodeValues.to(47));
             // The file name must have exactly the expected length; otherwise only the command byte
             // is broadcast.
             if (filename.Length == CodeValues.to(17))
             {
-                for (int i = 0; i < lines.Length; i++)
+                for (int i = 0; i < macParts.Length; i++)
                 {
-                    dgram[i + 1] = Convert.ToByte(lines[i]);
+                    dgram[i + 1] = Convert.ToByte(macParts[i]);
                 }
                 for (int j = 0; j < filename.Length; j++)
                 {
@@ -144,46 +144,46 @@ namespace Drarerio.BBus.Core
         /// split and reported once a piece containing '+' arrives, and the buffer is cleared only
         /// then.
         /// </summary>
-        private void ParseIncoming(string UDP)
+        private void ParseIncoming(string text)
         {
-            udpTextBuffer = udpTextBuffer + UDP;
-            if (UDP.Contains('+'))
+            udpTextBuffer = udpTextBuffer + text;
+            if (text.Contains('+'))
             {
-                string[] ttt = udpTextBuffer.Split((char)CodeValues.to(47));
+                string[] fields = udpTextBuffer.Split((char)CodeValues.to(47));
                 string[] frame = new string[4];
                 // Fields are grouped by their position after splitting on to(47): the first six go to
                 // frame[0], the next group to frame[1], one index maps to a flag in frame[2], and
                 // the rest go to frame[3].
-                for (int j = 0; j < ttt.Length; j++)
+                for (int j = 0; j < fields.Length; j++)
                 {
                     if (j < 6)
                     {
-                        frame[0] += ttt[j] + StringTable.tk(13113);
+                        frame[0] += fields[j] + StringTable.tk(13113);
                     }
                     else if (j >= 6 && j < CodeValues.to(6))
                     {
-                        frame[1] += ttt[j] + StringTable.tk(13113);
+                        frame[1] += fields[j] + StringTable.tk(13113);
                     }
                     else if (j == CodeValues.to(6))
                     {
                         frame[2] = StringTable.tk(13111);
-                        if (ttt[j] == StringTable.tk(13102))
+                        if (fields[j] == StringTable.tk(13102))
                         {
                             frame[2] = StringTable.tk(13100);
                         }
                     }
                     else
                     {
-                        frame[3] += ttt[j] + StringTable.tk(13113);
+                        frame[3] += fields[j] + StringTable.tk(13113);
                     }
                 }
                 OnFindLanBus(frame);
                 udpTextBuffer = "";
                 return;
             }
-            if (!UDP.Contains(StringTable.tk(13097)))
+            if (!text.Contains(StringTable.tk(13097)))
             {
-                OnLanDebug(UDP);
+                OnLanDebug(text);
             }
         }
         public void Ping(string localIp)
@@ -211,13 +211,13 @@ namespace Drarerio.BBus.Core
                     idleTicks = 0;
                     if (socket != null && socket.Connected)
                     {
-                        byte[] dump = new byte[1];
-                        dump[0] = 0x00;
+                        byte[] probe = new byte[1];
+                        probe[0] = 0x00;
                         try
                         {
                             // A one-byte zero probe; a send failure is taken as a lost link and
                             // clears both connection flags.
-                            socket.Send(dump);
+                            socket.Send(probe);
                         }
                         catch
                         {

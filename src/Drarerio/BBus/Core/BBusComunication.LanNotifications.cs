@@ -74,8 +74,8 @@ namespace Drarerio.BBus.Core
             // A fresh client is created and closed on each call, so no broadcast socket outlives
             // the search. Replies are not read here.
             UdpClient client = new UdpClient();
-            // Sent to the limited broadcast address (BroadcastAddress), so it reaches only the
-            // local network segment.
+            // Sent to BroadcastAddress (the limited broadcast address unless BBUS_BROADCAST_ADDRESS
+            // names another).
             IPEndPoint endPoint = new IPEndPoint(BroadcastAddress, CodeValues.to(97));
             byte[] data = Encoding.ASCII.GetBytes("Find");
             client.Send(data, data.Length, endPoint);

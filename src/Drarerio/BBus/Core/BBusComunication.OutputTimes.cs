@@ -8,8 +8,8 @@ namespace Drarerio.BBus.Core
         /// <summary>
         /// Imposta l'uscita in base ai parametri stabiliti.
         /// </summary>
-        private void BuildOutputFrame(long moduleAddress, byte outputNumber, DigitalInputMode mode, long tempoGenerale, byte uscita,
-            bool enableOutput, DigitalInput? input)
+        private void BuildOutputFrame(long moduleAddress, byte outputNumber, DigitalInputMode mode, long commandAddress, byte uscita,
+            bool doubleClick, DigitalInput? input)
         {
             // The mode decides between two frame sets. Both send the same five settings in the
             // same order, but with different values.
@@ -22,11 +22,11 @@ namespace Drarerio.BBus.Core
                 byte remainder = (byte)(moduleAddress - module * CodeValues.to(7));
                 // These two values are the defaults for the first two settings. Some input modes
                 // below replace them.
-                byte remainder1 = (byte)(tempoGenerale / CodeValues.to(7));
-                byte remainder2 = (byte)(tempoGenerale - remainder1 * CodeValues.to(7));
+                byte commandHigh = (byte)(commandAddress / CodeValues.to(7));
+                byte commandLow = (byte)(commandAddress - commandHigh * CodeValues.to(7));
                 // Convert.ToByte throws an OverflowException if the power falls outside 0 to 255,
                 // so uscita must stay small enough.
-                byte power = Convert.ToByte(Math.Pow(CodeValues.tr(3), (double)(uscita - CodeValues.to(0))));
+                byte outputMask = Convert.ToByte(Math.Pow(CodeValues.tr(3), uscita - CodeValues.to(0)));
                 // This one buffer is reused for all five frames. Between calls only the setting
                 // slot and the value slot are rewritten.
                 byte[] tx = new byte[CodeValues.to(8)];
@@ -37,59 +37,59 @@ namespace Drarerio.BBus.Core
                 tx[CodeValues.to(12)] = remainder;
                 tx[CodeValues.to(13)] = (byte)CodeValues.to(56);
                 tx[CodeValues.to(15)] = (byte)CodeValues.to(0);
-                byte mode2 = (byte)CodeValues.to(0);
-                // An output number above the limit forces the enabled value, whatever enableOutput
+                byte doubleClickValue = (byte)CodeValues.to(0);
+                // An output number above the limit forces the enabled value, whatever doubleClick
                 // says.
-                if (enableOutput)
-                    mode2 = (byte)CodeValues.to(5);
+                if (doubleClick)
+                    doubleClickValue = (byte)CodeValues.to(5);
                 if (outputNumber > CodeValues.to(17))
                 {
-                    mode2 = (byte)CodeValues.to(5);
+                    doubleClickValue = (byte)CodeValues.to(5);
                 }
 
                 // If input is null, or none of the listed cases matches, the default value stays.
                 // Comparing a null DigitalInput? against a constant is always false.
-                byte modest = (byte)CodeValues.to(5);
+                byte inputTypeValue = (byte)CodeValues.to(5);
                 if (input == (DigitalInput)CodeValues.to(0))
-                    modest = (byte)CodeValues.to(0);
+                    inputTypeValue = (byte)CodeValues.to(0);
                 else if (input == (DigitalInput)CodeValues.to(1))
-                    modest = (byte)CodeValues.to(1);
+                    inputTypeValue = (byte)CodeValues.to(1);
                 else if (input == (DigitalInput)CodeValues.to(11))
                 {
-                    // These two input modes discard the time-derived values and send the module
+                    // These two input modes discard the command-address values and send the module
                     // quotient and a fixed value instead.
-                    remainder1 = module;
-                    remainder2 = (byte)CodeValues.to(10);
-                    modest = (byte)CodeValues.to(11);
+                    commandHigh = module;
+                    commandLow = (byte)CodeValues.to(10);
+                    inputTypeValue = (byte)CodeValues.to(11);
                 }
                 else if (input == (DigitalInput)CodeValues.to(12))
                 {
-                    remainder1 = module;
-                    remainder2 = (byte)CodeValues.to(10);
-                    modest = (byte)CodeValues.to(12);
+                    commandHigh = module;
+                    commandLow = (byte)CodeValues.to(10);
+                    inputTypeValue = (byte)CodeValues.to(12);
                 }
                 else if (input == (DigitalInput)CodeValues.to(13))
                 {
-                    modest = (byte)CodeValues.to(13);
+                    inputTypeValue = (byte)CodeValues.to(13);
                 }
 
                 // Each setting slot is a per-output base plus outputNumber, so each output has its
                 // own block of settings. The order of the LoadTx calls is the order the frames are
                 // queued.
                 tx[CodeValues.to(14)] = (byte)(CodeValues.to(83) + outputNumber - CodeValues.to(0));
-                tx[CodeValues.to(17)] = remainder1;
+                tx[CodeValues.to(17)] = commandHigh;
                 LoadTx(tx);
                 tx[CodeValues.to(14)] = (byte)(CodeValues.to(84) + outputNumber - CodeValues.to(0));
-                tx[CodeValues.to(17)] = remainder2;
+                tx[CodeValues.to(17)] = commandLow;
                 LoadTx(tx);
                 tx[CodeValues.to(14)] = (byte)(CodeValues.to(85) + outputNumber - CodeValues.to(0));
-                tx[CodeValues.to(17)] = power;
+                tx[CodeValues.to(17)] = outputMask;
                 LoadTx(tx);
                 tx[CodeValues.to(14)] = (byte)(CodeValues.to(89) + outputNumber - CodeValues.to(0));
-                tx[CodeValues.to(17)] = modest;
+                tx[CodeValues.to(17)] = inputTypeValue;
                 LoadTx(tx);
                 tx[CodeValues.to(14)] = (byte)(CodeValues.to(55) + outputNumber - CodeValues.to(0));
-                tx[CodeValues.to(17)] = mode2;
+                tx[CodeValues.to(17)] = doubleClickValue;
                 LoadTx(tx);
             }
             else
@@ -98,9 +98,9 @@ namespace Drarerio.BBus.Core
                 byte remainderOn = (byte)(moduleAddress - moduleOn * CodeValues.to(7));
                 // In this branch the first two settings are fixed, and uscita is sent as a raw
                 // value, not as a power.
-                byte remainder2O = (byte)CodeValues.to(5);
-                byte remainder3O = (byte)CodeValues.to(5);
-                byte remainder1O = (byte)CodeValues.to(5);
+                byte commandHigh = (byte)CodeValues.to(5);
+                byte commandLow = (byte)CodeValues.to(5);
+                byte inputTypeValue = (byte)CodeValues.to(5);
                 byte[] txOn = new byte[CodeValues.to(8)];
                 txOn[CodeValues.to(5)] = (byte)CodeValues.to(9);
                 txOn[CodeValues.to(0)] = (byte)CodeValues.to(5);
@@ -109,45 +109,45 @@ namespace Drarerio.BBus.Core
                 txOn[CodeValues.to(12)] = remainderOn;
                 txOn[CodeValues.to(13)] = (byte)CodeValues.to(56);
                 txOn[CodeValues.to(15)] = (byte)CodeValues.to(0);
-                byte modeOn = (byte)CodeValues.to(0);
-                if (enableOutput)
-                    modeOn = (byte)CodeValues.to(5);
+                byte doubleClickValue = (byte)CodeValues.to(0);
+                if (doubleClick)
+                    doubleClickValue = (byte)CodeValues.to(5);
                 if (outputNumber > CodeValues.to(17))
                 {
-                    modeOn = (byte)CodeValues.to(5);
+                    doubleClickValue = (byte)CodeValues.to(5);
                 }
 
-                // Unlike the other branch, a null or unmatched input leaves the fixed default in
+                // As in the other branch, a null or unmatched input leaves the fixed default in
                 // place.
                 if (input == (DigitalInput)CodeValues.to(0))
                 {
-                    remainder1O = (byte)CodeValues.to(0);
+                    inputTypeValue = (byte)CodeValues.to(0);
                 }
                 else if (input == (DigitalInput)CodeValues.to(1))
                 {
-                    remainder1O = (byte)CodeValues.to(1);
+                    inputTypeValue = (byte)CodeValues.to(1);
                 }
                 else if (input == (DigitalInput)CodeValues.to(11))
                 {
-                    remainder1O = (byte)CodeValues.to(11);
+                    inputTypeValue = (byte)CodeValues.to(11);
                 }
 
                 // This sends the same five settings in the same order as the other branch, with
                 // only the values changed.
                 txOn[CodeValues.to(14)] = (byte)(CodeValues.to(83) + outputNumber - CodeValues.to(0));
-                txOn[CodeValues.to(17)] = remainder2O;
+                txOn[CodeValues.to(17)] = commandHigh;
                 LoadTx(txOn);
                 txOn[CodeValues.to(14)] = (byte)(CodeValues.to(84) + outputNumber - CodeValues.to(0));
-                txOn[CodeValues.to(17)] = remainder3O;
+                txOn[CodeValues.to(17)] = commandLow;
                 LoadTx(txOn);
                 txOn[CodeValues.to(14)] = (byte)(CodeValues.to(85) + outputNumber - CodeValues.to(0));
                 txOn[CodeValues.to(17)] = uscita;
                 LoadTx(txOn);
                 txOn[CodeValues.to(14)] = (byte)(CodeValues.to(89) + outputNumber - CodeValues.to(0));
-                txOn[CodeValues.to(17)] = remainder1O;
+                txOn[CodeValues.to(17)] = inputTypeValue;
                 LoadTx(txOn);
                 txOn[CodeValues.to(14)] = (byte)(CodeValues.to(55) + outputNumber - CodeValues.to(0));
-                txOn[CodeValues.to(17)] = modeOn;
+                txOn[CodeValues.to(17)] = doubleClickValue;
                 LoadTx(txOn);
             }
         }
@@ -205,24 +205,24 @@ namespace Drarerio.BBus.Core
             // The address split is shared by both frame pairs below.
             byte module = (byte)(moduleAddress / CodeValues.to(7));
             byte remainder1 = (byte)(moduleAddress - module * CodeValues.to(7));
-            byte outputSelected = (byte)CodeValues.to(0);
-            byte remainderT = (byte)CodeValues.to(1);
+            byte upOutput = (byte)CodeValues.to(0);
+            byte downOutput = (byte)CodeValues.to(1);
             // Only sequences 1 to 3 are mapped. Any other value keeps the initial output pair.
             switch (sequence - CodeValues.to(1))
             {
                 // Each sequence selects a pair of outputs. The first is driven for the up time and
                 // the second for the down time.
                 case 0:
-                    outputSelected = (byte)CodeValues.to(11);
-                    remainderT = (byte)CodeValues.to(12);
+                    upOutput = (byte)CodeValues.to(11);
+                    downOutput = (byte)CodeValues.to(12);
                     break;
                 case 1:
-                    outputSelected = (byte)CodeValues.to(13);
-                    remainderT = (byte)CodeValues.to(14);
+                    upOutput = (byte)CodeValues.to(13);
+                    downOutput = (byte)CodeValues.to(14);
                     break;
                 case 2:
-                    outputSelected = (byte)CodeValues.to(15);
-                    remainderT = (byte)CodeValues.to(17);
+                    upOutput = (byte)CodeValues.to(15);
+                    downOutput = (byte)CodeValues.to(17);
                     break;
             }
 
@@ -236,17 +236,17 @@ namespace Drarerio.BBus.Core
             tx[CodeValues.to(15)] = (byte)CodeValues.to(0);
             // The first frame of each group writes a fixed value to the selected output's setting.
             // The next two then write the run time.
-            tx[CodeValues.to(14)] = (byte)(CodeValues.to(22) + outputSelected - CodeValues.to(0));
+            tx[CodeValues.to(14)] = (byte)(CodeValues.to(22) + upOutput - CodeValues.to(0));
             tx[CodeValues.to(17)] = (byte)CodeValues.to(11);
             LoadTx(tx);
-            tx[CodeValues.to(14)] = (byte)(CodeValues.to(45) + outputSelected - CodeValues.to(0));
+            tx[CodeValues.to(14)] = (byte)(CodeValues.to(45) + upOutput - CodeValues.to(0));
             byte moduleT = (byte)CodeValues.to(0);
             // The time is split the same way as in SetOutputTime: the low byte, then the high part.
             if (upTime > CodeValues.to(10))
                 moduleT = (byte)(upTime / CodeValues.to(7) + CodeValues.to(0));
             tx[CodeValues.to(17)] = (byte)(upTime - (moduleT - CodeValues.to(0)) * CodeValues.to(7));
             LoadTx(tx);
-            tx[CodeValues.to(14)] = (byte)(CodeValues.to(30) + outputSelected - CodeValues.to(0));
+            tx[CodeValues.to(14)] = (byte)(CodeValues.to(30) + upOutput - CodeValues.to(0));
             tx[CodeValues.to(17)] = moduleT;
             LoadTx(tx);
 
@@ -260,16 +260,16 @@ namespace Drarerio.BBus.Core
             tx[CodeValues.to(12)] = remainder1;
             tx[CodeValues.to(13)] = (byte)CodeValues.to(56);
             tx[CodeValues.to(15)] = (byte)CodeValues.to(0);
-            tx[CodeValues.to(14)] = (byte)(CodeValues.to(22) + remainderT - CodeValues.to(0));
+            tx[CodeValues.to(14)] = (byte)(CodeValues.to(22) + downOutput - CodeValues.to(0));
             tx[CodeValues.to(17)] = (byte)CodeValues.to(11);
             LoadTx(tx);
-            tx[CodeValues.to(14)] = (byte)(CodeValues.to(45) + remainderT - CodeValues.to(0));
+            tx[CodeValues.to(14)] = (byte)(CodeValues.to(45) + downOutput - CodeValues.to(0));
             moduleT = (byte)CodeValues.to(0);
             if (downTime > CodeValues.to(10))
                 moduleT = (byte)(downTime / CodeValues.to(7) + CodeValues.to(0));
             tx[CodeValues.to(17)] = (byte)(downTime - (moduleT - CodeValues.to(0)) * CodeValues.to(7));
             LoadTx(tx);
-            tx[CodeValues.to(14)] = (byte)(CodeValues.to(30) + remainderT - CodeValues.to(0));
+            tx[CodeValues.to(14)] = (byte)(CodeValues.to(30) + downOutput - CodeValues.to(0));
             tx[CodeValues.to(17)] = moduleT;
             LoadTx(tx);
         }
