@@ -50,8 +50,8 @@ namespace Drarerio.BBus.Core
 
                 }
                 // This is reached only when no output is on now or in the previous state and the
-                // previous state was neither Open nor Close. A shutter that
-                // stopped between the end switches then reports Stopped.
+                // previous state was Open or Close. A shutter that
+                // left its end switch with no output on then reports Stopped.
                 if (!(opOpenOld != 0 || opCloseOld != 0 || opOpen != 0 || (opClose != 0 || (moduleObj.MotorOld != MotorStatus.Open && moduleObj.MotorOld != MotorStatus.Close))))
                 {
                     outputStatus = MotorStatus.Stopped;
@@ -205,7 +205,6 @@ namespace Drarerio.BBus.Core
 
         private long FindFreeAddress()
         {
-            long adr = -1;
 
             var tempList = modules.Where(FilterCache.Instance.HasAddress);
 
@@ -226,7 +225,7 @@ namespace Drarerio.BBus.Core
 
 
 
-            return adr;
+            return -1;
         }
 
         public void Sensor_StopEnroll()

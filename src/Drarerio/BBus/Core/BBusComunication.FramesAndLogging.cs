@@ -43,8 +43,8 @@ namespace Drarerio.BBus.Core
 				key = (byte)new Random().Next(0, CodeValues.to(10));
 				// The scrambled range is the header plus the data, and frame[7] holds the data
 				// length, so the bounds move with each frame's payload size.
-				dataEnd = (byte)(frame[7] + CodeValues.to(17));
-				dataLength = frame[7];
+				dataEnd = (byte)(frame[ModuleInfo.lengthIndex] + CodeValues.to(17));
+				dataLength = frame[ModuleInfo.lengthIndex];
 				// The random key is stored in the frame right after the data so the receiver can
 				// undo the scrambling; the frame buffer must be long enough for this slot and for
 				// the checksum slot written below.
@@ -53,7 +53,7 @@ namespace Drarerio.BBus.Core
 				{
 					// Byte 7 holds the length and is left unscrambled, because the receiver needs
 					// it to find the key and the checksum.
-					if (index != 7)
+					if (index != ModuleInfo.lengthIndex)
 					{
 						frame[index] = ScrambleByte(frame[index], key);
 					}
@@ -314,8 +314,7 @@ namespace Drarerio.BBus.Core
 		private void OnLogTimerElapsed(object sender, ElapsedEventArgs e)
 		{
 			string sLog = null;
-			int count = pendingLines.Count;
-			if (count <= 0)
+			if (pendingLines.Count <= 0)
 			{
 				return;
 			}

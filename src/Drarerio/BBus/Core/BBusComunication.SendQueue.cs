@@ -245,8 +245,7 @@ namespace Drarerio.BBus.Core
             if (bufferPool.TryTake(out byte[] result))
                 return result;
             // if none from bag, return new buffer
-            byte[] buffer = new byte[58];
-            return buffer;
+            return new byte[58];
         }
 
         private void ReturnBuffer(byte[] buffer)
@@ -269,7 +268,7 @@ namespace Drarerio.BBus.Core
 
         private void OnSendTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            // The timer is stopped while the receive is scheduled and started again afterwards, so
+            // The timer is stopped while the send is scheduled and started again afterwards, so
             // elapsed events cannot pile up while scheduling runs. Starting it again also resets
             // the full interval from this point.
             sendTimer.Stop();

@@ -42,17 +42,15 @@ namespace Drarerio.BBus.Core
 		/// Blocks forever once the listener starts, so it must run on its own thread. If Start
 		/// throws, it sets isEcoBusy and returns without accepting anything.
 		/// </summary>
-		private void ListenOnTcpPort(int port_number, string comname)
+		private void ListenOnTcpPort(int port_number, string filePath)
 		{
 			TcpListener tcpListener = new TcpListener(IPAddress.Any, port_number);
-			string text = ReadFileIfExists(comname);
+			string fileContents = ReadFileIfExists(filePath);
 			try
 			{
 				tcpListener.Start();
 				isEcoBusy = CodeValues.to(0) != 0;
-				string startName = comname;
-				DateTime started = DateTime.Now;
-				WriteFileIfExists(startName, started.ToString() + text + StringTable.tk(15375));
+				WriteFileIfExists(filePath, DateTime.Now.ToString() + fileContents + StringTable.tk(15375));
 			}
 			catch (Exception)
 			{
@@ -79,16 +77,13 @@ namespace Drarerio.BBus.Core
 				{
 					continue;
 				}
-				string text2 = Encoding.ASCII.GetString(array);
-				char[] array2 = new char[CodeValues.to(0)];
+				string message = Encoding.ASCII.GetString(array);
 				// Each received text is passed to ReceiveText as if it came from the bus, then reported
 				// and logged with the original file contents.
-				text2 = text2.Trim(array2);
-				ReceiveText(text2);
-				OnMessage(StringTable.tk(15423) + text2);
-				string text3 = comname;
-				DateTime now = DateTime.Now;
-				WriteFileIfExists(text3, now.ToString() + text + StringTable.tk(15408) + text2);
+				message = message.Trim(new char[CodeValues.to(0)]);
+				ReceiveText(message);
+				OnMessage(StringTable.tk(15423) + message);
+				WriteFileIfExists(filePath, DateTime.Now.ToString() + fileContents + StringTable.tk(15408) + message);
 			}
 		}
 
@@ -180,9 +175,9 @@ namespace Drarerio.BBus.Core
 								// skipped. The first other address is offered to the first
 								// discovered module, and the loop then breaks, so at most one
 								// assignment frame is queued per pass.
-								for (int num4 = CodeValues.to(0); num4 < CodeValues.to(111); num4 += CodeValues.to(0))
+								for (int address = CodeValues.to(0); address < CodeValues.to(111); address += CodeValues.to(0))
 								{
-									if (ignoredAddresses.Contains(num4) || num4 == CodeValues.to(71) || num4 == 0)
+									if (ignoredAddresses.Contains(address) || address == CodeValues.to(71) || address == 0)
 									{
 										continue;
 									}
@@ -195,18 +190,18 @@ namespace Drarerio.BBus.Core
 										{
 											if (shiftAddresses)
 											{
-												num4 += CodeValues.to(7);
+												address += CodeValues.to(7);
 												pollDelayMs = CodeValues.to(108);
 											}
 											byte[] array = new byte[CodeValues.to(8)];
 											array[CodeValues.to(5)] = (byte)CodeValues.to(9);
 											array[CodeValues.to(0)] = (byte)CodeValues.to(10);
 											array[CodeValues.to(1)] = (byte)CodeValues.to(5);
-											array[CodeValues.to(11)] = System.Convert.ToByte(num4 / CodeValues.to(7));
+											array[CodeValues.to(11)] = System.Convert.ToByte(address / CodeValues.to(7));
 											// The address is split into a high part (quotient) and
 											// a low part (remainder) by the same divisor, so high
 											// * divisor + low gives back the address.
-											array[CodeValues.to(12)] = System.Convert.ToByte(num4 - array[CodeValues.to(11)] * CodeValues.to(7));
+											array[CodeValues.to(12)] = System.Convert.ToByte(address - array[CodeValues.to(11)] * CodeValues.to(7));
 											array[CodeValues.to(13)] = (byte)CodeValues.to(69);
 											array[CodeValues.to(14)] = (byte)CodeValues.to(5);
 											array[CodeValues.to(15)] = (byte)CodeValues.to(11);
@@ -311,8 +306,7 @@ namespace Drarerio.BBus.Core
 		{
 			if (serialPort != null && serialPort.IsOpen)
 			{
-				string a_ = serialPort.ReadExisting();
-				ReceiveText(a_);
+				ReceiveText(serialPort.ReadExisting());
 			}
 		}
 
@@ -351,14 +345,14 @@ namespace Drarerio.BBus.Core
 			}
 			else if (PacketQueue.Count > CodeValues.to(5))
 			{
-				int num = PacketQueue.Count;
-				QueueText(StringTable.tk(15455) + num + StringTable.tk(15430));
+				int queueCount = PacketQueue.Count;
+				QueueText(StringTable.tk(15455) + queueCount + StringTable.tk(15430));
 				if (PacketQueue.TryDequeue(out var result))
 				{
 					try
 					{
-						num = PacketQueue.Count;
-						QueueText(StringTable.tk(15429) + num + StringTable.tk(15430));
+						queueCount = PacketQueue.Count;
+						QueueText(StringTable.tk(15429) + queueCount + StringTable.tk(15430));
 						if (result[CodeValues.to(5)] == CodeValues.to(9) || result[CodeValues.to(5)] == CodeValues.to(30) || result[CodeValues.to(5)] == CodeValues.to(78))
 						{
 							if (result[CodeValues.to(8)] == 0)
@@ -374,29 +368,29 @@ namespace Drarerio.BBus.Core
 							QueueText(StringTable.tk(15473) + timerCnt + StringTable.tk(15430));
 							if (result[CodeValues.to(5)] == CodeValues.to(9) || result[CodeValues.to(5)] == CodeValues.to(30))
 							{
-								byte b = (byte)CodeValues.to(8);
+								byte length = (byte)CodeValues.to(8);
 								if (result[CodeValues.to(5)] == CodeValues.to(30))
 								{
-									b = (byte)CodeValues.to(8);
+									length = (byte)CodeValues.to(8);
 								}
-								int num2 = CodeValues.to(5);
-								for (int num3 = CodeValues.to(5); num3 < b; num3 += CodeValues.to(0))
+								int sum = CodeValues.to(5);
+								for (int i = CodeValues.to(5); i < length; i += CodeValues.to(0))
 								{
-									num2 += result[num3];
+									sum += result[i];
 								}
-								// The checksum is the sum of the first b bytes modulo a fixed
+								// The checksum is the sum of the first length bytes modulo a fixed
 								// divisor. It is written at an offset taken from a length byte in
 								// the frame, which must lie inside the buffer.
-								Checksum = (byte)(num2 % CodeValues.to(7));
-								int num4 = CodeValues.to(53) + result[CodeValues.to(15)];
+								Checksum = (byte)(sum % CodeValues.to(7));
+								int checksumIndex = CodeValues.to(53) + result[CodeValues.to(15)];
 								if (result[CodeValues.to(5)] == CodeValues.to(30))
 								{
-									num4 = CodeValues.to(59) + result[CodeValues.to(53)];
+									checksumIndex = CodeValues.to(59) + result[CodeValues.to(53)];
 								}
-								result[num4] = Checksum;
+								result[checksumIndex] = Checksum;
 								serialPort.RtsEnable = CodeValues.to(5) != 0;
-								byte[] array = new byte[b];
-								for (int i = CodeValues.to(5); i < b; i += CodeValues.to(0))
+								byte[] array = new byte[length];
+								for (int i = CodeValues.to(5); i < length; i += CodeValues.to(0))
 								{
 									array[i] = result[i];
 								}
@@ -410,7 +404,7 @@ namespace Drarerio.BBus.Core
 											// The count written runs through the checksum byte, so
 											// only the part of the copy up to and including the
 											// checksum is sent.
-											port.Write(array, CodeValues.to(5), num4 + CodeValues.to(0));
+											port.Write(array, CodeValues.to(5), checksumIndex + CodeValues.to(0));
 										}
 										string text = StringTable.tk(15509);
 										foreach (byte b3 in array)
@@ -421,9 +415,9 @@ namespace Drarerio.BBus.Core
 										QueueText(text);
 										try
 										{
-											_globalbyte += num4 + CodeValues.to(0);
+											_globalbyte += checksumIndex + CodeValues.to(0);
 											_txpacket += CodeValues.to(0);
-											TxByteCount += num4 + CodeValues.to(0);
+											TxByteCount += checksumIndex + CodeValues.to(0);
 											_globalpacket += CodeValues.to(0);
 										}
 										catch
@@ -445,26 +439,26 @@ namespace Drarerio.BBus.Core
 								}
 								else
 								{
-									SendFrame(array, (byte)(num4 + CodeValues.to(0)));
+									SendFrame(array, (byte)(checksumIndex + CodeValues.to(0)));
 								}
 								timerCnt = DefaultInterval;
 							}
 							else if (result[CodeValues.to(5)] == CodeValues.to(78))
 							{
-								byte[] array3 = new byte[CodeValues.to(8)];
+								byte[] pollFrame = new byte[CodeValues.to(8)];
 								for (int j = CodeValues.to(5); j < CodeValues.to(8); j += CodeValues.to(0))
 								{
-									array3[j] = result[j];
+									pollFrame[j] = result[j];
 								}
 								try
 								{
 									SerialPort port2 = serialPort;
 									if (port2 != null)
 									{
-										port2.Write(array3, CodeValues.to(5), CodeValues.to(14));
+										port2.Write(pollFrame, CodeValues.to(5), CodeValues.to(14));
 									}
 									string text2 = StringTable.tk(15509);
-									foreach (byte b4 in array3)
+									foreach (byte b4 in pollFrame)
 									{
 										text2 = text2 + b4 + StringTable.tk(15493);
 									}

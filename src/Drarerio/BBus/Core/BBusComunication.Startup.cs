@@ -235,8 +235,8 @@ namespace Drarerio.BBus.Core
 
         private void RunPollingThread()
         {
-            // RunPollingLoop is passed as a delegate and is not called directly here. How and
-            // where it runs is decided by SafeInvoke.
+            // SafeInvoke runs RunPollingLoop at once on this thread, catching any exception and
+            // logging it once logging has started.
             SafeInvoke(new Action(RunPollingLoop));
         }
 
@@ -244,27 +244,27 @@ namespace Drarerio.BBus.Core
         {
             add
             {
-                LanDebugHandler lanDebugHandler = lanDebugEventHandler;
-                LanDebugHandler lanDebugHandler2;
+                LanDebugHandler lanDebugEvent = lanDebugEventHandler;
+                LanDebugHandler lanDebugEvent2;
                 do
                 {
-                    lanDebugHandler2 = lanDebugHandler;
+                    lanDebugEvent2 = lanDebugEvent;
                     // Same lock-free add as the other events, applied to lanDebugEventHandler.
-                    lanDebugHandler = System.Threading.Interlocked.CompareExchange(ref lanDebugEventHandler, (LanDebugHandler)Delegate.Combine(lanDebugHandler2, value), lanDebugHandler2);
+                    lanDebugEvent = System.Threading.Interlocked.CompareExchange(ref lanDebugEventHandler, (LanDebugHandler)Delegate.Combine(lanDebugEvent2, value), lanDebugEvent2);
                 }
-                while (lanDebugHandler != lanDebugHandler2);
+                while (lanDebugEvent != lanDebugEvent2);
             }
             remove
             {
-                LanDebugHandler lanDebugHandler = lanDebugEventHandler;
-                LanDebugHandler lanDebugHandler2;
+                LanDebugHandler lanDebugEvent = lanDebugEventHandler;
+                LanDebugHandler lanDebugEvent2;
                 do
                 {
-                    lanDebugHandler2 = lanDebugHandler;
+                    lanDebugEvent2 = lanDebugEvent;
                     // Same lock-free remove, applied to lanDebugEventHandler.
-                    lanDebugHandler = System.Threading.Interlocked.CompareExchange(ref lanDebugEventHandler, (LanDebugHandler)Delegate.Remove(lanDebugHandler2, value), lanDebugHandler2);
+                    lanDebugEvent = System.Threading.Interlocked.CompareExchange(ref lanDebugEventHandler, (LanDebugHandler)Delegate.Remove(lanDebugEvent2, value), lanDebugEvent2);
                 }
-                while (lanDebugHandler != lanDebugHandler2);
+                while (lanDebugEvent != lanDebugEvent2);
             }
         }
 
@@ -279,8 +279,8 @@ namespace Drarerio.BBus.Core
         }
 
         /// <summary>
-        /// Starts one connection attempt per local address that passes the filter, plus loopback.
-        /// Loopback is always appended last, so it is tried even when no local address qualifies.
+        /// Starts one external-socket listener per local IPv4 address, plus loopback.
+        /// Loopback is always appended last, so it listens even when no local address qualifies.
         /// </summary>
         private void ListenOnAllAddresses()
         {
@@ -291,24 +291,23 @@ namespace Drarerio.BBus.Core
                 // loopback never goes through the IsIPv4 filter. ToArray forces the whole
                 // query to run here, inside the try, so any failure in scanning or filtering is
                 // caught below.
-                IPAddress[] array = AddressScanner.GetLocalAddresses()
+                IPAddress[] addresses = AddressScanner.GetLocalAddresses()
                     .Where(FilterCache.Instance.IsIPv4)
                     .Select(FilterCache.Instance.GetAddress)
                     .Concat(new IPAddress[1] { IPAddress.Loopback })
                     .ToArray();
-                IPAddress[] array2 = array;
-                foreach (IPAddress ip in array2)
+                foreach (IPAddress ip in addresses)
                 {
-                    // ListenForClientsAsync is called for each address in turn. If it throws synchronously,
-                    // the loop stops and the remaining addresses are not attempted. The exception
-                    // then goes to the catch below.
+                    // ListenForClientsAsync is async and not awaited, so it never throws into this
+                    // loop; a listener failure ends up in its Task and is not caught below. Every
+                    // address gets its own listener.
                     ListenForClientsAsync(ip);
                 }
             }
             catch (Exception ex)
             {
-                // Failures are logged as text rather than rethrown, so a failed scan or connect
-                // attempt never propagates to the caller.
+                // Failures are logged as text rather than rethrown, so a failed address scan
+                // never propagates to the caller.
                 LogMessageText(ex.ToString());
             }
         }

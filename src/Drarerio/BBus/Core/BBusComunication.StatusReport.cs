@@ -229,7 +229,7 @@ namespace Drarerio.BBus.Core
 
                 // The timer interval is kept in step with the sleep so that both reflect the
                 // current wait.
-                sendTimer.Interval = (double)currentInterval;
+                sendTimer.Interval = currentInterval;
                 Thread.Sleep(currentInterval);
             }
         }
@@ -272,8 +272,7 @@ namespace Drarerio.BBus.Core
         /// </summary>
         private void ResetModules()
         {
-            var flag = IsPaused;
-            if (flag)
+            if (IsPaused)
             {
                 discoveredModules.Clear();
                 IdleTicks = CodeValues.to(108);
