@@ -21,16 +21,16 @@ internal class AddressScanner
 				// case difference still finds the adapter.
 				string interfaceId = string.Format("{0:B}", connection.GetNetworkInstanceId());
 				Predicate<NetworkInterface> match = (NetworkInterface n) => string.Equals(n.Id, interfaceId, StringComparison.InvariantCultureIgnoreCase);
-				NetworkInterface network = Array.Find<NetworkInterface>(networkInterfaces, match);
+				NetworkInterface adapter = Array.Find<NetworkInterface>(networkInterfaces, match);
 				// A connection with no matching adapter yields no addresses.
-				if (network == null)
+				if (adapter == null)
 				{
 					continue;
 				}
 				// Every unicast address is yielded, whether IPv4 or IPv6.
-				foreach (UnicastIPAddressInformation diagnosticInformation in network.GetIPProperties().UnicastAddresses)
+				foreach (UnicastIPAddressInformation unicastAddress in adapter.GetIPProperties().UnicastAddresses)
 				{
-					yield return new AddressEntry(diagnosticInformation.Address, category);
+					yield return new AddressEntry(unicastAddress.Address, category);
 				}
 			}
 		}

@@ -39,7 +39,7 @@ internal class ThrottledAction : IDisposable
 
         _timer = new Timer
         {
-            Interval = (int)priority == Numbers.to(1) ? Numbers.to(4) : (int)priority == 1 ? Numbers.to(3) : Numbers.to(2),
+            Interval = (int)priority == Numbers.to(1) ? Numbers.to(4) : priority == Priority.Normal ? Numbers.to(3) : Numbers.to(2),
             AutoReset = false
         };
         _timer.Elapsed += OnElapsed;

@@ -44,8 +44,7 @@ namespace Drarerio.BBus.Core
                 throw new ArgumentNullException("check");
             }
 
-            var threadAction = new ThrottledAction(key, action, timeoutCallback, check, priority, TriggerNextActionAsync, EnqueueAction, withRetry);
-            EnqueueAction(threadAction);
+            EnqueueAction(new ThrottledAction(key, action, timeoutCallback, check, priority, TriggerNextActionAsync, EnqueueAction, withRetry));
         }
 
         /// <summary>
@@ -98,8 +97,7 @@ namespace Drarerio.BBus.Core
                     // at any time.
                     while (_queue.Count > 0 && _pendingActions.Count < MaxPendingActions)
                     {
-                        var firstAction = _queue.Dequeue();
-                        MoveToPending(firstAction);
+                        MoveToPending(_queue.Dequeue());
                     }
                 }
             }

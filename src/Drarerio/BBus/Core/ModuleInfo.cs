@@ -49,7 +49,7 @@ public class ModuleInfo
 
 	private MotorStatus motorOld;
 
-	private byte outputStatus;
+	private byte oldOutputStatus;
 
 	private byte outputStatusGeneral;
 
@@ -185,18 +185,15 @@ public class ModuleInfo
 		}
 	}
 
-	/// <summary>
-	/// This property reads and writes the outputStatus field, not outputStatusGeneral.
-	/// </summary>
 	public byte OldOutputStatus
 	{
 		get
 		{
-			return outputStatus;
+			return oldOutputStatus;
 		}
 		set
 		{
-			outputStatus = value;
+			oldOutputStatus = value;
 		}
 	}
 
