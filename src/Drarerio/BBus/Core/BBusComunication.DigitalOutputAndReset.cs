@@ -417,7 +417,7 @@ namespace Drarerio.BBus.Core
                 // so waiting uses only this run's event.
                 this.resetEvent = new ManualResetEvent(CodeValues.to(5) != 0);
                 this.resetLocation = CodeValues.to(48);
-                // These models use a different channel index from all others.
+                // These models start the reset at a different location from all others.
                 if (((int) update.Model == CodeValues.to(21)) || ((int) update.Model == CodeValues.to(22)) || ((int) update.Model == CodeValues.to(23)))
                 {
                     this.resetLocation = CodeValues.to(8);

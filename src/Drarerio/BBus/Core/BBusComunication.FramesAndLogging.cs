@@ -41,7 +41,7 @@ namespace Drarerio.BBus.Core
 			if (frame[3] != CodeValues.to(10) || frame[4] != CodeValues.to(63))
 			{
 				key = (byte)new Random().Next(0, CodeValues.to(10));
-				// The scrambled range is the header plus the data, and frame[7] holds the data
+				// The scrambled range is the header plus the data, and the length byte holds the data
 				// length, so the bounds move with each frame's payload size.
 				dataEnd = (byte)(frame[ModuleInfo.lengthIndex] + CodeValues.to(17));
 				dataLength = frame[ModuleInfo.lengthIndex];

@@ -710,12 +710,12 @@ namespace Drarerio.BBus.Core
                 }
                 if (awaitingReply)
                 {
-                    // The expected address splits the cycle counter into high and low bytes. For
+                    // The expected address splits resetModuleAddress into high and low bytes. For
                     // example, 300 gives 1 and 44.
                     byte addressHigh = (byte)(resetModuleAddress / 256);
                     byte addressLow = (byte)(resetModuleAddress - addressHigh * 256);
-                    // A matching reply for the current channel and code moves to the next channel
-                    // and clears the status byte.
+                    // A matching reply for the current location and value moves to the next location
+                    // and clears awaitingConfirmation.
                     if (Data[1] == addressHigh && Data[2] == addressLow && Data.Length > 6 && Data[6] == resetLocation && Data.Length > 8 && Data[8] == resetValue)
                     {
                         awaitingConfirmation = 0;
